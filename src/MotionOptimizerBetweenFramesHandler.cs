@@ -1,0 +1,4 @@
+/// <summary>
+/// Called between motion optimizer frames.
+/// </summary>
+public delegate void MotionOptimizerBetweenFramesHandler();
