@@ -2,8 +2,6 @@ using UnityEngine;
 using System.Collections.Generic;
 using RennoVex;
 
-public delegate void PosingFromAnimationListener(PosingFromAnimation p);
-
 /// <summary>
 /// Drives a staged setup over several frames in Update: find the posing root, optionally find the
 /// clip start point, sample the pose a short time later for speeds, then return to the posing time
