@@ -16,11 +16,20 @@ public class AnimationUtilities
     }
 
     public static void setSingleStateAnimation(Animator animator, AnimationClip clip, bool withStates = true, bool stopState = false) {
-        Debug.LogError("Does not work outside Unity Editor!");
+        AnimatorOverrideController controller = new AnimatorOverrideController();
+        controller[stateNamePrefix + 0] = clip;
+        if (withStates) {
+            controller["reverse"] = clip;
+        }
+        animator.runtimeAnimatorController = controller;
     }
 
     public static void setMultiStateAnimation(Animator animator, AnimationClip[] clips, bool stopState = false) {
-        Debug.LogError("Does not work outside Unity Editor!");
+        AnimatorOverrideController controller = new AnimatorOverrideController();
+        for (int i = 0; i < clips.Length; i++) {
+            controller[stateNamePrefix + i] = clips[i];
+        }
+        animator.runtimeAnimatorController = controller;
     }
 
     /// <summary>

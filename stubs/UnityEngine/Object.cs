@@ -366,6 +366,7 @@ namespace UnityEngine
     {
         internal readonly IEnumerator routine;
         internal float waitUntil = float.NegativeInfinity;
+        internal int startedFrame;
         internal bool done;
         internal Coroutine(IEnumerator routine) { this.routine = routine; }
     }
@@ -423,6 +424,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             Coroutine c = new Coroutine(routine);
+            c.startedFrame = Time.frameCount;
             coroutines.Add(c);
             FrameLoop.StepCoroutine(c);
             return c;

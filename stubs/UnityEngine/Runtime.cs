@@ -42,7 +42,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
     }
 
-    public sealed class Application
+    public sealed partial class Application
     {
         /// <summary>True: the scripts read their data files relative to the working directory, as in the editor.</summary>
         public static bool isEditor { get { return true; } }

@@ -1,0 +1,76 @@
+// The host's part: the objects of each scene, with the fields a Unity scene would set on them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public static class Scenes
+{
+    /// <summary>The character the example reports on.</summary>
+    public static GameObject Character;
+
+    static readonly Dictionary<string, Action<Queue<string>>> builders = new Dictionary<string, Action<Queue<string>>>
+    {
+        { "Props", Props },
+    };
+
+    public static IEnumerable<string> Names { get { return builders.Keys; } }
+
+    /// <summary>Empties the scene and builds the named one; scene arguments are taken from args.</summary>
+    public static bool Build(string name, Queue<string> args)
+    {
+        Action<Queue<string>> build;
+        if (!builders.TryGetValue(name, out build)) return false;
+        FrameLoop.Reset();
+        Character = null;
+        build(args);
+        return true;
+    }
+
+    static GameObject MainCamera(Vector3 position, Vector3 lookAt)
+    {
+        GameObject cam = new GameObject("Main Camera");
+        cam.AddComponent<Camera>();
+        cam.transform.position = position;
+        cam.transform.LookAt(lookAt);
+        return cam;
+    }
+
+    /// <summary>The scripts that need nothing else: props, camera controls, the opacity control, the transition stub.</summary>
+    static void Props(Queue<string> args)
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        Character.AddComponent<CharacterOpacityControl>();
+        Transform hips = Placeholder.Bone(Character, HumanBodyBones.Hips);
+
+        GameObject cam = MainCamera(new Vector3(0, 1.4f, 4), new Vector3(0, 1.2f, 0));
+        cam.AddComponent<EditorCameraControls>().target = hips;
+
+        GameObject arena = new GameObject("Arena Camera");
+        arena.transform.position = new Vector3(4, 1.5f, 0);
+        arena.AddComponent<ArenaAnimatorCamera>().target = hips;
+
+        GameObject simulation = new GameObject("SimulationCamera");
+        simulation.transform.position = new Vector3(0, 1.5f, 5);
+        simulation.AddComponent<BalanceDemoCamera>().target = hips;
+
+        GameObject source = Placeholder.Character("Source", new Vector3(-2, 0, 0));
+        GameObject destination = Placeholder.Character("Destination", new Vector3(2, 0, 0));
+        GameObject poses = new GameObject("Pose Camera");
+        poses.transform.position = new Vector3(0, 2, 6);
+        poses.AddComponent<MultiPoseEditorCameraControls>().targets = new[] { source.transform, destination.transform };
+
+        TransitionGenerator_runtime transition = new GameObject("TransitionGenerator").AddComponent<TransitionGenerator_runtime>();
+        transition.srcCharacter = source;
+        transition.dstCharacter = destination;
+        transition.srcClip = Placeholder.Clip("Source clip", 1);
+        transition.dstClip = Placeholder.Clip("Destination clip", 1);
+
+        new GameObject("Rotator").AddComponent<Rotate>();
+        GameObject test = new GameObject("Test");
+        new GameObject("Child 1").transform.parent = test.transform;
+        new GameObject("Child 2").transform.parent = test.transform;
+        test.AddComponent<Test>();
+        new GameObject("Instructions").AddComponent<ZombieInstructionScript>();
+    }
+}
