@@ -19,6 +19,27 @@ public partial class UnityOde {
     System.Runtime.InteropServices.Marshal.WriteInt32(ptr, (System.Runtime.InteropServices.Marshal.SizeOf(typeof(float)) * 3), BitConverter.ToInt32(BitConverter.GetBytes(q[2]), 0));
   }
 
+  /// <summary>
+  /// The twin of MarshalHelperWrite: reads four 32-bit floats in the order w, x, y, z into a Unity
+  /// quaternion.
+  /// </summary>
+  private static void MarshalHelperRead(ref System.IntPtr ptr, out UnityEngine.Quaternion q) {
+    q = new UnityEngine.Quaternion();
+    q[3] = BitConverter.ToSingle(BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt32(ptr, (System.Runtime.InteropServices.Marshal.SizeOf(typeof(float)) * 0))), 0);
+    q[0] = BitConverter.ToSingle(BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt32(ptr, (System.Runtime.InteropServices.Marshal.SizeOf(typeof(float)) * 1))), 0);
+    q[1] = BitConverter.ToSingle(BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt32(ptr, (System.Runtime.InteropServices.Marshal.SizeOf(typeof(float)) * 2))), 0);
+    q[2] = BitConverter.ToSingle(BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt32(ptr, (System.Runtime.InteropServices.Marshal.SizeOf(typeof(float)) * 3))), 0);
+  }
+
+  /// <summary>
+  /// Which accumulated force odeBodyGetAccumulatedForce/Torque reads: the forces the user applied
+  /// before the last step, or gravity.
+  /// </summary>
+  public enum odeAccumulate {
+    k_ACC_USER,
+    k_ACC_GRAVITY
+  }
+
 
 
   /// <summary>
@@ -157,6 +178,14 @@ public partial class UnityOde {
   public static bool loadOdeStateFromFile( string filename, int slot, int extraFloatsAmount, SWIGTYPE_p_float extraFloats ) {
     bool ret = UnityOdePINVOKE.loadOdeStateFromFile( filename, slot, extraFloatsAmount, SWIGTYPE_p_float.getCPtr( extraFloats ) );
     return ret;
+  }
+
+  public static bool saveOdeStateToFile( string filename, int slot ) {
+    return saveOdeStateToFile( filename, slot, 0, null );
+  }
+
+  public static bool loadOdeStateFromFile( string filename, int slot, int extraFloatsAmount ) {
+    return loadOdeStateFromFile( filename, slot, extraFloatsAmount, null );
   }
 
   public static void odeFixUnityRotation(int geomId) {
