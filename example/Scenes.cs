@@ -12,6 +12,8 @@ public static class Scenes
     static readonly Dictionary<string, Action<Queue<string>>> builders = new Dictionary<string, Action<Queue<string>>>
     {
         { "Props", Props },
+        { "SplineTest", SplineTestScene },
+        { "PoseSetFromAnimations", PoseSetFromAnimationsScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -72,5 +74,25 @@ public static class Scenes
         new GameObject("Child 2").transform.parent = test.transform;
         test.AddComponent<Test>();
         new GameObject("Instructions").AddComponent<ZombieInstructionScript>();
+    }
+
+    /// <summary>The spline test with its keys (value, time) as a scene sets them.</summary>
+    static void SplineTestScene(Queue<string> args)
+    {
+        SplineTest test = new GameObject("Spline").AddComponent<SplineTest>();
+        test.t = 0;
+        test.linearMix = 0;
+        test.step = 10;
+        test.valuesAndTimes = new[] { new Vector2(0, 0), new Vector2(0, 80), new Vector2(200, 100), new Vector2(100, 200), new Vector2(300, 300), new Vector2(0, 500) };
+    }
+
+    /// <summary>A character sampling two blank clips into a pose set, written to poseset.txt.</summary>
+    static void PoseSetFromAnimationsScene(Queue<string> args)
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        PoseSetFromAnimations sampler = Character.AddComponent<PoseSetFromAnimations>();
+        sampler.clips = new[] { Placeholder.Clip("Walk", 1), Placeholder.Clip("Run", 0.5f) };
+        sampler.outputFileName = "poseset.txt";
+        MainCamera(new Vector3(0, 1.4f, 4), new Vector3(0, 1.2f, 0));
     }
 }

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Linq;
 using RennoVex;
-using RennoVex.Rig;
+using static RennoVex.Rig;
 
 
 /// <summary>

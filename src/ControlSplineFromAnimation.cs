@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using RennoVex;
-using RennoVex.Rig;
+using static RennoVex.Rig;
 
 //----------------------------------------------------------------
 // Control the character to reconstruct a reference animation

@@ -8,14 +8,14 @@ using RennoVex;
 public class MotionGoalCombiner : MonoBehaviour 
 {
 
-	public static void defaultEvaluateGoals(MotionGoal[] goals, RennoVex.Rig rig, ResultFrame[] results, int nResultFrames)
+	public static void defaultEvaluateGoals(MotionGoal[] goals, RennoVex.Rig rig, MotionGoal.ResultFrame[] results, int nResultFrames)
 	{
 		foreach (MotionGoal goal in goals)
 		{
 			goal.updateOutputs (rig, results, nResultFrames);
 		}
 	}
-	public virtual void evaluateGoals(MotionGoal[] goals, RennoVex.Rig rig, ResultFrame[] results, int nResultFrames) 
+	public virtual void evaluateGoals(MotionGoal[] goals, RennoVex.Rig rig, MotionGoal.ResultFrame[] results, int nResultFrames) 
 	{
 		defaultEvaluateGoals(goals,rig,results,nResultFrames);
 	}
@@ -24,7 +24,7 @@ public class MotionGoalCombiner : MonoBehaviour
 		return 0;
 	}
 
-	public virtual double getCombinedFitness(RennoVex.Rig rig, ResultFrame[] frames, int nFrames)
+	public virtual double getCombinedFitness(RennoVex.Rig rig, MotionGoal.ResultFrame[] frames, int nFrames)
 	{
 		return 0;
 	}

@@ -55,6 +55,8 @@ namespace UnityEngine
         public void SetTextureOffset(string propertyName, Vector2 value) { }
         public Vector2 GetTextureScale(string propertyName) { return new Vector2(1, 1); }
         public void SetTextureScale(string propertyName, Vector2 value) { }
+        public void SetInt(string propertyName, int value) { }
+        public bool SetPass(int pass) { return true; }
     }
 
     public class Renderer : Component
