@@ -14,6 +14,7 @@ public static class Scenes
         { "Props", Props },
         { "SplineTest", SplineTestScene },
         { "PoseSetFromAnimations", PoseSetFromAnimationsScene },
+        { "BalanceDemo_s2015", BalanceDemo2015 },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -27,6 +28,20 @@ public static class Scenes
         Character = null;
         build(args);
         return true;
+    }
+
+    /// <summary>A data file of the repository (data/), found from the working directory or the program's.</summary>
+    public static string Data(string file)
+    {
+        foreach (string start in new[] { System.IO.Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+        {
+            for (System.IO.DirectoryInfo d = new System.IO.DirectoryInfo(start); d != null; d = d.Parent)
+            {
+                string path = System.IO.Path.Combine(d.FullName, "data", file);
+                if (System.IO.File.Exists(path)) return path;
+            }
+        }
+        return System.IO.Path.Combine("data", file);
     }
 
     static GameObject MainCamera(Vector3 position, Vector3 lookAt)
@@ -94,5 +109,30 @@ public static class Scenes
         sampler.clips = new[] { Placeholder.Clip("Walk", 1), Placeholder.Clip("Run", 0.5f) };
         sampler.outputFileName = "poseset.txt";
         MainCamera(new Vector3(0, 1.4f, 4), new Vector3(0, 1.2f, 0));
+    }
+
+    /// <summary>The 2015 interactive balance demo: MotionOptimizer3 with its balance, damage and reach goals. Arguments: [seconds] [state file to start from].</summary>
+    static void BalanceDemo2015(Queue<string> args)
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        MotionOptimizer3 optimizer = Character.AddComponent<MotionOptimizer3>();
+        if (args.Count > 1) optimizer.stateFileName = args.ToArray()[1];
+        optimizer.controlType = MotionOptimizer3.ControlTypes.Velocity;
+        optimizer.planningHorizonSeconds = 1;
+        Character.AddComponent<MG_BalanceInPose_s2015>().poseFile = Data("standing_pose.txt");
+        Character.AddComponent<MG_AvoidDamage_s2015>().headVelThresh = 1;
+        Character.AddComponent<MG_Reach_s2015>();
+        Character.AddComponent<BalanceDemoHeadfix>();
+
+        GameObject arrow = new GameObject("arrow");
+        BalanceDemo_s2015 demo = new GameObject("BalanceDemo").AddComponent<BalanceDemo_s2015>();
+        demo.targetCharacter = Placeholder.Bone(Character, HumanBodyBones.Hips).gameObject;
+        demo.arrow = arrow;
+
+        GameObject simulationCamera = new GameObject("SimulationCamera");
+        simulationCamera.transform.position = new Vector3(0, 1.5f, 5);
+        simulationCamera.AddComponent<BalanceDemoCamera>().target = Placeholder.Bone(Character, HumanBodyBones.Hips);
+        new GameObject("AvoidSphere");
+        MainCamera(new Vector3(0, 1.35f, 4), new Vector3(0, 1.35f, 0));
     }
 }

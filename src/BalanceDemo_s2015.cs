@@ -223,7 +223,7 @@ public class BalanceDemo_s2015 : MonoBehaviour
 			// The mouse ray is treated as a 100-unit segment; the drag target is the point on it
 			// closest to the body.
 			dragTargetPos = GeometryUtils.closestPointOnLineSegment(
-				dragTarget.position, mouseRay.origin, mouseRay.direction * 100);
+				dragTarget.position, mouseRay.origin, mouseRay.origin + mouseRay.direction * 100);
 			arrow.transform.position = dragTargetPos;
 			
 			Vector3 dragTargetVector = dragTargetPos - dragTarget.position;
@@ -321,7 +321,7 @@ public class BalanceDemo_s2015 : MonoBehaviour
 		if (leftDragging)
 		{
 			dragTargetPos = GeometryUtils.closestPointOnLineSegment(
-				dragTarget.position, mouseRay.origin, mouseRay.direction * 100);
+				dragTarget.position, mouseRay.origin, mouseRay.origin + mouseRay.direction * 100);
 			
 			// A spring-like force: proportional to the gap between body and mouse ray, e.g. a 2 m
 			// gap at scale 1 gives 2 N.

@@ -168,7 +168,8 @@ public class RigTests
         Vector3 a = Vector3.zero, b = new Vector3(2, 0, 0);
         Assert.Equal(new Vector3(1, 0, 0), GeometryUtils.closestPointOnLineSegment(new Vector3(1, 5, 0), a, b));
         Assert.Equal(b, GeometryUtils.closestPointOnLineSegment(new Vector3(9, 1, 0), a, b));
-        Assert.Equal(new Vector3(2.1f, 0, 0), GeometryUtils.closestPointOnLineSegmentWithBuffer(new Vector3(9, 1, 0), a, b, 0.1f));
+        Assert.Equal(new Vector3(1, 0.05f, 0), GeometryUtils.closestPointOnLineSegmentWithBuffer(new Vector3(1, 0.05f, 0), a, b, 0.1f));
+        Assert.Equal(new Vector3(1, 0.1f, 0), GeometryUtils.closestPointOnLineSegmentWithBuffer(new Vector3(1, 5, 0), a, b, 0.1f));
         Assert.Equal(90f, GeometryUtils.fromToAngle2dShortest(new Vector2(1, 0), new Vector2(0, 1)), 3);
         Assert.Equal(-10f, GeometryUtils.wrapAngleToClosest(350, 0), 3);
     }

@@ -13,11 +13,12 @@ namespace RennoVex
 			return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / lengthSquared);
 		}
 
-		/// <summary>As closestPointOnLineSegment, on the segment lengthened by buffer at both ends.</summary>
+		/// <summary>The closest point to p of the segment widened by buffer: p itself when it lies within buffer of the segment.</summary>
 		public static Vector3 closestPointOnLineSegmentWithBuffer(Vector3 p, Vector3 a, Vector3 b, float buffer)
 		{
-			Vector3 direction = (b - a).normalized;
-			return closestPointOnLineSegment(p, a - direction * buffer, b + direction * buffer);
+			Vector3 closest = closestPointOnLineSegment(p, a, b);
+			Vector3 offset = p - closest;
+			return offset.magnitude <= buffer ? p : closest + offset.normalized * buffer;
 		}
 
 		/// <summary>The signed angle in degrees (-180..180) that turns from onto to, counterclockwise positive.</summary>

@@ -145,9 +145,9 @@ namespace RennoVex
 		// (positive away from the body for the left limbs), axis 2 twists about the bone.
 		private static readonly BoneSpec[] specs =
 		{
-			new BoneSpec(HumanBodyBones.Hips, HumanBodyBones.Hips, BoneData.Category.TORSO, 0.10f, false, Vector2.zero, Vector2.zero, Vector2.zero),
+			new BoneSpec(HumanBodyBones.Hips, HumanBodyBones.Hips, BoneData.Category.TORSO, 0.11f, false, Vector2.zero, Vector2.zero, Vector2.zero),
 			new BoneSpec(HumanBodyBones.Spine, HumanBodyBones.Hips, BoneData.Category.TORSO, 0.11f, false, new Vector2(-40, 25), new Vector2(-25, 25), new Vector2(-30, 30)),
-			new BoneSpec(HumanBodyBones.Chest, HumanBodyBones.Spine, BoneData.Category.TORSO, 0.13f, false, new Vector2(-30, 20), new Vector2(-20, 20), new Vector2(-25, 25)),
+			new BoneSpec(HumanBodyBones.Chest, HumanBodyBones.Spine, BoneData.Category.TORSO, 0.15f, false, new Vector2(-30, 20), new Vector2(-20, 20), new Vector2(-25, 25)),
 			new BoneSpec(HumanBodyBones.Neck, HumanBodyBones.Chest, BoneData.Category.TORSO, 0.09f, false, new Vector2(-45, 40), new Vector2(-35, 35), new Vector2(-60, 60), true),
 			new BoneSpec(HumanBodyBones.Head, HumanBodyBones.Neck, BoneData.Category.TORSO, 0.10f, false, new Vector2(-30, 30), new Vector2(-25, 25), new Vector2(-40, 40), true),
 			new BoneSpec(HumanBodyBones.LeftUpperArm, HumanBodyBones.Chest, BoneData.Category.LEFTARM, 0.045f, false, new Vector2(-60, 170), new Vector2(-30, 85), new Vector2(-80, 80)),
@@ -326,13 +326,16 @@ namespace RennoVex
 			switch (b.mecanimBone)
 			{
 				case HumanBodyBones.Hips:
+					// The pelvis is a ball whose body faces forward along its -y axis, and the
+					// chest one that faces along its +y axis, as the 2015 goals read them.
+					start = p + forward * 0.01f;
+					end = p - forward * 0.01f;
+					return;
+				case HumanBodyBones.Chest:
 					{
-						Vector3 l = boneTransform(animator, HumanBodyBones.LeftUpperLeg).position;
-						Vector3 r = boneTransform(animator, HumanBodyBones.RightUpperLeg).position;
-						Vector3 centre = new Vector3((l.x + r.x) * 0.5f, p.y, (l.z + r.z) * 0.5f);
-						float half = 0.4f * (r - l).magnitude;
-						start = centre - right * half;
-						end = centre + right * half;
+						Vector3 centre = (p + animator.GetBoneTransform(HumanBodyBones.Neck).position) * 0.5f;
+						start = centre - forward * 0.01f;
+						end = centre + forward * 0.01f;
 						return;
 					}
 				case HumanBodyBones.LeftFoot:

@@ -4,8 +4,9 @@
 // particle 0 replays the previous best trajectory, particle 1 the Gaussian back-propagation
 // estimate (when on), a share of the others mutate the previous best, and the rest draw from the
 // product of the control priors (around the mean, around the particle's previous control, around
-// its linear extrapolation, and the caller's per-step prior). After each planning step the
-// particles are resampled by cost when too few carry the weight.
+// its linear extrapolation, the caller's per-step prior and the back-propagated Gaussian), spread
+// by the relative mutation stdev. After each planning step the particles are resampled by cost
+// when too few carry the weight.
 using System;
 using System.Linq;
 
@@ -24,7 +25,7 @@ namespace UnityOdePlugin
         double[][] cost;
         int[][] parent;
         int[] lineage; // what each particle's trajectory follows: 0 previous best, 1 back-propagated, 2 mutated best, 3 priors
-        float[][] best, gbp;
+        float[][] best, gbp, gbpStd;
         float[] lastApplied, initialState;
         double bestCost;
         int bestLast;
@@ -86,6 +87,7 @@ namespace UnityOdePlugin
                 lastApplied = best[0];
                 best = Shift(best);
                 if (gbp != null) gbp = Shift(gbp);
+                if (gbpStd != null) gbpStd = Shift(gbpStd);
             }
             for (int j = 0; j < nParticles; j++)
             {
@@ -150,7 +152,8 @@ namespace UnityOdePlugin
                     Add(ref precision, ref weighted, previous[d], diffStd[d]);
                     Add(ref precision, ref weighted, 2 * previous[d] - beforePrevious[d], diffDiffStd[d]);
                     if (stepPriorMean != null && stepPriorStd != null) Add(ref precision, ref weighted, stepPriorMean[d], stepPriorStd[d]);
-                    v = weighted / precision + Gaussian() / Math.Sqrt(precision);
+                    if (useGbp && gbp != null) Add(ref precision, ref weighted, gbp[step][d], gbpStd[step][d]);
+                    v = weighted / precision + Gaussian() * mutationScale / Math.Sqrt(precision);
                 }
                 c[d] = (float)Math.Max(min[d], Math.Min(max[d], v));
             }
@@ -245,9 +248,10 @@ namespace UnityOdePlugin
             int[][] lines = Enumerable.Range(0, nParticles).Select(Lineage).ToArray();
             int[] bestPath = lines[bestLast];
             gbp = new float[nSteps][];
+            gbpStd = new float[nSteps][];
             for (int s = 0; s < nSteps; s++)
             {
-                double[] sum = new double[nControl];
+                double[] sum = new double[nControl], sumSq = new double[nControl];
                 double total = gbpRegularization;
                 for (int j = 0; j < nParticles; j++)
                 {
@@ -259,10 +263,16 @@ namespace UnityOdePlugin
                         sq += z * z;
                     }
                     double w = Math.Exp(-0.5 * (final[j] - minCost) - 0.5 * sq);
-                    for (int d = 0; d < nControl; d++) sum[d] += w * control[s][p][d];
+                    for (int d = 0; d < nControl; d++)
+                    {
+                        sum[d] += w * control[s][p][d];
+                        sumSq[d] += w * control[s][p][d] * control[s][p][d];
+                    }
                     total += w;
                 }
                 gbp[s] = Enumerable.Range(0, nControl).Select(d => (float)((sum[d] + gbpRegularization * best[s][d]) / total)).ToArray();
+                // The spread of the weighted controls, never narrower than a mutation.
+                gbpStd[s] = Enumerable.Range(0, nControl).Select(d => (float)Math.Sqrt(Math.Max(0, sumSq[d] / total - gbp[s][d] * gbp[s][d]) + Math.Pow(mutationScale * priorStd[d], 2))).ToArray();
             }
         }
 

@@ -91,7 +91,7 @@ public static partial class UnityOdePINVOKE
         {
             Ode.dJointSetHingeAxis(j.joint, x, y, z);
             QuatD q1 = BodyRotation(Ode.dJointGetBody(j.joint, 0)), q2 = BodyRotation(Ode.dJointGetBody(j.joint, 1));
-            j.hingeAxisInBody1 = Vec.Normalized(q1.Conjugate.Rotate(new double[] { x, y, z }));
+            j.hingeAxisInBody1 = q1.Conjugate.Rotate(new Vec3D(x, y, z)).Normalized;
             j.hingeInitial = q1.Conjugate * q2;
         });
     }
@@ -118,9 +118,9 @@ public static partial class UnityOdePINVOKE
     static double HingeAngle(JointInfo j, QuatD q1, QuatD q2)
     {
         QuatD rel = q1.Conjugate * q2 * j.hingeInitial.Conjugate;
-        double[] u = { rel.x, rel.y, rel.z };
-        double sin = Math.Sqrt(Vec.Dot(u, u));
-        double theta = Vec.Dot(u, j.hingeAxisInBody1) >= 0 ? 2 * Math.Atan2(sin, rel.w) : 2 * Math.Atan2(sin, -rel.w);
+        Vec3D u = new Vec3D(rel.x, rel.y, rel.z);
+        double sin = Math.Sqrt(Vec3D.Dot(u, u));
+        double theta = Vec3D.Dot(u, j.hingeAxisInBody1) >= 0 ? 2 * Math.Atan2(sin, rel.w) : 2 * Math.Atan2(sin, -rel.w);
         if (theta > Math.PI) theta -= 2 * Math.PI;
         return -theta;
     }
@@ -141,37 +141,32 @@ public static partial class UnityOdePINVOKE
     /// orientation, about axis 0, then axis 1, then axis 2; signed as ODE signs motor angles (the
     /// first body relative to the second). Also gives the three axes in world coordinates.
     /// </summary>
-    static double[] EulerAngles(JointInfo j, QuatD q1, QuatD q2, out double[][] worldAxes)
+    static Vec3D EulerAngles(JointInfo j, QuatD q1, QuatD q2, out Vec3D e0, out Vec3D e1, out Vec3D e2)
     {
-        double[] x = Vec.Normalized(j.axis0InBody1);
-        double[] zRef = j.reference.Rotate(j.axis2InBody2);
-        double xz = Vec.Dot(x, zRef);
-        double[] z = Vec.Normalized(new[] { zRef[0] - x[0] * xz, zRef[1] - x[1] * xz, zRef[2] - x[2] * xz });
-        double[] y = Vec.Cross(z, x);
-        double[,] m = (q1.Conjugate * q2 * j.reference.Conjugate).Matrix;
-        double[][] f = { x, y, z };
-        double[,] d = new double[3, 3];
-        for (int r = 0; r < 3; r++)
-            for (int c = 0; c < 3; c++)
-            {
-                double s = 0;
-                for (int a = 0; a < 3; a++)
-                    for (int b = 0; b < 3; b++) s += f[r][a] * m[a, b] * f[c][b];
-                d[r, c] = s;
-            }
-        double phi1 = Math.Asin(Math.Max(-1, Math.Min(1, d[0, 2])));
-        double phi0 = Math.Atan2(-d[1, 2], d[2, 2]);
-        double phi2 = Math.Atan2(-d[0, 1], d[0, 0]);
-        double c0 = Math.Cos(phi0), s0 = Math.Sin(phi0);
-        double[] e1 = { c0 * y[0] + s0 * z[0], c0 * y[1] + s0 * z[1], c0 * y[2] + s0 * z[2] };
-        worldAxes = new[] { q1.Rotate(x), q1.Rotate(e1), q2.Rotate(Vec.Normalized(j.axis2InBody2)) };
-        return new[] { -phi0, -phi1, -phi2 };
+        // The relative rotation from the reference, in the joint frame (columns: axis 0, the axis across, axis 2 at the reference).
+        QuatD d = j.frame.Conjugate * (q1.Conjugate * q2 * j.reference.Conjugate) * j.frame;
+        double d00 = 1 - 2 * (d.y * d.y + d.z * d.z), d01 = 2 * (d.x * d.y - d.w * d.z), d02 = 2 * (d.x * d.z + d.w * d.y);
+        double d12 = 2 * (d.y * d.z - d.w * d.x), d22 = 1 - 2 * (d.x * d.x + d.y * d.y);
+        double phi1 = Math.Asin(Math.Max(-1, Math.Min(1, d02)));
+        double phi0 = Math.Atan2(-d12, d22);
+        double phi2 = Math.Atan2(-d01, d00);
+        e0 = q1.Rotate(j.frame.Rotate(new Vec3D(1, 0, 0)));
+        e1 = q1.Rotate(j.frame.Rotate(new Vec3D(0, Math.Cos(phi0), Math.Sin(phi0))));
+        e2 = q2.Rotate(j.axis2InBody2);
+        return new Vec3D(-phi0, -phi1, -phi2);
     }
 
-    static double[] EulerAngles(JointInfo j, out double[][] worldAxes)
+    static Vec3D EulerAngles(JointInfo j, out Vec3D e0, out Vec3D e1, out Vec3D e2)
     {
         QuatD q1 = BodyRotation(Ode.dJointGetBody(j.joint, 0)), q2 = BodyRotation(Ode.dJointGetBody(j.joint, 1));
-        return EulerAngles(j, q1, q2, out worldAxes);
+        return EulerAngles(j, q1, q2, out e0, out e1, out e2);
+    }
+
+    static void SetEulerAxes(JointInfo j, Vec3D e0, Vec3D e1, Vec3D e2)
+    {
+        Ode.dJointSetAMotorAxis(j.joint, 0, 0, e0.x, e0.y, e0.z);
+        Ode.dJointSetAMotorAxis(j.joint, 1, 0, e1.x, e1.y, e1.z);
+        Ode.dJointSetAMotorAxis(j.joint, 2, 0, e2.x, e2.y, e2.z);
     }
 
     /// <summary>Before a step: the axes and angles of every Euler-mode motor of the context, from its bodies now.</summary>
@@ -180,13 +175,12 @@ public static partial class UnityOdePINVOKE
         foreach (JointInfo j in ctx.joints)
         {
             if (j == null || !j.euler) continue;
-            double[][] axes;
-            double[] angles = EulerAngles(j, out axes);
-            for (int a = 0; a < 3; a++)
-            {
-                Ode.dJointSetAMotorAxis(j.joint, a, 0, axes[a][0], axes[a][1], axes[a][2]);
-                Ode.dJointSetAMotorAngle(j.joint, a, angles[a]);
-            }
+            Vec3D e0, e1, e2;
+            Vec3D angles = EulerAngles(j, out e0, out e1, out e2);
+            SetEulerAxes(j, e0, e1, e2);
+            Ode.dJointSetAMotorAngle(j.joint, 0, angles.x);
+            Ode.dJointSetAMotorAngle(j.joint, 1, angles.y);
+            Ode.dJointSetAMotorAngle(j.joint, 2, angles.z);
         }
     }
 
@@ -243,13 +237,16 @@ public static partial class UnityOdePINVOKE
                 return;
             }
             QuatD q1 = BodyRotation(Ode.dJointGetBody(j.joint, 0)), q2 = BodyRotation(Ode.dJointGetBody(j.joint, 1));
-            double[] axis = { x, y, z };
-            if (anum == 0) j.axis0InBody1 = Vec.Normalized(q1.Conjugate.Rotate(axis));
-            else if (anum == 2) j.axis2InBody2 = Vec.Normalized(q2.Conjugate.Rotate(axis));
+            Vec3D axis = new Vec3D(x, y, z);
+            if (anum == 0) j.axis0InBody1 = q1.Conjugate.Rotate(axis).Normalized;
+            else if (anum == 2) j.axis2InBody2 = q2.Conjugate.Rotate(axis).Normalized;
             j.reference = q1.Conjugate * q2;
-            double[][] axes;
-            EulerAngles(j, q1, q2, out axes);
-            for (int a = 0; a < 3; a++) Ode.dJointSetAMotorAxis(j.joint, a, 0, axes[a][0], axes[a][1], axes[a][2]);
+            Vec3D ax = j.axis0InBody1, zRef = j.reference.Rotate(j.axis2InBody2);
+            Vec3D az = (zRef - ax * Vec3D.Dot(ax, zRef)).Normalized;
+            j.frame = QuatD.FromColumns(ax, Vec3D.Cross(az, ax), az);
+            Vec3D e0, e1, e2;
+            EulerAngles(j, q1, q2, out e0, out e1, out e2);
+            SetEulerAxes(j, e0, e1, e2);
         });
     }
 
@@ -261,9 +258,12 @@ public static partial class UnityOdePINVOKE
         {
             if (j.euler)
             {
-                double[][] axes;
-                EulerAngles(j, out axes);
-                Array.Copy(axes[anum], r, 3);
+                Vec3D e0, e1, e2;
+                EulerAngles(j, out e0, out e1, out e2);
+                Vec3D e = anum == 0 ? e0 : anum == 1 ? e1 : e2;
+                r[0] = e.x;
+                r[1] = e.y;
+                r[2] = e.z;
             }
             else Ode.dJointGetAMotorAxis(j.joint, anum, r);
         }
@@ -295,8 +295,9 @@ public static partial class UnityOdePINVOKE
         JointInfo j = GetJoint(jointId);
         if (!IsAMotor(j) || anum < 0 || anum > 2) return 0;
         if (!j.euler) return (float)Ode.dJointGetAMotorAngle(j.joint, anum);
-        double[][] axes;
-        return (float)EulerAngles(j, out axes)[anum];
+        Vec3D e0, e1, e2;
+        Vec3D angles = EulerAngles(j, out e0, out e1, out e2);
+        return (float)(anum == 0 ? angles.x : anum == 1 ? angles.y : angles.z);
     }
 
     /// <summary>The relative angular velocity (first body minus second) about the axis, in radians per second.</summary>
@@ -307,26 +308,26 @@ public static partial class UnityOdePINVOKE
         float x, y, z;
         odeJointGetAMotorAxis(jointId, anum, out x, out y, out z);
         IntPtr b1 = Ode.dJointGetBody(j.joint, 0), b2 = Ode.dJointGetBody(j.joint, 1);
-        double[] w1 = b1 == IntPtr.Zero ? new double[3] : Vec.Read(Ode.dBodyGetAngularVel(b1));
-        double[] w2 = b2 == IntPtr.Zero ? new double[3] : Vec.Read(Ode.dBodyGetAngularVel(b2));
-        return (float)((w1[0] - w2[0]) * x + (w1[1] - w2[1]) * y + (w1[2] - w2[2]) * z);
+        Vec3D w1 = b1 == IntPtr.Zero ? new Vec3D() : Vec3D.Read(Ode.dBodyGetAngularVel(b1));
+        Vec3D w2 = b2 == IntPtr.Zero ? new Vec3D() : Vec3D.Read(Ode.dBodyGetAngularVel(b2));
+        return (float)Vec3D.Dot(w1 - w2, new Vec3D(x, y, z));
     }
 
     /// <summary>The Euler-mode angles (radians) the motor would have at these body rotations.</summary>
     public static void odeJointGetAMotorAnglesFromBodyRotations(int jointId, IntPtr nativeQ1, IntPtr nativeQ2, IntPtr result)
     {
         JointInfo j = GetJoint(jointId);
-        double[] angles = new double[3];
+        Vec3D angles = new Vec3D();
         if (IsAMotor(j) && j.euler && nativeQ1 != IntPtr.Zero && nativeQ2 != IntPtr.Zero)
         {
             QuatD q1 = QuatD.ReadFloats(nativeQ1), q2 = QuatD.ReadFloats(nativeQ2);
             if (Finite(q1.w, q1.x, q1.y, q1.z, q2.w, q2.x, q2.y, q2.z) && q1.w * q1.w + q1.x * q1.x + q1.y * q1.y + q1.z * q1.z > 1e-12 && q2.w * q2.w + q2.x * q2.x + q2.y * q2.y + q2.z * q2.z > 1e-12)
             {
-                double[][] axes;
-                angles = EulerAngles(j, q1.Normalized, q2.Normalized, out axes);
+                Vec3D e0, e1, e2;
+                angles = EulerAngles(j, q1.Normalized, q2.Normalized, out e0, out e1, out e2);
             }
         }
-        Write3(result, angles[0], angles[1], angles[2]);
+        Write3(result, angles.x, angles.y, angles.z);
     }
 
     // ---------------------------------------------------------------- parameters and torques
@@ -400,8 +401,9 @@ public static partial class UnityOdePINVOKE
         if (j.type == Ode.dJointTypeHinge) return new[] { Ode.dJointGetHingeAngle(j.joint) };
         if (j.euler)
         {
-            double[][] axes;
-            return EulerAngles(j, out axes);
+            Vec3D e0, e1, e2;
+            Vec3D angles = EulerAngles(j, out e0, out e1, out e2);
+            return new[] { angles.x, angles.y, angles.z };
         }
         int n = MotorAxes(j);
         double[] a = new double[n];

@@ -242,9 +242,9 @@ public static partial class UnityOdePINVOKE
         lock (ctx.userForces)
         {
             if (!ctx.userForces.TryGetValue(bodyId, out f)) f = new double[6];
+            int o = torque ? 3 : 0;
+            Write3(result, f[o], f[o + 1], f[o + 2]);
         }
-        int o = torque ? 3 : 0;
-        Write3(result, f[o], f[o + 1], f[o + 2]);
     }
 
     // ---------------------------------------------------------------- stepping and contacts
@@ -290,11 +290,10 @@ public static partial class UnityOdePINVOKE
         foreach (IntPtr b in ctx.bodies)
         {
             if (b == IntPtr.Zero) continue;
-            double[] p = Vec.Read(Ode.dBodyGetPosition(b));
-            double[] v = Vec.Read(Ode.dBodyGetLinearVel(b));
-            double[] w = Vec.Read(Ode.dBodyGetAngularVel(b));
+            Vec3D p = Vec3D.Read(Ode.dBodyGetPosition(b)), v = Vec3D.Read(Ode.dBodyGetLinearVel(b)), w = Vec3D.Read(Ode.dBodyGetAngularVel(b));
             QuatD q = QuatD.Read(Ode.dBodyGetQuaternion(b));
-            if (!Finite(p[0], p[1], p[2], v[0], v[1], v[2], w[0], w[1], w[2], q.w, q.x, q.y, q.z)) return false;
+            double sum = p.x + p.y + p.z + v.x + v.y + v.z + w.x + w.y + w.z + q.w + q.x + q.y + q.z;
+            if (double.IsNaN(sum) || double.IsInfinity(sum)) return false;
         }
         return true;
     }
@@ -303,14 +302,14 @@ public static partial class UnityOdePINVOKE
     {
         lock (ctx.userForces)
         {
-            ctx.userForces.Clear();
             for (int id = 1; id < ctx.bodies.Count; id++)
             {
                 IntPtr b = ctx.bodies[id];
                 if (b == IntPtr.Zero) continue;
-                double[] f = Vec.Read(Ode.dBodyGetForce(b));
-                double[] t = Vec.Read(Ode.dBodyGetTorque(b));
-                ctx.userForces[id] = new[] { f[0], f[1], f[2], t[0], t[1], t[2] };
+                double[] ft;
+                if (!ctx.userForces.TryGetValue(id, out ft)) ctx.userForces[id] = ft = new double[6];
+                Marshal.Copy(Ode.dBodyGetForce(b), ft, 0, 3);
+                Marshal.Copy(Ode.dBodyGetTorque(b), ft, 3, 3);
             }
         }
     }

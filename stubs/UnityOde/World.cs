@@ -8,6 +8,35 @@ using System.Runtime.InteropServices;
 
 namespace UnityOdePlugin
 {
+    /// <summary>Double-precision vector.</summary>
+    internal struct Vec3D
+    {
+        public double x, y, z;
+
+        public Vec3D(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+
+        public static Vec3D operator +(Vec3D a, Vec3D b) { return new Vec3D(a.x + b.x, a.y + b.y, a.z + b.z); }
+        public static Vec3D operator -(Vec3D a, Vec3D b) { return new Vec3D(a.x - b.x, a.y - b.y, a.z - b.z); }
+        public static Vec3D operator *(Vec3D a, double k) { return new Vec3D(a.x * k, a.y * k, a.z * k); }
+        public static double Dot(Vec3D a, Vec3D b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
+        public static Vec3D Cross(Vec3D a, Vec3D b) { return new Vec3D(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
+
+        public Vec3D Normalized
+        {
+            get
+            {
+                double m = Math.Sqrt(x * x + y * y + z * z);
+                return m < 1e-12 ? new Vec3D(0, 0, 0) : new Vec3D(x / m, y / m, z / m);
+            }
+        }
+
+        public static unsafe Vec3D Read(IntPtr p)
+        {
+            double* d = (double*)p;
+            return new Vec3D(d[0], d[1], d[2]);
+        }
+    }
+
     /// <summary>Double-precision quaternion (w, x, y, z), as ODE stores rotations.</summary>
     internal struct QuatD
     {
@@ -37,30 +66,46 @@ namespace UnityOdePlugin
             }
         }
 
-        public double[] Rotate(double[] v)
+        public Vec3D Rotate(Vec3D v)
         {
-            QuatD r = this * new QuatD(0, v[0], v[1], v[2]) * Conjugate;
-            return new[] { r.x, r.y, r.z };
+            // v + 2w (u x v) + 2 u x (u x v), u the vector part.
+            Vec3D u = new Vec3D(x, y, z);
+            Vec3D t = Vec3D.Cross(u, v) * 2;
+            return v + t * w + Vec3D.Cross(u, t);
         }
 
-        /// <summary>Row-major 3x3 rotation matrix.</summary>
-        public double[,] Matrix
+        /// <summary>The rotation whose matrix has these orthonormal columns.</summary>
+        public static QuatD FromColumns(Vec3D c0, Vec3D c1, Vec3D c2)
         {
-            get
+            double m00 = c0.x, m01 = c1.x, m02 = c2.x, m10 = c0.y, m11 = c1.y, m12 = c2.y, m20 = c0.z, m21 = c1.z, m22 = c2.z;
+            double trace = m00 + m11 + m22;
+            QuatD q;
+            if (trace > 0)
             {
-                return new double[,]
-                {
-                    { 1 - 2 * (y * y + z * z), 2 * (x * y - w * z), 2 * (x * z + w * y) },
-                    { 2 * (x * y + w * z), 1 - 2 * (x * x + z * z), 2 * (y * z - w * x) },
-                    { 2 * (x * z - w * y), 2 * (y * z + w * x), 1 - 2 * (x * x + y * y) },
-                };
+                double s = Math.Sqrt(trace + 1) * 2;
+                q = new QuatD(0.25 * s, (m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s);
             }
+            else if (m00 > m11 && m00 > m22)
+            {
+                double s = Math.Sqrt(1 + m00 - m11 - m22) * 2;
+                q = new QuatD((m21 - m12) / s, 0.25 * s, (m01 + m10) / s, (m02 + m20) / s);
+            }
+            else if (m11 > m22)
+            {
+                double s = Math.Sqrt(1 + m11 - m00 - m22) * 2;
+                q = new QuatD((m02 - m20) / s, (m01 + m10) / s, 0.25 * s, (m12 + m21) / s);
+            }
+            else
+            {
+                double s = Math.Sqrt(1 + m22 - m00 - m11) * 2;
+                q = new QuatD((m10 - m01) / s, (m02 + m20) / s, (m12 + m21) / s, 0.25 * s);
+            }
+            return q.Normalized;
         }
 
-        public static QuatD Read(IntPtr p)
+        public static unsafe QuatD Read(IntPtr p)
         {
-            double[] d = new double[4];
-            Marshal.Copy(p, d, 0, 4);
+            double* d = (double*)p;
             return new QuatD(d[0], d[1], d[2], d[3]);
         }
 
@@ -105,11 +150,13 @@ namespace UnityOdePlugin
         public int type;
         /// <summary>An angular motor in Euler mode, run here as a user-mode motor whose axes and angles are set before each step.</summary>
         public bool euler;
-        public double[] axis0InBody1 = { 1, 0, 0 };
-        public double[] axis2InBody2 = { 0, 0, 1 };
+        public Vec3D axis0InBody1 = new Vec3D(1, 0, 0);
+        public Vec3D axis2InBody2 = new Vec3D(0, 0, 1);
         public QuatD reference = QuatD.Identity;
+        /// <summary>The joint frame in the first body: axis 0, the axis across, and axis 2 as it was at the reference.</summary>
+        public QuatD frame = QuatD.Identity;
         /// <summary>Hinge: the axis in the first body's frame and the relative rotation when it was set.</summary>
-        public double[] hingeAxisInBody1 = { 1, 0, 0 };
+        public Vec3D hingeAxisInBody1 = new Vec3D(1, 0, 0);
         public QuatD hingeInitial = QuatD.Identity;
     }
 
