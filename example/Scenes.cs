@@ -15,6 +15,10 @@ public static class Scenes
         { "SplineTest", SplineTestScene },
         { "PoseSetFromAnimations", PoseSetFromAnimationsScene },
         { "BalanceDemo_s2015", BalanceDemo2015 },
+        { "ControlledLocomotion", ControlledLocomotionScene },
+        { "BalanceOnBall", BalanceOnBallScene },
+        { "Juggle", JuggleScene },
+        { "Twister", TwisterScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -114,11 +118,8 @@ public static class Scenes
     /// <summary>The 2015 interactive balance demo: MotionOptimizer3 with its balance, damage and reach goals. Arguments: [seconds] [state file to start from].</summary>
     static void BalanceDemo2015(Queue<string> args)
     {
-        Character = Placeholder.Character("Character", Vector3.zero);
-        MotionOptimizer3 optimizer = Character.AddComponent<MotionOptimizer3>();
+        MotionOptimizer3 optimizer = Optimizer3Character(Vector3.zero);
         if (args.Count > 1) optimizer.stateFileName = args.ToArray()[1];
-        optimizer.controlType = MotionOptimizer3.ControlTypes.Velocity;
-        optimizer.planningHorizonSeconds = 1;
         Character.AddComponent<MG_BalanceInPose_s2015>().poseFile = Data("standing_pose.txt");
         Character.AddComponent<MG_AvoidDamage_s2015>().headVelThresh = 1;
         Character.AddComponent<MG_Reach_s2015>();
@@ -134,5 +135,64 @@ public static class Scenes
         simulationCamera.AddComponent<BalanceDemoCamera>().target = Placeholder.Bone(Character, HumanBodyBones.Hips);
         new GameObject("AvoidSphere");
         MainCamera(new Vector3(0, 1.35f, 4), new Vector3(0, 1.35f, 0));
+    }
+
+    /// <summary>The character at that position with MotionOptimizer3 as the 2015 scenes set it: velocity control, a one-second horizon.</summary>
+    static MotionOptimizer3 Optimizer3Character(Vector3 position)
+    {
+        Character = Placeholder.Character("Character", position);
+        MotionOptimizer3 optimizer = Character.AddComponent<MotionOptimizer3>();
+        optimizer.controlType = MotionOptimizer3.ControlTypes.Velocity;
+        optimizer.planningHorizonSeconds = 1;
+        return optimizer;
+    }
+
+    /// <summary>A ball of that diameter for the physics world (AddOdeGeom), tagged "Ball" so that the example reports it.</summary>
+    static GameObject Ball(Vector3 position, float diameter, float density)
+    {
+        GameObject ball = new GameObject("Ball");
+        ball.tag = "Ball";
+        ball.transform.position = position;
+        ball.transform.localScale = Vector3.one * diameter;
+        ball.AddComponent<AddOdeGeom>().density = density;
+        return ball;
+    }
+
+    /// <summary>Steered locomotion: the arrow keys or WASD set the wanted velocity and heading, Fire1 is turbo.</summary>
+    static void ControlledLocomotionScene(Queue<string> args)
+    {
+        Optimizer3Character(Vector3.zero);
+        Character.AddComponent<MG_BalanceInPose_s2015>().poseFile = Data("standing_pose.txt");
+        Character.AddComponent<MG_ControlledLocomotion_s2015>();
+        MainCamera(new Vector3(0, 1.35f, 4), new Vector3(0, 1.35f, 0));
+    }
+
+    /// <summary>The character standing on a ball of one metre.</summary>
+    static void BalanceOnBallScene(Queue<string> args)
+    {
+        GameObject ball = Ball(new Vector3(0, 0.5f, 0), 1, 400);
+        Optimizer3Character(new Vector3(0, 1, 0));
+        Character.AddComponent<MG_BalanceOnBall_s2015>().ball = ball;
+        MainCamera(new Vector3(0, 1.8f, 5), new Vector3(0, 1.5f, 0));
+    }
+
+    /// <summary>Heading a light ball dropped from above the head.</summary>
+    static void JuggleScene(Queue<string> args)
+    {
+        GameObject ball = Ball(new Vector3(0, 2.3f, 0), 0.3f, 50);
+        Optimizer3Character(Vector3.zero);
+        Character.AddComponent<MG_BalanceInPose_s2015>().poseFile = Data("standing_pose.txt");
+        Character.AddComponent<MG_Juggle_s2015>().ball = ball;
+        MainCamera(new Vector3(0, 1.6f, 4), new Vector3(0, 1.6f, 0));
+    }
+
+    /// <summary>Twister: keys 1-4 with the pointer on the floor set the target of the left foot, right foot, left hand, right hand.</summary>
+    static void TwisterScene(Queue<string> args)
+    {
+        Optimizer3Character(Vector3.zero);
+        MG_Twister_s2015 twister = Character.AddComponent<MG_Twister_s2015>();
+        twister.headTargetY = 1.72f;
+        twister.hipAngVelSd = 1;
+        MainCamera(new Vector3(0, 2.5f, 4), new Vector3(0, 0.5f, 0));
     }
 }

@@ -3,7 +3,7 @@ using RennoVex;
 using System.Collections.Generic;
 using System.Linq;
 
-public class MG_Twister_s2015 : MotionGoal {
+public class MG_Twister_s2015 : MotionGoal2 {
 
     public string poseFile;
 
@@ -91,7 +91,8 @@ public class MG_Twister_s2015 : MotionGoal {
 	    return val * val;
 	}
 
-    public override double computeFrameSquaredCost( Rig rig, float timeSeconds, bool outputDebug=false ) {
+    public override double computeFrameSquaredCost( Rig rig, float timeSeconds, out float varianceLevel, bool outputDebug=false ) {
+        varianceLevel = 0;
         cachePositions( rig );
         
         double cost = 0;
