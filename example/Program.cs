@@ -32,6 +32,8 @@ public static class Program
         };
         FrameLoop.Run(seconds, input);
         FrameLoop.Quit();
+        // The player's process ends here, and with it the optimizers' worker threads.
+        Environment.Exit(0);
         return 0;
     }
 

@@ -19,6 +19,8 @@ public static class Scenes
         { "BalanceOnBall", BalanceOnBallScene },
         { "Juggle", JuggleScene },
         { "Twister", TwisterScene },
+        { "BalanceDemo", BalanceDemoScene },
+        { "BalanceDemoStatistics", BalanceDemoStatisticsScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -194,5 +196,45 @@ public static class Scenes
         twister.headTargetY = 1.72f;
         twister.hipAngVelSd = 1;
         MainCamera(new Vector3(0, 2.5f, 4), new Vector3(0, 0.5f, 0));
+    }
+
+    /// <summary>The character with MotionOptimizer (not paused) and the goals of the older balance demos.</summary>
+    static MotionOptimizer BalanceDemoCharacter()
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        // Inactive while its fields are set, as a scene is loaded: Awake comes after them.
+        Character.SetActive(false);
+        MotionOptimizer optimizer = Character.AddComponent<MotionOptimizer>();
+        optimizer.paused = false;
+        optimizer.physicsPaused = false;
+        Character.AddComponent<FeatureExtractor>();
+        Character.AddComponent<MotionGoalBalanceInPose>().poseFile = Data("standing_pose.txt");
+        Character.AddComponent<MotionGoalBalance2>().poseFile = Data("standing_pose.txt");
+        Character.AddComponent<MotionGoalMinFMax>().categoryWeights = new float[] { 1, 1, 1, 1 };
+        Character.AddComponent<MotionGoalSmoothness>();
+        Character.AddComponent<MotionGoalAvoidDamage>();
+        Character.AddComponent<MotionGoalCombinerBalanceDemo4>();
+        Character.SetActive(true);
+        GameObject cam = MainCamera(new Vector3(0, 1.35f, 4), new Vector3(0, 1.35f, 0));
+        cam.AddComponent<BalanceDemoCamera>().target = Placeholder.Bone(Character, HumanBodyBones.Hips);
+        return optimizer;
+    }
+
+    /// <summary>The ball-throw balance demo.</summary>
+    static void BalanceDemoScene(Queue<string> args)
+    {
+        BalanceDemoCharacter();
+        new GameObject("BalanceDemo").AddComponent<BalanceDemo>().targetCharacter = Character;
+    }
+
+    /// <summary>The balance benchmark, with iterations short enough for a run of a minute or two.</summary>
+    static void BalanceDemoStatisticsScene(Queue<string> args)
+    {
+        BalanceDemoCharacter();
+        BalanceDemoStatistics statistics = new GameObject("BalanceDemoStatistics").AddComponent<BalanceDemoStatistics>();
+        statistics.targetCharacter = Character;
+        statistics.numIterations = 2;
+        statistics.iterationDuration = 40;
+        statistics.earlyExitFrame = 35;
     }
 }

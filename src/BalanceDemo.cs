@@ -70,6 +70,7 @@ public class BalanceDemo : MonoBehaviour
         }
 
         optimizer = targetCharacter.transform.root.GetComponent<MotionOptimizer>();
+        optimizer.betweenFrames = onBetweenOptimizerFrames;
     }
 
     /// <summary>

@@ -58,9 +58,8 @@ public class BalanceDemoStatistics : MonoBehaviour
 
 
         System.DateTime startTime = System.DateTime.Now;
-        // The timestamp goes down to the second, which gives each run its own folder. The
-        // backslash separator ties the paths to Windows.
-        logDirectory = "statistics_" + startTime.ToString("yyyy-MM-ddTHH.mm.ss") + "\\";
+        // The timestamp goes down to the second, which gives each run its own folder.
+        logDirectory = "statistics_" + startTime.ToString("yyyy-MM-ddTHH.mm.ss") + Path.DirectorySeparatorChar;
 
         // If the folder already exists, it is reused and older files in it may be overwritten.
         if (Directory.Exists(logDirectory))

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class MotionOptimizerDemoTests
+{
+    static float HipsY { get { return Run.Bone(HumanBodyBones.Hips).y; } }
+
+    [Fact]
+    public void BalanceDemoKeepsTheCharacterStanding()
+    {
+        Run.Scene("BalanceDemo");
+        Run.For(3);
+        Assert.True(HipsY > 0.8f, "the hips sank to " + HipsY);
+    }
+
+    [Fact]
+    public void ReturnShootsABallThatReachesTheCharacter()
+    {
+        Run.Scene("BalanceDemo");
+        float closest = float.MaxValue;
+        FrameLoop.FrameEnded += () =>
+        {
+            foreach (GameObject ball in GameObject.FindGameObjectsWithTag("Ball"))
+                foreach (RennoVex.Rig.BoneData bone in Scenes.Character.GetComponent<MotionOptimizer>().rig.bones)
+                    closest = Mathf.Min(closest, Vector3.Distance(ball.transform.position, bone.rb.position));
+        };
+        Run.For(1.2f, "0.1 key Return");
+        Assert.Single(GameObject.FindGameObjectsWithTag("Ball"));
+        Assert.True(closest < 0.4f, "the ball came no nearer than " + closest);
+    }
+
+    [Fact]
+    public void AltSpaceStartsThrowingBalls()
+    {
+        Run.Scene("BalanceDemo");
+        Run.For(4.2f, "0.1 hold LeftAlt\n0.1 key Space\n0.2 release LeftAlt");
+        Assert.NotEmpty(GameObject.FindGameObjectsWithTag("Ball"));
+    }
+
+    [Fact]
+    public void TheResetButtonRestartsFromTheFirstPose()
+    {
+        Run.Scene("BalanceDemo");
+        Run.For(0.1f);
+        Vector3 first = Run.Bone(HumanBodyBones.Hips);
+        Run.For(2.5f, "0.1 key Return");
+        Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) > 0.1f, "the ball did not move the character");
+        Run.For(0.05f, "click Reset");
+        Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) < 0.05f, "the hips are at " + Run.Bone(HumanBodyBones.Hips));
+    }
+
+    [Fact]
+    public void BalanceDemoStatisticsLogsEachSettingInsideItsFolder()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string old = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(dir);
+        try
+        {
+            Run.Scene("BalanceDemoStatistics");
+            // The settings with 5 and 10 samples finish first.
+            Run.For(10);
+            string folder = Assert.Single(Directory.GetDirectories(dir, "statistics_*"));
+            Assert.Empty(Directory.GetFiles(dir));
+            string[] log = File.ReadAllLines(Path.Combine(folder, "statistics_log.csv"));
+            Assert.StartsWith("Date,Time,Sim #,Success %,Avg f,", log[0]);
+            Assert.True(log.Length >= 3, string.Join("\n", log));
+            Assert.Equal(new[] { "0", "5" }, new[] { log[1].Split(',')[2], log[1].Split(',').Last() });
+            Assert.Equal(new[] { "1", "10" }, new[] { log[2].Split(',')[2], log[2].Split(',').Last() });
+            Assert.True(File.Exists(Path.Combine(folder, "statistics-1.csv")));
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(old);
+        }
+    }
+}
