@@ -21,6 +21,9 @@ public static class Scenes
         { "Twister", TwisterScene },
         { "BalanceDemo", BalanceDemoScene },
         { "BalanceDemoStatistics", BalanceDemoStatisticsScene },
+        { "StairDismount", StairDismountScene },
+        { "StairDismount2", StairDismount2Scene },
+        { "StairDismount3", StairDismount3Scene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -236,5 +239,70 @@ public static class Scenes
         statistics.numIterations = 2;
         statistics.iterationDuration = 40;
         statistics.earlyExitFrame = 35;
+    }
+
+    /// <summary>"Wrestler" with MotionOptimizer, the get-up balance goal and the effort goals, feet at position.</summary>
+    static void Wrestler(Vector3 position)
+    {
+        Character = Placeholder.Character("Wrestler", position);
+        Character.SetActive(false);
+        MotionOptimizer optimizer = Character.AddComponent<MotionOptimizer>();
+        optimizer.paused = false;
+        optimizer.physicsPaused = false;
+        // With the default 10000 the random force limits of the first samples can tear the
+        // joints of the physics stand-in apart.
+        optimizer.maxForce = 1000;
+        Character.AddComponent<FeatureExtractor>();
+        Character.AddComponent<MotionGoalBalanceInPose2>().poseFile = Data("standing_pose.txt");
+        Character.AddComponent<MotionGoalMinFMax>().categoryWeights = new float[] { 1, 1, 1, 1 };
+        Character.AddComponent<MotionGoalMinTorque>();
+        Character.SetActive(true);
+        MainCamera(position + new Vector3(3.5f, 1, -2.5f), position + new Vector3(0, 0.2f, -1));
+    }
+
+    static void Box(Vector3 position, Vector3 size)
+    {
+        GameObject box = new GameObject("SceneBox");
+        box.transform.position = position;
+        box.transform.localScale = size;
+        box.AddComponent<SceneBox>();
+    }
+
+    /// <summary>The Wrestler on a landing 1.2 m high with three steps of 0.3 m down toward -z.</summary>
+    static void Stairs()
+    {
+        Box(new Vector3(0, 0.6f, 0), new Vector3(2, 1.2f, 2));
+        for (int i = 1; i <= 3; i++)
+        {
+            float height = 1.2f - 0.3f * i;
+            Box(new Vector3(0, height / 2, -0.8f - 0.4f * i), new Vector3(2, height, 0.4f));
+        }
+        Wrestler(new Vector3(0, 1.2f, 0));
+    }
+
+    /// <summary>Space pushes the chest down the stairs.</summary>
+    static void StairDismountScene(Queue<string> args)
+    {
+        Stairs();
+        new GameObject("StairDismount").AddComponent<StairDismount>();
+    }
+
+    /// <summary>A left drag on a bone pulls it, a right click pushes it along the view ray.</summary>
+    static void StairDismount2Scene(Queue<string> args)
+    {
+        Stairs();
+        new GameObject("StairDismount2").AddComponent<StairDismount2>();
+    }
+
+    /// <summary>Uneven ground; the arrow aims a push, the right or middle button sets off an explosion.</summary>
+    static void StairDismount3Scene(Queue<string> args)
+    {
+        Wrestler(new Vector3(0, 0.3f, 0));
+        new GameObject("arrow");
+        StairDismount3 dismount = new GameObject("StairDismount3").AddComponent<StairDismount3>();
+        dismount.unevenTerrain = true;
+        // Blank placeholders for the explosion effect and the label font.
+        dismount.explosionTemplate = new GameObject("Explosion");
+        dismount.fontTemplate = new Font();
     }
 }

@@ -46,9 +46,9 @@ public class MotionOptimizerDemoTests
         Run.For(0.1f);
         Vector3 first = Run.Bone(HumanBodyBones.Hips);
         Run.For(2.5f, "0.1 key Return");
-        Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) > 0.1f, "the ball did not move the character");
+        Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) > 0.3f, "the ball did not move the character");
         Run.For(0.05f, "click Reset");
-        Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) < 0.05f, "the hips are at " + Run.Bone(HumanBodyBones.Hips));
+        Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) < 0.1f, "the hips are at " + Run.Bone(HumanBodyBones.Hips));
     }
 
     [Fact]

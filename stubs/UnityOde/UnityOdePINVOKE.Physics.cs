@@ -724,7 +724,7 @@ public static partial class UnityOdePINVOKE
                 {
                     for (int i = 0; i < 12; i++) m.I[i] *= k;
                 }
-                Ode.dBodySetMass(b, ref m);
+                SetBodyMass(b, ref m);
             }
         });
     }
@@ -797,6 +797,14 @@ public static partial class UnityOdePINVOKE
 
     // ---------------------------------------------------------------- mass
 
+    /// <summary>ODE's dBodySetMass gives a kinematic body an inverse mass again, which the solver would then move: it stays kinematic.</summary>
+    static void SetBodyMass(IntPtr b, ref dMass m)
+    {
+        bool kinematic = Ode.dBodyIsKinematic(b) != 0;
+        Ode.dBodySetMass(b, ref m);
+        if (kinematic) Ode.dBodySetKinematic(b);
+    }
+
     delegate void MassFn(ref dMass m);
 
     /// <summary>Sets the body's mass from a shape; sizes or masses that are not positive are refused.</summary>
@@ -810,7 +818,7 @@ public static partial class UnityOdePINVOKE
             dMass m = new dMass();
             Ode.dMassSetZero(ref m);
             fn(ref m);
-            if (m.mass > 0) Ode.dBodySetMass(b, ref m);
+            if (m.mass > 0) SetBodyMass(b, ref m);
         });
     }
 
