@@ -24,6 +24,7 @@ public static class Scenes
         { "StairDismount", StairDismountScene },
         { "StairDismount2", StairDismount2Scene },
         { "StairDismount3", StairDismount3Scene },
+        { "DimensionReductionEditor", DimensionReductionEditorScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -304,5 +305,21 @@ public static class Scenes
         // Blank placeholders for the explosion effect and the label font.
         dismount.explosionTemplate = new GameObject("Explosion");
         dismount.fontTemplate = new Font();
+    }
+
+    /// <summary>The pose-space editor: the physics character, a posing one beside it, and the pose set of data/.</summary>
+    static void DimensionReductionEditorScene(Queue<string> args)
+    {
+        MotionOptimizer optimizer = BalanceDemoCharacter();
+        // The editor starts the optimizer when Simulate is switched on.
+        optimizer.paused = true;
+        GameObject posing = Placeholder.Character("Poser", new Vector3(1.5f, 0, 0));
+        RennoVex.Poser poser = posing.AddComponent<RennoVex.Poser>();
+        poser.targetCharacter = posing.transform;
+        DimensionReductionEditor editor = new GameObject("DimensionReductionEditor").AddComponent<DimensionReductionEditor>();
+        editor.optimizer = optimizer;
+        editor.poser = poser;
+        editor.targetCharacter = Character.transform;
+        editor.standaloneSetupName = Data("dimred_full.txt");
     }
 }

@@ -668,8 +668,8 @@ public class DimensionReductionEditor : MonoBehaviour
                 storedPoses.Add(new MyPose());
                 int temp = currentIdx;
                 currentIdx = poses.Count - 1;
-                currentIdx = temp;
                 updateStoredPose();
+                currentIdx = temp;
             }
             if (GUILayout.Button("del") && poses.Count > 0)
             {
