@@ -25,6 +25,7 @@ public static class Scenes
         { "StairDismount2", StairDismount2Scene },
         { "StairDismount3", StairDismount3Scene },
         { "DimensionReductionEditor", DimensionReductionEditorScene },
+        { "WalkingAnimationEditor", WalkingAnimationEditorScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -321,5 +322,49 @@ public static class Scenes
         editor.poser = poser;
         editor.targetCharacter = Character.transform;
         editor.standaloneSetupName = Data("dimred_full.txt");
+    }
+
+    /// <summary>The walk-cycle editor: the physics character with BackgroundMotionOptimizer, a posing one beside it.</summary>
+    static void WalkingAnimationEditorScene(Queue<string> args)
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        Character.SetActive(false);
+        BackgroundMotionOptimizer optimizer = Character.AddComponent<BackgroundMotionOptimizer>();
+        // The gait length, from which the editor sets the loop's time bounds.
+        optimizer.minTimeS = 0.8f;
+        // The goal poses of the two keyframes the editor sets in half-loop mode.
+        Character.AddComponent<MotionGoalPoseNew>().mode = PoseTargetMode.MirroredEnd;
+        Character.AddComponent<MotionGoalPoseNew>().mode = PoseTargetMode.MidPassingPosition;
+        Character.AddComponent<MotionGoalGaitMatch>();
+        Character.AddComponent<MotionGoalDistanceMoved>();
+        MotionGoalStayStraight straight = Character.AddComponent<MotionGoalStayStraight>();
+        straight.bone = Placeholder.Bone(Character, HumanBodyBones.Chest);
+        straight.relativeToBone = Placeholder.Bone(Character, HumanBodyBones.Hips);
+        Character.AddComponent<MotionGoalMinTorque>();
+        Character.AddComponent<MotionGoalMinFMax>().categoryWeights = new float[] { 1, 1, 1, 1 };
+        Character.AddComponent<MotionGoalStableVelocity>();
+        Character.SetActive(true);
+        GameObject posing = Placeholder.Character("Poser", new Vector3(0, 0, 2));
+        posing.AddComponent<RennoVex.Poser>().targetCharacter = posing.transform;
+        optimizer.playbackCamera = MainCamera(new Vector3(1, 1.2f, 5), new Vector3(1, 0.9f, 0)).GetComponent<Camera>();
+        GameObject front = new GameObject("Front Camera");
+        front.transform.position = new Vector3(5, 1.2f, 0);
+        front.transform.LookAt(new Vector3(0, 0.9f, 0));
+        optimizer.playbackFrontCamera = front.AddComponent<Camera>();
+        optimizer.playbackCamera.gameObject.AddComponent<EditorCameraControls>();
+        front.AddComponent<EditorCameraControls>();
+        optimizer.playbackStopper = new GameObject("Playback stopper").transform;
+        optimizer.playbackStopper.position = new Vector3(20, 0, 0);
+        WalkingAnimationEditor editor = new GameObject("WalkingAnimationEditor").AddComponent<WalkingAnimationEditor>();
+        editor.optimizer = optimizer;
+        editor.targetCharacter = posing.transform;
+        editor.styleSliderArea = new GUIStyle();
+        editor.styleMenuArea = new GUIStyle();
+        editor.styleSliderLabel = new GUIStyle();
+        editor.styleSliderMinLabel = new GUIStyle();
+        editor.styleSliderMaxLabel = new GUIStyle();
+        editor.styleSliderCheckbox = new GUIStyle();
+        editor.warningStyle = new GUIStyle();
+        editor.whiteTexture = new Texture2D(1, 1, TextureFormat.RGB24, false);
     }
 }

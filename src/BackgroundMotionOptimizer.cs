@@ -274,10 +274,9 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 			int k = j * nValuesPerFrame;
 			for(int i = 0; i < motoredBones.Count; ++i) {
 				Rig.BoneData bone = motoredBones[i];
-				// Each pass of this loop writes up to three values. With `numFreedoms` > 1 it
-				// writes more than `numFreedoms` values, and the check after the loop logs an
-				// error when the count does not equal `nPoseParams`.
-				for (int free=0; free<bone.numFreedoms; free++) {
+				// One value per freedom; the check after the loop logs an error when the count
+				// does not equal `nPoseParams`.
+				{
 					if (bone.numFreedoms>0) {
 						minValues[k] = bone.joint.def.lostop; maxValues[k] = bone.joint.def.histop;
 						Debug.Log("Setting min " + minValues[k] + ", max " + maxValues[k] + " bone " + bone.name + "param 1"); 

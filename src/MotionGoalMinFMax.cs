@@ -19,6 +19,8 @@ public class MotionGoalMinFMax : MotionGoal
 	
 	void Awake ()
 	{
+		// No targets; the one output is zeroed while the goal is inactive.
+		outputVariables = new float[1];
 	}
 
 	public override void updateOutputs (Rig rig, ResultFrame[] frames, int nFrames)

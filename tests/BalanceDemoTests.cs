@@ -27,11 +27,12 @@ public class BalanceDemoTests
         FrameLoop.FrameEnded += () =>
         {
             foreach (GameObject ball in GameObject.FindGameObjectsWithTag("Ball"))
-                closest = Mathf.Min(closest, Vector3.Distance(ball.transform.position, Run.Bone(HumanBodyBones.Hips)));
+                foreach (RennoVex.Rig.BoneData bone in Scenes.Character.GetComponent<MotionOptimizer3>().rig.bones)
+                    closest = Mathf.Min(closest, Vector3.Distance(ball.transform.position, bone.rb.position));
         };
         Run.For(1.5f, "0.1 key Return");
         Assert.Single(GameObject.FindGameObjectsWithTag("Ball"));
-        Assert.True(closest < 0.5f, "the ball came no nearer than " + closest);
+        Assert.True(closest < 0.45f, "the ball came no nearer than " + closest);
     }
 
     [Fact]

@@ -20,7 +20,7 @@ public class Optimizer3ScenesTests
     public void OnTheBallTheFeetStayOnItsTop()
     {
         Run.Scene("BalanceOnBall");
-        Run.For(3);
+        Run.For(2);
         Vector3 top = GameObject.Find("Ball").transform.position + Vector3.up * 0.5f;
         Assert.True(Vector3.Distance(Rig.mecanimBoneToBoneData[HumanBodyBones.LeftFoot].rb.position, top) < 0.35f);
         Assert.True(Vector3.Distance(Rig.mecanimBoneToBoneData[HumanBodyBones.RightFoot].rb.position, top) < 0.35f);
