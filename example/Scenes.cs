@@ -26,6 +26,7 @@ public static class Scenes
         { "StairDismount3", StairDismount3Scene },
         { "DimensionReductionEditor", DimensionReductionEditorScene },
         { "WalkingAnimationEditor", WalkingAnimationEditorScene },
+        { "ControlSplineFromAnimation", ControlSplineFromAnimationScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -366,5 +367,33 @@ public static class Scenes
         editor.styleSliderCheckbox = new GUIStyle();
         editor.warningStyle = new GUIStyle();
         editor.whiteTexture = new Texture2D(1, 1, TextureFormat.RGB24, false);
+    }
+
+    /// <summary>
+    /// The character re-creating a blank clip of 2 s on ReferenceMotionOptimizer; "frames" after
+    /// the seconds picks the frame-by-frame mode.
+    /// </summary>
+    static void ControlSplineFromAnimationScene(Queue<string> args)
+    {
+        ControlSplineFromAnimationCharacter(args.Count > 1 && args.ToArray()[1] == "frames");
+    }
+
+    static ControlSplineFromAnimation ControlSplineFromAnimationCharacter(bool frameByFrame)
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        Character.SetActive(false);
+        ReferenceMotionOptimizer optimizer = Character.AddComponent<ReferenceMotionOptimizer>();
+        optimizer.nSamples = 16;
+        optimizer.maxTimeS = 1;
+        Character.AddComponent<MotionGoalReferenceAnimation>();
+        Character.AddComponent<ResultsGUI>();
+        ControlSplineFromAnimation controller = Character.AddComponent<ControlSplineFromAnimation>();
+        controller.clip = Placeholder.Clip("Reference", 2);
+        controller.saveToFile = true;
+        controller.maxIterations = 5;
+        controller.singleTrajectory = !frameByFrame;
+        Character.SetActive(true);
+        MainCamera(new Vector3(0, 1.2f, 4), new Vector3(0, 0.9f, 0)).AddComponent<ReferenceAnimationCamera>().target = Placeholder.Bone(Character, HumanBodyBones.Hips);
+        return controller;
     }
 }

@@ -206,6 +206,12 @@ public class MotionGoalReferenceAnimation : MotionGoal
     return diff;
   }
 
+  public override void Init(RennoVex.Rig rig)
+  {
+    // Only the fitness is scored; the goal pushes no outputs.
+    outputVariables = new float[0];
+  }
+
   public override void updateOutputs(RennoVex.Rig rig, MotionGoal.ResultFrame[] frames, int nFrames)
   {
     int timeBased = motionOptimizer.smoothnessFrames;

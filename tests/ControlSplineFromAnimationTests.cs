@@ -1,0 +1,52 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+public class ControlSplineFromAnimationTests
+{
+    [Fact]
+    public void TheSingleTrajectoryKeepsTheBestFitnessOfItsIterations()
+    {
+        Run.Scene("ControlSplineFromAnimation");
+        TextWriter console = Console.Out;
+        StringWriter log = new StringWriter();
+        Console.SetOut(log);
+        try { Run.For(0.6f); }
+        finally { Console.SetOut(console); }
+        double[] best = Regex.Matches(log.ToString(), @"Iteration \d+ out of 5 done, best fitness: ([0-9.E-]+)").Select(m => double.Parse(m.Groups[1].Value)).ToArray();
+        Assert.Equal(5, best.Length);
+        Assert.True(best[0] > 0);
+        Assert.True(best[4] >= best[0]);
+    }
+
+    [Fact]
+    public void FrameByFrameAdvancesAndDumpsStatesThatLoadBack()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        string old = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(dir);
+        try
+        {
+            Run.Scene("ControlSplineFromAnimation", "1", "frames");
+            Run.For(0.5f);
+            ControlSplineFromAnimation controller = Scenes.Character.GetComponent<ControlSplineFromAnimation>();
+            Assert.True(controller.clipOffsetFrames > 5, "at frame " + controller.clipOffsetFrames);
+            Assert.True(File.Exists("dumps/5.dump"));
+
+            ReferenceMotionOptimizer optimizer = Scenes.Character.GetComponent<ReferenceMotionOptimizer>();
+            UnityOde.setCurrentOdeContext(0);
+            Vector3 dumped = optimizer.rig.bones[0].rb.position;
+            foreach (RennoVex.Rig.BoneData bone in optimizer.rig.bones) bone.rb.position += Vector3.right;
+            UnityOde.saveOdeState(0);
+            optimizer.loadStateFromFile("dumps/" + (controller.clipOffsetFrames - 1) + ".dump");
+            Assert.True(Vector3.Distance(dumped, optimizer.rig.bones[0].rb.position) < 0.1f, "the hips are at " + optimizer.rig.bones[0].rb.position);
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(old);
+        }
+    }
+}
