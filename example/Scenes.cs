@@ -27,6 +27,7 @@ public static class Scenes
         { "DimensionReductionEditor", DimensionReductionEditorScene },
         { "WalkingAnimationEditor", WalkingAnimationEditorScene },
         { "ControlSplineFromAnimation", ControlSplineFromAnimationScene },
+        { "Goals", GoalsScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -204,8 +205,11 @@ public static class Scenes
         MainCamera(new Vector3(0, 2.5f, 4), new Vector3(0, 0.5f, 0));
     }
 
-    /// <summary>The character with MotionOptimizer (not paused) and the goals of the older balance demos.</summary>
-    static MotionOptimizer BalanceDemoCharacter()
+    /// <summary>
+    /// The character with MotionOptimizer (not paused) and the goals of the older balance demos;
+    /// with a goal type, that goal is attached too and the goals' fitnesses multiply.
+    /// </summary>
+    static MotionOptimizer BalanceDemoCharacter(Type goal = null)
     {
         Character = Placeholder.Character("Character", Vector3.zero);
         // Inactive while its fields are set, as a scene is loaded: Awake comes after them.
@@ -219,7 +223,9 @@ public static class Scenes
         Character.AddComponent<MotionGoalMinFMax>().categoryWeights = new float[] { 1, 1, 1, 1 };
         Character.AddComponent<MotionGoalSmoothness>();
         Character.AddComponent<MotionGoalAvoidDamage>();
-        Character.AddComponent<MotionGoalCombinerBalanceDemo4>();
+        if (goal == null) Character.AddComponent<MotionGoalCombinerBalanceDemo4>();
+        else Character.AddComponent(goal);
+        if (goal == typeof(MotionGoalBalance)) Character.AddComponent<MotionGoalCombinerBalanceDemo>();
         Character.SetActive(true);
         GameObject cam = MainCamera(new Vector3(0, 1.35f, 4), new Vector3(0, 1.35f, 0));
         cam.AddComponent<BalanceDemoCamera>().target = Placeholder.Bone(Character, HumanBodyBones.Hips);
@@ -395,5 +401,21 @@ public static class Scenes
         Character.SetActive(true);
         MainCamera(new Vector3(0, 1.2f, 4), new Vector3(0, 0.9f, 0)).AddComponent<ReferenceAnimationCamera>().target = Placeholder.Bone(Character, HumanBodyBones.Hips);
         return controller;
+    }
+
+    /// <summary>"Goals &lt;goal class&gt; [seconds]": the BalanceDemo character with that goal attached.</summary>
+    static void GoalsScene(Queue<string> args)
+    {
+        Type goal = typeof(MotionGoal).Assembly.GetType(args.Count > 0 ? args.Dequeue() : "");
+        if (goal == null || !goal.IsSubclassOf(typeof(MotionGoal))) throw new ArgumentException("Goals needs the class name of a goal");
+        BalanceDemoCharacter(goal);
+        MotionGoalTargetPos targetPos = Character.GetComponent<MotionGoalTargetPos>();
+        if (targetPos != null)
+        {
+            targetPos.target = new GameObject("Target").transform;
+            targetPos.target.position = new Vector3(-0.4f, 1.3f, 0.4f);
+        }
+        MotionGoalSidewaysTurn sideways = Character.GetComponent<MotionGoalSidewaysTurn>();
+        if (sideways != null) sideways.boneId = 2;
     }
 }
