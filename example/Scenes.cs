@@ -28,6 +28,9 @@ public static class Scenes
         { "WalkingAnimationEditor", WalkingAnimationEditorScene },
         { "ControlSplineFromAnimation", ControlSplineFromAnimationScene },
         { "Goals", GoalsScene },
+        { "LearnedGuesses", LearnedGuessesScene },
+        { "ViewSavedDump", ViewSavedDumpScene },
+        { "Locomotion", LocomotionScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -417,5 +420,59 @@ public static class Scenes
         }
         MotionGoalSidewaysTurn sideways = Character.GetComponent<MotionGoalSidewaysTurn>();
         if (sideways != null) sideways.boneId = 2;
+    }
+
+    /// <summary>
+    /// ControlSplineFromAnimation's scene, frame by frame, with LearnedGuesses learning into and
+    /// guessing from "Database"; the prior type (FLANN, LWR, MOR, MORFactorized, SOM) may follow
+    /// the seconds.
+    /// </summary>
+    static void LearnedGuessesScene(Queue<string> args)
+    {
+        ControlSplineFromAnimationCharacter(true);
+        Character.SetActive(false);
+        LearnedGuesses guesses = LearnedGuessesOn(args);
+        guesses.isLearning = true;
+        guesses.saveToFileEveryNth = 10;
+        Character.SetActive(true);
+    }
+
+    /// <summary>LearnedGuesses guessing from "Database" with the prior named after the seconds, or the given one.</summary>
+    static LearnedGuesses LearnedGuessesOn(Queue<string> args, LearnedGuesses.SamplingPriorType prior = LearnedGuesses.SamplingPriorType.LWR)
+    {
+        LearnedGuesses guesses = Character.AddComponent<LearnedGuesses>();
+        guesses.loadFromDatabaseNames.Add("Database");
+        // The guesses are drawn from the prior itself, as for FLANN and SOM, not from its product with the sampler's.
+        guesses.doSampleFromProductDistribution = false;
+        guesses.samplingPriorType = args.Count > 1 ? (LearnedGuesses.SamplingPriorType)Enum.Parse(typeof(LearnedGuesses.SamplingPriorType), args.ToArray()[1]) : prior;
+        return guesses;
+    }
+
+    /// <summary>
+    /// The dumps and "Database" that LearnedGuesses writes, browsed with the slider; SOM unless
+    /// another prior follows the seconds.
+    /// </summary>
+    static void ViewSavedDumpScene(Queue<string> args)
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        Character.SetActive(false);
+        ReferenceMotionOptimizer optimizer = Character.AddComponent<ReferenceMotionOptimizer>();
+        optimizer.nSamples = 16;
+        optimizer.maxTimeS = 1;
+        LearnedGuessesOn(args, LearnedGuesses.SamplingPriorType.SOM);
+        Character.AddComponent<SOMVisualizer>();
+        Character.AddComponent<ViewSavedDump>();
+        Character.SetActive(true);
+        MainCamera(new Vector3(0, 1.2f, 4), new Vector3(0, 0.9f, 0));
+    }
+
+    /// <summary>Steering the walking direction with MotionGoalLocomotion, PoseProbability keeping the poses of two blank clips.</summary>
+    static void LocomotionScene(Queue<string> args)
+    {
+        ControlSplineFromAnimationCharacter(true);
+        Character.SetActive(false);
+        Character.AddComponent<MotionGoalLocomotion>().changeDirectionInteractively = true;
+        Character.AddComponent<PoseProbability>().clips = new List<AnimationClip> { Placeholder.Clip("Walk", 1), Placeholder.Clip("Run", 1) };
+        Character.SetActive(true);
     }
 }

@@ -188,6 +188,8 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 	
 	void OnApplicationQuit()
 	{
+		// Workers must finish before ODE is torn down, because they step ODE contexts.
+		manager.waitAll();
 		UnityOde.uninitOde();		
 	}
 

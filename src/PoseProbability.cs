@@ -48,6 +48,7 @@ public class PoseProbability : MonoBehaviour {
 		motionOptimizer = GetComponent<ReferenceMotionOptimizer> ();
 		endEffectorIndices = motionOptimizer.rig.getEndEffectorIndices ();
 		mutex = new Mutex ();
+		initialize ();
 	}
 
 	bool initialized;
