@@ -353,6 +353,10 @@ public static class Scenes
         Character.AddComponent<MotionGoalMinTorque>();
         Character.AddComponent<MotionGoalMinFMax>().categoryWeights = new float[] { 1, 1, 1, 1 };
         Character.AddComponent<MotionGoalStableVelocity>();
+        // Only the pose goals' fitness enters the product; the others give the sampler outputs and
+        // targets (and MotionGoalMinFMax starts switched off).
+        foreach (MotionGoal goal in Character.GetComponents<MotionGoal>())
+            if (!(goal is MotionGoalPoseNew)) goal.fitnessBias = 1;
         Character.SetActive(true);
         GameObject posing = Placeholder.Character("Poser", new Vector3(0, 0, 2));
         posing.AddComponent<RennoVex.Poser>().targetCharacter = posing.transform;

@@ -95,6 +95,10 @@ public class GoalsTests
         };
         AssertPrefers(Goal<MotionGoalMinMovement>(), Keep, moving);
         AssertPrefers(Goal<MotionGoalConstVel>(), Keep, moving);
+        AssertPrefers(Goal<MotionGoalMinContactJerk>(), Keep, (f, frame) =>
+        {
+            for (int i = 0; i < frame.angularVelocities.Length; i++) frame.angularVelocities[i] = Vector3.right * (f % 2 == 0 ? 5 : -5);
+        });
     }
 
     [Fact]
