@@ -29,6 +29,13 @@ namespace RennoVex
                 thread.Priority = System.Threading.ThreadPriority.Highest;
                 thread.Start();
             }
+            // The call sits in its own frame, so the idle thread keeps no reference to the last work
+            // (and to the object it belongs to).
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            void run()
+            {
+                workLoad(context);
+            }
             public void threadProc()
             {
                 // Each worker sets up its own UnityOde data once, before taking any work.
@@ -42,7 +49,7 @@ namespace RennoVex
                     {
                         try
                         {
-                            workLoad(context);
+                            run();
                         }
                         catch (Exception e)
                         {
