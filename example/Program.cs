@@ -49,6 +49,10 @@ public static class Program
         if (Camera.main != null) line += " Main Camera=" + Format(Camera.main.transform.position);
         foreach (GameObject ball in GameObject.FindGameObjectsWithTag("Ball"))
             line += " Ball=" + Format(ball.transform.position);
+        // The Goals scene's MotionGoalTargetPos: its target and the bone it pulls there.
+        MotionGoalTargetPos targetPos = Scenes.Character == null ? null : Scenes.Character.GetComponent<MotionGoalTargetPos>();
+        if (targetPos != null && animator != null)
+            line += " " + targetPos.targetBone + "=" + Format(animator.GetBoneTransform(targetPos.targetBone).position) + " Target=" + Format(targetPos.target.position);
         return line;
     }
 

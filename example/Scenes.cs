@@ -420,7 +420,7 @@ public static class Scenes
         if (targetPos != null)
         {
             targetPos.target = new GameObject("Target").transform;
-            targetPos.target.position = new Vector3(-0.4f, 1.3f, 0.4f);
+            targetPos.target.position = new Vector3(0.35f, 1.2f, -0.3f);
         }
         MotionGoalSidewaysTurn sideways = Character.GetComponent<MotionGoalSidewaysTurn>();
         if (sideways != null) sideways.boneId = 2;
