@@ -94,36 +94,43 @@ public static partial class UnityOdePINVOKE
         return d;
     }
 
+    // The helpers below change a context only under its lock, which a step holds while it
+    // collides and steps: ODE aborts on a change to a space it is colliding (a ball made with all
+    // contexts selected while a worker steps its own).
     static void EachBody(int id, Action<IntPtr> act)
     {
-        for (int c = First; c <= Last; c++)
+        EachContext(ctx =>
         {
-            IntPtr b = contexts[c].Body(id);
+            IntPtr b = ctx.Body(id);
             if (b != IntPtr.Zero) act(b);
-        }
+        });
     }
 
     static void EachGeom(int id, Action<IntPtr> act)
     {
-        for (int c = First; c <= Last; c++)
+        EachContext(ctx =>
         {
-            IntPtr g = contexts[c].Geom(id);
+            IntPtr g = ctx.Geom(id);
             if (g != IntPtr.Zero) act(g);
-        }
+        });
     }
 
     static void EachJoint(int id, Action<JointInfo, OdeContext> act)
     {
-        for (int c = First; c <= Last; c++)
+        EachContext(ctx =>
         {
-            JointInfo j = contexts[c].Joint(id);
-            if (j != null) act(j, contexts[c]);
-        }
+            JointInfo j = ctx.Joint(id);
+            if (j != null) act(j, ctx);
+        });
     }
 
     static void EachContext(Action<OdeContext> act)
     {
-        for (int c = First; c <= Last; c++) act(contexts[c]);
+        OdeContext[] all = contexts;
+        for (int c = First; c <= Last; c++)
+        {
+            lock (all[c].sync) act(all[c]);
+        }
     }
 
     static IntPtr GetBody(int id)
