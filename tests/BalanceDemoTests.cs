@@ -48,10 +48,7 @@ public class BalanceDemoTests
     [Fact]
     public void SSavesThePhysicsStateThatARunWithStateFileNameStartsFrom()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(dir);
-        try
+        Run.InTempDirectory(() =>
         {
             Run.Scene("BalanceDemo_s2015");
             Run.For(0.05f);
@@ -66,10 +63,6 @@ public class BalanceDemoTests
             Run.Scene("BalanceDemo_s2015", "1", "physicsState.bin");
             Run.For(0.05f);
             Assert.InRange(Run.Bone(HumanBodyBones.Hips).x, 0.9f, 1.1f);
-        }
-        finally
-        {
-            Directory.SetCurrentDirectory(old);
-        }
+        });
     }
 }

@@ -11,12 +11,8 @@ public class ControlSplineFromAnimationTests
     public void TheSingleTrajectoryKeepsTheBestFitnessOfItsIterations()
     {
         Run.Scene("ControlSplineFromAnimation");
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
-        Console.SetOut(log);
-        try { Run.For(0.6f); }
-        finally { Console.SetOut(console); }
-        double[] best = Regex.Matches(log.ToString(), @"Iteration \d+ out of 5 done, best fitness: ([0-9.E-]+)").Select(m => double.Parse(m.Groups[1].Value)).ToArray();
+        string log = Run.Logged(() => Run.For(0.6f));
+        double[] best = Regex.Matches(log, @"Iteration \d+ out of 5 done, best fitness: ([0-9.E-]+)").Select(m => double.Parse(m.Groups[1].Value)).ToArray();
         Assert.Equal(5, best.Length);
         Assert.True(best[0] > 0);
         Assert.True(best[4] >= best[0]);
@@ -25,10 +21,7 @@ public class ControlSplineFromAnimationTests
     [Fact]
     public void FrameByFrameAdvancesAndDumpsStatesThatLoadBack()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(dir);
-        try
+        Run.InTempDirectory(() =>
         {
             Run.Scene("ControlSplineFromAnimation", "1", "frames");
             Run.For(0.5f);
@@ -43,10 +36,6 @@ public class ControlSplineFromAnimationTests
             UnityOde.saveOdeState(0);
             optimizer.loadStateFromFile("dumps/" + (controller.clipOffsetFrames - 1) + ".dump");
             Assert.True(Vector3.Distance(dumped, optimizer.rig.bones[0].rb.position) < 0.1f, "the hips are at " + optimizer.rig.bones[0].rb.position);
-        }
-        finally
-        {
-            Directory.SetCurrentDirectory(old);
-        }
+        });
     }
 }

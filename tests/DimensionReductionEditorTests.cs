@@ -5,23 +5,12 @@ using Xunit;
 
 public class DimensionReductionEditorTests
 {
-    /// <summary>Runs the frame loop and returns what the scripts logged meanwhile.</summary>
-    static string Logged(float seconds, string commands = "")
-    {
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
-        Console.SetOut(log);
-        try { Run.For(seconds, commands); }
-        finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
     [Fact]
     public void ThePoseSetLoadsAndReducesByPCAThenByGPLVM()
     {
         Run.Scene("DimensionReductionEditor");
-        Assert.Contains("Updated dimension reduction with 5 poses and dimensions nFull=37 nReduced=4", Logged(0.05f));
-        string log = Logged(0.1f, "click PCA");
+        Assert.Contains("Updated dimension reduction with 5 poses and dimensions nFull=37 nReduced=4", Run.Logged(() => Run.For(0.05f)));
+        string log = Run.Logged(() => Run.For(0.1f, "click PCA"));
         Assert.Contains("Changed dimension reduction to GPLVM", log);
         Assert.Contains("Updated dimension reduction with 5 poses", log);
         Assert.Matches(@"Reduced data:\r?\n-?\d", log);
@@ -30,22 +19,15 @@ public class DimensionReductionEditorTests
     [Fact]
     public void AddThenSaveWritesAPoseSetThatLoadReadsBackWithOneMorePose()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(dir);
-        try
+        Run.InTempDirectory(() =>
         {
             Run.Scene("DimensionReductionEditor");
             Run.For(0.05f, "click add");
             Run.For(0.1f, "click Save\n0.04 type 0 more.txt\n0.08 click Select");
             Assert.Equal("6", File.ReadLines("more.txt").First());
-            string log = Logged(0.1f, "click Load\n0.04 type 0 more.txt\n0.08 click Select");
+            string log = Run.Logged(() => Run.For(0.1f, "click Load\n0.04 type 0 more.txt\n0.08 click Select"));
             Assert.Contains("Updated dimension reduction with 6 poses", log);
-        }
-        finally
-        {
-            Directory.SetCurrentDirectory(old);
-        }
+        });
     }
 
     [Fact]
@@ -53,7 +35,7 @@ public class DimensionReductionEditorTests
     {
         Run.Scene("DimensionReductionEditor");
         Run.For(0.05f);
-        Assert.Contains("Initialized: poseParams: 4 ", Logged(0.1f, "click Simulate"));
+        Assert.Contains("Initialized: poseParams: 4 ", Run.Logged(() => Run.For(0.1f, "click Simulate")));
         Assert.False(Scenes.Character.GetComponent<MotionOptimizer>().paused);
     }
 }

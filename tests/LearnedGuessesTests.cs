@@ -5,15 +5,6 @@ using Xunit;
 
 public class LearnedGuessesTests
 {
-    /// <summary>Runs body in a fresh working directory, where the scenes write their files.</summary>
-    static void InTempDirectory(Action body)
-    {
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
-        try { body(); }
-        finally { Directory.SetCurrentDirectory(old); }
-    }
-
     /// <summary>A learning run of the LearnedGuesses scene, which saves "Database" and the dumps.</summary>
     static void Learn()
     {
@@ -25,7 +16,7 @@ public class LearnedGuessesTests
     [Fact]
     public void ARunLoadingTheSavedDatabaseGetsGuessesFromEachPrior()
     {
-        InTempDirectory(() =>
+        Run.InTempDirectory(() =>
         {
             Learn();
             foreach (string prior in Enum.GetNames(typeof(LearnedGuesses.SamplingPriorType)))
@@ -40,7 +31,7 @@ public class LearnedGuessesTests
     [Fact]
     public void ViewSavedDumpLoadsTheChosenDumpAndNextGuessPlaysAGuess()
     {
-        InTempDirectory(() =>
+        Run.InTempDirectory(() =>
         {
             Learn();
             Run.Scene("ViewSavedDump", "1", "FLANN");

@@ -54,26 +54,19 @@ public class MotionOptimizerDemoTests
     [Fact]
     public void BalanceDemoStatisticsLogsEachSettingInsideItsFolder()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(dir);
-        try
+        Run.InTempDirectory(() =>
         {
             Run.Scene("BalanceDemoStatistics");
             // The settings with 5 and 10 samples finish first.
             Run.For(10);
-            string folder = Assert.Single(Directory.GetDirectories(dir, "statistics_*"));
-            Assert.Empty(Directory.GetFiles(dir));
+            string folder = Assert.Single(Directory.GetDirectories(".", "statistics_*"));
+            Assert.Empty(Directory.GetFiles("."));
             string[] log = File.ReadAllLines(Path.Combine(folder, "statistics_log.csv"));
             Assert.StartsWith("Date,Time,Sim #,Success %,Avg f,", log[0]);
             Assert.True(log.Length >= 3, string.Join("\n", log));
             Assert.Equal(new[] { "0", "5" }, new[] { log[1].Split(',')[2], log[1].Split(',').Last() });
             Assert.Equal(new[] { "1", "10" }, new[] { log[2].Split(',')[2], log[2].Split(',').Last() });
             Assert.True(File.Exists(Path.Combine(folder, "statistics-1.csv")));
-        }
-        finally
-        {
-            Directory.SetCurrentDirectory(old);
-        }
+        });
     }
 }

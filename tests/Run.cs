@@ -16,6 +16,26 @@ public static class Run
         FrameLoop.Run(seconds, new StringReader(commands));
     }
 
+    /// <summary>Runs body in a fresh working directory, where the scenes write their files.</summary>
+    public static void InTempDirectory(System.Action body)
+    {
+        string old = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+        try { body(); }
+        finally { Directory.SetCurrentDirectory(old); }
+    }
+
+    /// <summary>What the scripts log while body runs.</summary>
+    public static string Logged(System.Action body)
+    {
+        TextWriter console = System.Console.Out;
+        StringWriter log = new StringWriter();
+        System.Console.SetOut(log);
+        try { body(); }
+        finally { System.Console.SetOut(console); }
+        return log.ToString();
+    }
+
     public static Vector3 Bone(HumanBodyBones bone)
     {
         return Scenes.Character.GetComponent<Animator>().GetBoneTransform(bone).position;

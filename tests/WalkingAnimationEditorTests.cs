@@ -11,17 +11,13 @@ public class WalkingAnimationEditorTests
     public void SettingThePosesAndSimulatingOptimizesAWalkLoopAndPlaysIt()
     {
         Run.Scene("WalkingAnimationEditor");
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
-        Console.SetOut(log);
-        try
+        string log = Run.Logged(() =>
         {
             Run.For(0.5f, "click Set >>\n0.1 click Passing pose\n0.2 click Set >>\n0.3 click Simulate");
             // The samples are simulated by worker threads while the frames go on.
             for (int i = 0; i < 200 && (Optimizer.numDisplayedResults == 0 || Optimizer.resultFitness <= 0); i++) Run.For(1);
-        }
-        finally { Console.SetOut(console); }
-        Assert.Contains("Simulating with 8 goals", log.ToString());
+        });
+        Assert.Contains("Simulating with 8 goals", log);
         Assert.True(Optimizer.numDisplayedResults > 0, "no result is played");
         Assert.True(Optimizer.resultFitness > 0, "the result fitness stays " + Optimizer.resultFitness);
     }
