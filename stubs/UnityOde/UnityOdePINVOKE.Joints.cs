@@ -18,12 +18,9 @@ public static partial class UnityOdePINVOKE
         lock (idLock) id = nextJointId++;
         EachContext(ctx =>
         {
-            lock (ctx.sync)
-            {
-                IntPtr j = make(ctx.world, IntPtr.Zero);
-                Ode.dJointSetData(j, (IntPtr)id);
-                OdeContext.Put(ctx.joints, id, new JointInfo { joint = j, type = Ode.dJointGetType(j) });
-            }
+            IntPtr j = make(ctx.world, IntPtr.Zero);
+            Ode.dJointSetData(j, (IntPtr)id);
+            OdeContext.Put(ctx.joints, id, new JointInfo { joint = j, type = Ode.dJointGetType(j) });
         });
         return id;
     }

@@ -619,13 +619,10 @@ public static partial class UnityOdePINVOKE
         lock (idLock) id = nextBodyId++;
         EachContext(ctx =>
         {
-            lock (ctx.sync)
-            {
-                IntPtr b = Ode.dBodyCreate(ctx.world);
-                Ode.dBodySetData(b, (IntPtr)id);
-                Ode.dBodySetAutoDisableFlag(b, 0);
-                OdeContext.Put(ctx.bodies, id, b);
-            }
+            IntPtr b = Ode.dBodyCreate(ctx.world);
+            Ode.dBodySetData(b, (IntPtr)id);
+            Ode.dBodySetAutoDisableFlag(b, 0);
+            OdeContext.Put(ctx.bodies, id, b);
         });
         return id;
     }
@@ -635,13 +632,10 @@ public static partial class UnityOdePINVOKE
         if (contexts == null) return;
         EachContext(ctx =>
         {
-            lock (ctx.sync)
-            {
-                IntPtr b = ctx.Body(bodyId);
-                if (b == IntPtr.Zero) return;
-                Ode.dBodyDestroy(b);
-                ctx.bodies[bodyId] = IntPtr.Zero;
-            }
+            IntPtr b = ctx.Body(bodyId);
+            if (b == IntPtr.Zero) return;
+            Ode.dBodyDestroy(b);
+            ctx.bodies[bodyId] = IntPtr.Zero;
         });
     }
 
@@ -850,12 +844,9 @@ public static partial class UnityOdePINVOKE
         lock (idLock) id = nextGeomId++;
         EachContext(ctx =>
         {
-            lock (ctx.sync)
-            {
-                IntPtr g = make(ctx);
-                Ode.dGeomSetData(g, (IntPtr)id);
-                OdeContext.Put(ctx.geoms, id, g);
-            }
+            IntPtr g = make(ctx);
+            Ode.dGeomSetData(g, (IntPtr)id);
+            OdeContext.Put(ctx.geoms, id, g);
         });
         return id;
     }
@@ -867,13 +858,10 @@ public static partial class UnityOdePINVOKE
         if (contexts == null) return;
         EachContext(ctx =>
         {
-            lock (ctx.sync)
-            {
-                IntPtr g = ctx.Geom(geomId);
-                if (g == IntPtr.Zero) return;
-                Ode.dGeomDestroy(g);
-                ctx.geoms[geomId] = IntPtr.Zero;
-            }
+            IntPtr g = ctx.Geom(geomId);
+            if (g == IntPtr.Zero) return;
+            Ode.dGeomDestroy(g);
+            ctx.geoms[geomId] = IntPtr.Zero;
         });
     }
 
