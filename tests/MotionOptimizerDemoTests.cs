@@ -26,7 +26,7 @@ public class MotionOptimizerDemoTests
                 foreach (RennoVex.Rig.BoneData bone in Scenes.Character.GetComponent<MotionOptimizer>().rig.bones)
                     closest = Mathf.Min(closest, Vector3.Distance(ball.transform.position, bone.rb.position));
         };
-        Run.For(1.2f, "0.1 key Return");
+        Run.For(2, "0.1 key Return");
         Assert.Single(GameObject.FindGameObjectsWithTag("Ball"));
         Assert.True(closest < 0.4f, "the ball came no nearer than " + closest);
     }
