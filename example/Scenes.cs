@@ -261,13 +261,12 @@ public static class Scenes
         MotionOptimizer optimizer = Character.AddComponent<MotionOptimizer>();
         optimizer.paused = false;
         optimizer.physicsPaused = false;
-        // With the default 10000 the random force limits of the first samples can tear the
-        // joints of the physics stand-in apart.
-        optimizer.maxForce = 1000;
         Character.AddComponent<FeatureExtractor>();
         Character.AddComponent<MotionGoalBalanceInPose2>().poseFile = Data("standing_pose.txt");
         Character.AddComponent<MotionGoalMinFMax>().categoryWeights = new float[] { 1, 1, 1, 1 };
-        Character.AddComponent<MotionGoalMinTorque>();
+        // MotionGoalMinTorque sets no fitness of its own (only outputs for the sampler): without a
+        // bias it would zero the goals' product.
+        Character.AddComponent<MotionGoalMinTorque>().fitnessBias = 1;
         Character.SetActive(true);
         MainCamera(position + new Vector3(3.5f, 1, -2.5f), position + new Vector3(0, 0.2f, -1));
     }

@@ -16,6 +16,16 @@ public class MotionOptimizerDemoTests
     }
 
     [Fact]
+    public void TheBodiesStayJoinedWhileTheOptimizerDrivesTheFallenCharacter()
+    {
+        Run.Scene("Goals", "MotionGoalUpright");
+        float farthest = 0;
+        FrameLoop.FrameEnded += () => farthest = Mathf.Max(farthest, Vector3.Distance(Run.Bone(HumanBodyBones.Head), Run.Bone(HumanBodyBones.Hips)));
+        Run.For(4);
+        Assert.True(farthest < 1, "the head came " + farthest + " m from the hips");
+    }
+
+    [Fact]
     public void ReturnShootsABallThatReachesTheCharacter()
     {
         Run.Scene("BalanceDemo");

@@ -181,6 +181,42 @@ public static partial class UnityOdePINVOKE
         }
     }
 
+    /// <summary>
+    /// Before a step: a motor axis at a stop whose motor drives it away from the stop has that stop
+    /// lifted for the step, so that the motor moves it within its force limit. ODE would instead
+    /// add up to the motor's maximum force as a free torque for the step (its fudge factor), which
+    /// at the optimizers' force limits flings a light body off its joint.
+    /// </summary>
+    static void LiftStopsDrivenAway(OdeContext ctx)
+    {
+        foreach (JointInfo j in ctx.joints)
+        {
+            int n = MotorAxes(j);
+            if (n == 0) continue;
+            double[] angles = MotorAngles(j);
+            for (int a = 0; a < n; a++)
+            {
+                int group = a * Ode.dParamGroup;
+                double vel = GetMotorParam(j, Ode.dParamVel + group);
+                if (vel > 0 && angles[a] <= GetMotorParam(j, Ode.dParamLoStop + group)) LiftStop(ctx, j, Ode.dParamLoStop + group, double.NegativeInfinity);
+                else if (vel < 0 && angles[a] >= GetMotorParam(j, Ode.dParamHiStop + group)) LiftStop(ctx, j, Ode.dParamHiStop + group, double.PositiveInfinity);
+            }
+        }
+    }
+
+    static void LiftStop(OdeContext ctx, JointInfo j, int parameter, double off)
+    {
+        ctx.liftedStops.Add(new LiftedStop { joint = j, parameter = parameter, value = GetMotorParam(j, parameter) });
+        SetMotorParam(j, parameter, off);
+    }
+
+    /// <summary>After a step: the stops lifted for it are back.</summary>
+    static void RestoreLiftedStops(OdeContext ctx)
+    {
+        foreach (LiftedStop s in ctx.liftedStops) SetMotorParam(s.joint, s.parameter, s.value);
+        ctx.liftedStops.Clear();
+    }
+
     static bool IsAMotor(JointInfo j) { return j != null && j.type == Ode.dJointTypeAMotor; }
 
     public static void odeJointSetAMotorMode(int jointId, int mode)

@@ -280,11 +280,13 @@ public static partial class UnityOdePINVOKE
                     continue;
                 }
                 UpdateEulerMotors(ctx);
+                LiftStopsDrivenAway(ctx);
                 RecordUserForces(ctx);
                 ctx.contacts.Clear();
                 Ode.dSpaceCollide(ctx.space, (IntPtr)c, nearCallback);
                 int r = quick ? Ode.dWorldQuickStep(ctx.world, stepSize) : Ode.dWorldStep(ctx.world, stepSize);
                 Ode.dJointGroupEmpty(ctx.contactGroup);
+                RestoreLiftedStops(ctx);
                 if (r == 0 || !StateFinite(ctx)) ok = false;
             }
         }

@@ -160,6 +160,14 @@ namespace UnityOdePlugin
         public QuatD hingeInitial = QuatD.Identity;
     }
 
+    /// <summary>A joint stop lifted for one step, and its value.</summary>
+    internal struct LiftedStop
+    {
+        public JointInfo joint;
+        public int parameter;
+        public double value;
+    }
+
     internal struct ContactRecord
     {
         public int body1, body2;
@@ -188,6 +196,7 @@ namespace UnityOdePlugin
         public readonly List<IntPtr> geoms = new List<IntPtr> { IntPtr.Zero };
         public readonly List<JointInfo> joints = new List<JointInfo> { null };
         public readonly List<ContactRecord> contacts = new List<ContactRecord>();
+        public readonly List<LiftedStop> liftedStops = new List<LiftedStop>();
         public readonly Dictionary<int, double[]> userForces = new Dictionary<int, double[]>();
         public readonly object sync = new object();
         public double softCfm = 1e-5;
