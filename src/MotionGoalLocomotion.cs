@@ -175,6 +175,12 @@ public class MotionGoalLocomotion : MotionGoal {
         firstUpdate = false;
     }
 
+	public override void Init(RennoVex.Rig rig)
+	{
+		// Only the fitness is scored; the goal pushes no outputs.
+		outputVariables = new float[0];
+	}
+
 	public override void updateOutputs(Rig rig, ResultFrame[] frames, int nFrames){
 		// calculate fitness and assign to output field
 		this.fitness = calculateFitnessThreadSafe(rig, frames, nFrames);

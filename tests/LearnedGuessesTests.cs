@@ -51,7 +51,9 @@ public class LearnedGuessesTests
     public void AClickOnTheFloorSteersTheLocomotionGoalAndThePoseModelScores()
     {
         Run.Scene("Locomotion", "1");
-        Run.For(0.1f, "mouse 900 200\nhold Mouse0");
+        string log = Run.Logged(() => Run.For(0.6f, "mouse 900 200\nhold Mouse0"));
+        Assert.DoesNotContain("Exception", log);
+        Assert.Contains("Frame #0 done", log);
         Vector3 target = Scenes.Character.GetComponent<MotionGoalLocomotion>().velocityTarget;
         RaycastHit hit;
         Assert.True(Physics.Raycast(Camera.main.ScreenPointToRay(Input.mousePosition), out hit));

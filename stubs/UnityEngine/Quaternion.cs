@@ -77,18 +77,24 @@ namespace UnityEngine
 
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1); }
 
-        public static float Dot(Quaternion a, Quaternion b) { return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w; }
+        /// <summary>
+        /// The dot product of two rotations, within [-1, 1]: float rounding past that (two equal
+        /// rotations that went through different products) is cut off, so that Acos of it is an angle.
+        /// </summary>
+        public static float Dot(Quaternion a, Quaternion b) { return Mathf.Clamp(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w, -1f, 1f); }
+
+        static float SqrNorm(Quaternion q) { return q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w; }
 
         public static Quaternion Inverse(Quaternion q)
         {
-            float n = Dot(q, q);
+            float n = SqrNorm(q);
             if (n < 1e-20f) return q;
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
         static Quaternion Normalize(Quaternion q)
         {
-            float m = (float)Math.Sqrt(Dot(q, q));
+            float m = (float)Math.Sqrt(SqrNorm(q));
             if (m < Mathf.Epsilon) return identity;
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
