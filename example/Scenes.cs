@@ -31,6 +31,8 @@ public static class Scenes
         { "LearnedGuesses", LearnedGuessesScene },
         { "ViewSavedDump", ViewSavedDumpScene },
         { "Locomotion", LocomotionScene },
+        { "PoseAnimationEditor", PoseAnimationEditorScene },
+        { "DataRuns", DataRunsScene },
     };
 
     public static IEnumerable<string> Names { get { return builders.Keys; } }
@@ -476,6 +478,85 @@ public static class Scenes
         Character.SetActive(false);
         Character.AddComponent<MotionGoalLocomotion>().changeDirectionInteractively = true;
         Character.AddComponent<PoseProbability>().clips = new List<AnimationClip> { Placeholder.Clip("Walk", 1), Placeholder.Clip("Run", 1) };
+        Character.SetActive(true);
+    }
+
+    /// <summary>
+    /// The pose-to-pose editor: the character with PoseMotionOptimizer, its pose goal at the end of
+    /// the motion and the results graph, and the two posing characters (blank clips).
+    /// </summary>
+    static PoseAnimationEditor PoseEditorCharacter()
+    {
+        Character = Placeholder.Character("Character", Vector3.zero);
+        Character.SetActive(false);
+        PoseMotionOptimizer optimizer = Character.AddComponent<PoseMotionOptimizer>();
+        optimizer.paused = false;
+        optimizer.nSamples = 6;
+        optimizer.maxTimeS = 1.5f;
+        optimizer.nProcessorsNotAllocated = 0;
+        optimizer.maxRoundCount = 3;
+        optimizer.runsLeft = 2;
+        optimizer.resultsFile = "results.txt";
+        MotionGoalGenericPose poseGoal = Character.AddComponent<MotionGoalGenericPose>();
+        poseGoal.targetRelativeTime = 1;
+        Character.AddComponent<MotionGoalCombinerEndPoseSelected>().poseGoal = poseGoal;
+        optimizer.resultsGui = Character.AddComponent<PhysicalInterpolationResultsGUI>();
+        PoseAnimationEditor editor = Character.AddComponent<PoseAnimationEditor>();
+        editor.optimizer = optimizer;
+        editor.startingPosing = Posing("Starting pose", new Vector3(-1.5f, 0, 0));
+        editor.endingPosing = Posing("Ending pose", new Vector3(1.5f, 0, 0));
+        Character.SetActive(true);
+        MainCamera(new Vector3(0, 1.5f, 6), new Vector3(0, 0.9f, 0)).AddComponent<MultiPoseEditorCameraControls>().targets =
+            new[] { editor.startingPosing.transform, Character.transform, editor.endingPosing.transform };
+        return editor;
+    }
+
+    /// <summary>A posing character with its clip (blank) at a normalized time, and the rig its speed is sampled on.</summary>
+    static PosingFromAnimation Posing(string name, Vector3 position)
+    {
+        GameObject posing = Placeholder.Character(name, position);
+        posing.AddComponent<RennoVex.Poser>();
+        posing.AddComponent<CharacterOpacityControl>();
+        GameObject speed = Placeholder.Character(name + " speed", position);
+        speed.AddComponent<CharacterOpacityControl>();
+        PosingFromAnimation posingFromAnimation = posing.AddComponent<PosingFromAnimation>();
+        posingFromAnimation.clip = Placeholder.Clip(name, 1);
+        posingFromAnimation.normalizedTime = 0.25f;
+        posingFromAnimation.speedPosingRig = speed.transform;
+        return posingFromAnimation;
+    }
+
+    /// <summary>"PoseAnimationEditor [seconds] [round file]": two runs of a round, by default standing to crouched.</summary>
+    static void PoseAnimationEditorScene(Queue<string> args)
+    {
+        PoseAnimationEditor editor = PoseEditorCharacter();
+        editor.simulationRoundFilename = args.Count > 1 ? args.ToArray()[1] : Data("round_stand_to_crouch.txt");
+        editor.optimizer.simulationContext = System.IO.Path.GetFileName(editor.simulationRoundFilename);
+    }
+
+    /// <summary>
+    /// DataRuns with two collection runs over the two rounds of data/ (copied into the working
+    /// directory, where rounds are looked for), each sweeping a field of the pose goal.
+    /// </summary>
+    static void DataRunsScene(Queue<string> args)
+    {
+        string[] rounds = { "round_stand_to_crouch.txt", "round_stand_to_arm_raised.txt" };
+        foreach (string round in rounds)
+            if (!System.IO.File.Exists(round)) System.IO.File.Copy(Data(round), round);
+        PoseAnimationEditor editor = PoseEditorCharacter();
+        Character.SetActive(false);
+        Character.AddComponent<DataRuns>();
+        foreach (string field in new[] { "jointLocStd", "rootLocStd" })
+        {
+            DataCollectionRun run = Character.AddComponent<DataCollectionRun>();
+            run.simulationRoundFilenames = rounds;
+            run.numRuns = 2;
+            run.modifiedMotionGoalClass = "MotionGoalGenericPose";
+            run.modifiedMotionGoalField = field;
+            run.motionGoalPropertyLowerLimit = 0.1f;
+            run.motionGoalPropertyUpperLimit = 0.3f;
+            run.motionGoalPropertySteps = 2;
+        }
         Character.SetActive(true);
     }
 }

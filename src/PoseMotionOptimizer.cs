@@ -2519,9 +2519,8 @@ public class PoseMotionOptimizer : MonoBehaviour
         var files = Directory.GetFiles(".");
         foreach (var file in files)
         {
-            // Only files in the working directory whose names start with the prefix are read. The
-            // ".\\" prefix matches Windows-style paths as returned by Directory.GetFiles.
-            if (!file.StartsWith(".\\" + sampleFilePrefix)) continue;
+            // Only files in the working directory whose names start with the prefix are read.
+            if (!Path.GetFileName(file).StartsWith(sampleFilePrefix)) continue;
             Debug.Log("Processing file: "+file);
 
             var nameToBestFitnessByTime = loadRecordedDataFile(file);

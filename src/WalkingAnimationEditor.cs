@@ -536,7 +536,7 @@ public class WalkingAnimationEditor : MonoBehaviour {
 		writer.WriteLine (vector.z);
 	}
 
-	private Quaternion loadQuaternion(StreamReader reader) {
+	private static Quaternion loadQuaternion(StreamReader reader) {
 		return new Quaternion (
 			float.Parse (reader.ReadLine ()),
 			float.Parse (reader.ReadLine ()),
@@ -544,7 +544,7 @@ public class WalkingAnimationEditor : MonoBehaviour {
 			float.Parse (reader.ReadLine ()));
 	}
 
-	private Vector3 loadVector3(StreamReader reader) {
+	private static Vector3 loadVector3(StreamReader reader) {
 		return new Vector3(
 			float.Parse(reader.ReadLine ()),
 			float.Parse(reader.ReadLine ()),
@@ -581,7 +581,7 @@ public class WalkingAnimationEditor : MonoBehaviour {
 		filestream.Close();
 	}
 
-	private Dictionary<PoseTargetMode, Pose> load(String fileName) {
+	public static Dictionary<PoseTargetMode, Pose> load(String fileName) {
 		Dictionary<PoseTargetMode, Pose> loadedPoses = new Dictionary<PoseTargetMode, Pose> ();
 		FileStream filestream = new FileStream(fileName, FileMode.Open);
 		StreamReader reader = new StreamReader(filestream);
@@ -603,8 +603,8 @@ public class WalkingAnimationEditor : MonoBehaviour {
 				jointBodyPositions [j] = loadVector3 (reader);
 				jointBodyRotations [j] = loadQuaternion (reader);
 			}
-			// The two nulls leave those pose fields empty in loaded poses.
-			Pose newPose = new Pose (localRotations, motorAngles, jointBodyPositions, jointBodyRotations, null, null, relToIndex, relY);
+			// The file keeps one set of body positions and rotations, which stands for both.
+			Pose newPose = new Pose (localRotations, motorAngles, jointBodyPositions, jointBodyRotations, jointBodyPositions, jointBodyRotations, relToIndex, relY);
 			// Dictionary.Add throws if the file lists the same mode twice.
 			loadedPoses.Add (mode, newPose);
 		}
