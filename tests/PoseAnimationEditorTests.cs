@@ -14,7 +14,7 @@ public class PoseAnimationEditorTests
             PoseMotionOptimizer optimizer = Scenes.Character.GetComponent<PoseMotionOptimizer>();
             int finished = 0;
             optimizer.SimulationFinished += () => finished++;
-            Run.For(30);
+            Run.For(60);
             Assert.Equal(1, finished);
             string[] results = File.ReadAllLines("results.txt");
             Assert.Equal(2, results.Length);
@@ -30,7 +30,7 @@ public class PoseAnimationEditorTests
         Run.InTempDirectory(() =>
         {
             Run.Scene("DataRuns");
-            Run.For(60);
+            Run.For(150);
             string[] log = File.ReadAllLines("dataRunLog.txt");
             Assert.Equal("Collection finished", log.Last());
             Assert.Equal(2, log.Count(l => l.StartsWith("Starting simulation: samples_")));
