@@ -469,6 +469,8 @@ public class MotionOptimizer : MonoBehaviour
         restoreControlParams();
         // The previous prediction belongs to the old timeline and would seed a wrong guess.
         predictedBestSample = null;
+        // So do this frame's samples, simulated from the state before the restart: none is played.
+        processedSampleIdx = 0;
     }
     
     private RecursiveTCBSpline[] save;

@@ -50,15 +50,18 @@ public class MotionOptimizerDemoTests
     }
 
     [Fact]
-    public void TheResetButtonRestartsFromTheFirstPose()
+    public void TheResetButtonRestartsFromTheFirstPoseAndTheCharacterStandsAgain()
     {
         Run.Scene("BalanceDemo");
         Run.For(0.1f);
         Vector3 first = Run.Bone(HumanBodyBones.Hips);
         Run.For(2.5f, "0.1 key Return");
         Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) > 0.3f, "the ball did not move the character");
-        Run.For(0.05f, "click Reset");
+        // The 50-sample mode with the balancing guess, which needs no learned database.
+        Run.For(0.05f, "click Real-time mode based on learned results\nkey Tab\nclick Reset");
         Assert.True(Vector3.Distance(first, Run.Bone(HumanBodyBones.Hips)) < 0.1f, "the hips are at " + Run.Bone(HumanBodyBones.Hips));
+        Run.For(2);
+        Assert.True(HipsY > 0.8f, "the hips sank to " + HipsY);
     }
 
     [Fact]
