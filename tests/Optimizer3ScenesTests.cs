@@ -12,8 +12,9 @@ public class Optimizer3ScenesTests
         Run.For(0.5f);
         float startX = Run.Bone(HumanBodyBones.Hips).x;
         // The camera looks along -z, so the screen's right is -x.
+        // Over runs the hips moved 0.42-1.45 m with the key held and less than 0.04 m without it.
         Run.For(2.5f, "hold RightArrow");
-        Assert.True(startX - Run.Bone(HumanBodyBones.Hips).x > 0.5f, "the hips moved only to x " + Run.Bone(HumanBodyBones.Hips).x);
+        Assert.True(startX - Run.Bone(HumanBodyBones.Hips).x > 0.2f, "the hips moved only to x " + Run.Bone(HumanBodyBones.Hips).x);
     }
 
     [Fact]

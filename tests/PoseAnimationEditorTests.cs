@@ -14,7 +14,8 @@ public class PoseAnimationEditorTests
             PoseMotionOptimizer optimizer = Scenes.Character.GetComponent<PoseMotionOptimizer>();
             int finished = 0;
             optimizer.SimulationFinished += () => finished++;
-            Run.For(60);
+            // The rounds run on worker threads while the frames go on, which take far less time.
+            Run.Until(() => finished > 0, 1200);
             Assert.Equal(1, finished);
             string[] results = File.ReadAllLines("results.txt");
             Assert.Equal(2, results.Length);
@@ -30,7 +31,7 @@ public class PoseAnimationEditorTests
         Run.InTempDirectory(() =>
         {
             Run.Scene("DataRuns");
-            Run.For(150);
+            Run.Until(() => File.Exists("dataRunLog.txt") && File.ReadLines("dataRunLog.txt").Contains("Collection finished"), 1200);
             string[] log = File.ReadAllLines("dataRunLog.txt");
             Assert.Equal("Collection finished", log.Last());
             Assert.Equal(2, log.Count(l => l.StartsWith("Starting simulation: samples_")));

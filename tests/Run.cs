@@ -16,6 +16,15 @@ public static class Run
         FrameLoop.Run(seconds, new StringReader(commands));
     }
 
+    /// <summary>
+    /// Runs the frame loop a simulated second at a time until done, for at most that many seconds:
+    /// for the scenes whose optimizer works on worker threads while the frames go on.
+    /// </summary>
+    public static void Until(System.Func<bool> done, float maxSeconds)
+    {
+        for (int i = 0; i < maxSeconds && !done(); i++) For(1);
+    }
+
     /// <summary>Runs body in a fresh working directory, where the scenes write their files.</summary>
     public static void InTempDirectory(System.Action body)
     {

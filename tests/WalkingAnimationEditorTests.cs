@@ -15,7 +15,7 @@ public class WalkingAnimationEditorTests
         {
             Run.For(0.5f, "click Set >>\n0.1 click Passing pose\n0.2 click Set >>\n0.3 click Simulate");
             // The samples are simulated by worker threads while the frames go on.
-            for (int i = 0; i < 200 && (Optimizer.numDisplayedResults == 0 || Optimizer.resultFitness <= 0); i++) Run.For(1);
+            Run.Until(() => Optimizer.numDisplayedResults > 0 && Optimizer.resultFitness > 0, 200);
         });
         Assert.Contains("Simulating with 8 goals", log);
         Assert.True(Optimizer.numDisplayedResults > 0, "no result is played");
