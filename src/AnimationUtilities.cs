@@ -122,7 +122,7 @@ public class AnimationUtilities
         MotionGoal.ResultFrame lastFrame = resultFrames[startFrame+nResultFrames-1];
         float[] smoothToMotorAngles = null;
         float[] smothedMotorAngles = null;
-        if(smoothOnlyLastFrameError) {
+        if(smoothOnlyLastFrameError && nSmoothFrames > 0) {
             smoothToMotorAngles = new float[lastFrame.motorAngles.Length];
             smothedMotorAngles = new float[lastFrame.motorAngles.Length];
             physicsRig.poseToMotorAngles(smoothToRig,ref smoothToMotorAngles);
@@ -145,9 +145,6 @@ public class AnimationUtilities
                 smoothFactor = 1-(nResultFrames-targetFrameIndex-1)/((float)nSmoothFrames);
             }
             if(smoothOnlyLastFrameError && smoothFactor > 0) {
-                // Reset to 0, so the smoothed angles equal the frame's own angles and the root
-                // lerp stays on the recorded pose.
-                smoothFactor = 0;
                 for(int m=0;m<smothedMotorAngles.Length;m++) {
                     smothedMotorAngles[m] = frame.motorAngles[m]+smoothFactor*smoothToMotorAngles[m];
                 }

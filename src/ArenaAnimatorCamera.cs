@@ -54,10 +54,8 @@ public class ArenaAnimatorCamera: MonoBehaviour
 				transform.RotateAround(center,Vector3.up,-90);
 			}
 			
+			// The turn follows the mouse movement, whatever the frame rate.
 			Vector3 mouseDelta2D = Input.mousePosition - previousMousePos;
-			// Turning per-frame mouse movement into speed makes rotation depend on how fast the
-			// mouse moves rather than on frame rate.
-			mouseDelta2D /= Time.deltaTime;
 			transform.RotateAround(center,Vector3.up, -cameraRotateSpeed * mouseDelta2D.x);
 		}
 		// Updated even while the key is up, so pressing it does not cause a jump from movement

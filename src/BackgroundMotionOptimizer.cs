@@ -301,10 +301,13 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 				// The force params of each keyframe are sampled in [0, `maxForce`].
 				minValues[j*nValuesPerFrame+nPoseParams+l] = 0; maxValues[j*nValuesPerFrame+nPoseParams+l] = maxForce;
 			}
-			// Each keyframe duration is limited to `maxTimeS` / `nKeyFrames`. For example, 4 s
-			// over 7 keyframes allows about 0.571 s per keyframe.
-			minValues[j*nValuesPerFrame+nPoseParams+nExtraParams] = 0; maxValues[j*nValuesPerFrame+nPoseParams+nExtraParams] = maxTimeS / nKeyFrames;
+			// Each keyframe duration is limited to [`minTimeS`, `maxTimeS`] / `nKeyFrames`. For
+			// example, 4 s over 7 keyframes allows at most about 0.571 s per keyframe.
+			minValues[j*nValuesPerFrame+nPoseParams+nExtraParams] = minTimeS / nKeyFrames; maxValues[j*nValuesPerFrame+nPoseParams+nExtraParams] = maxTimeS / nKeyFrames;
 		}
+
+		// A cached pose guess has the old keyframe count.
+		backgroundSimulationInitialGuesses = null;
 
 		nOutputs = 0;
 		foreach(MotionGoal goal in goals) {
@@ -695,8 +698,8 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 		// Create an initial guess from the poses
 		if (backgroundSimulationInitialGuesses != null)
 			return backgroundSimulationInitialGuesses;
-		// Room for one guess only. The result is cached in `backgroundSimulationInitialGuesses`,
-		// so later calls return the first guess even if the poses changed.
+		// Room for one guess only. The result is cached in `backgroundSimulationInitialGuesses`
+		// until `initKeyframes`, so later calls return the first guess even if the poses changed.
 		PinnedArray<float> initialGuesses = new PinnedArray<float>(1 * nInputs);//assume maximum one guess for now
 		//initialize
 		float timeGuess = (minTimeS + maxTimeS) / (2 * nKeyFrames); // initialize global time guess for all keyframes
@@ -734,6 +737,9 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 			// Each level is a single run, so `numRunsLeft` becomes 0 and the restart branch in
 			// `AdvanceSimulation` is not taken.
 			numTotalRuns = numRunsLeft = 1;
+			// The rows of the previous level are overwritten, so its best is not kept.
+			resultFitness = 0;
+			resultIndex = 0;
 			Debug.Log ("Simulating with " + goals.Length + " goals with level " + currentSimulationAccuracyLevel);
 		};
 		numRunsLeft--;
@@ -860,6 +866,8 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 			Array.ConstrainedCopy(backgroundInitialGuesses.arr, i*nInputs, tempSampleBuffer, 0, nInputs);
 			addSampleToSimulateAndEvaluate(tempSampleBuffer);
 		}
+		sortSamples(evaluatedSampleIdx, generatedSampleIdx - 1);
+		currentSimulatedSample = evaluatedSampleIdx;
 		
 		
 		//remember the start state
@@ -925,8 +933,8 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 			// Every evaluated sample is fed back to the sampler, including failed ones with a
 			// fitness of 0.
 			opt.putSample(storedInputs, storedOutputs, fitness);
-			// Strictly greater, so on a tie the earliest sample is kept. `resultFitness` is not
-			// reset between runs, so the best can come from an earlier batch.
+			// Strictly greater, so on a tie the earliest sample is kept. `resultFitness` is reset
+			// at each level, so the best can come from an earlier batch of the level.
 			if(fitness > resultFitness) {
 				resultIndex = evaluatedSampleIdx;
 				resultFitness = fitness;
@@ -942,9 +950,9 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 		//compute something interactively: main sample computation point
 		double startTime = timer.getCurrentTime();
 		bool isUpdateBatch = true; //this batch has not been finished
-		// All queued samples have been started. Either the run is complete or the finished batch
-		// is scored and a new one is sampled.
-		if(currentSimulatedSample >= generatedSampleIdx) { //previous have been started, but we don't have enough:
+		// All queued samples have been simulated. Either the run is complete or the finished
+		// batch is scored and a new one is sampled.
+		if(currentSimulatedSample >= generatedSampleIdx && !manager.isWorking()) { //previous have been started and finished, but we don't have enough:
 			if(evaluatedSampleIdx >= nSamples) {
 				//all finished, can stop
 				isUpdateBatch = false;
@@ -1033,8 +1041,7 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 			prevBestSampleKeyframes = nKeyFrames;
 		}
 		//keep optimizer ready for next frame
-		float[] res = new float[dim];
-		Array.Copy(samples, resultIndex*dim, res, 0, dim);
+		Array.Copy(samples, resultIndex*dim, prevBestSample, 0, dim);
 		// Keeps the sampler's history bounded. For example, 20 samples at 50% prune to 10.
 		opt.prune(nSamples*prunedSamplesPercentage/100);
 		opt.landscapeUpdated();
@@ -1095,7 +1102,7 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 
 		// The camera start positions are captured once and are the origin for all camera follow
 		// offsets.
-		if (!cameraOriginalPos.HasValue)
+		if (!cameraOriginalPos.HasValue && playbackCamera != null)
 		{
 			cameraOriginalPos = playbackCamera.transform.position;
 			frontCameraOriginalPos = playbackFrontCamera.transform.position;
@@ -1574,7 +1581,7 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 					}
 					break;
 				}
-				poseIdx += boneData.numFreedoms;
+				poseIdx += motoredBone.numFreedoms;
 			}
 			position += offset;
 			// The child offset is applied first, then the rotation of this bone's joint, so

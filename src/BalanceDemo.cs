@@ -179,6 +179,9 @@ public class BalanceDemo : MonoBehaviour
             while (optimizer.paused)
                 yield return null;
 
+            // Ball creation, and after a fall ball removal, touch the bodies the optimizer threads
+            // step.
+            optimizer.waitForThreadsDone();
             if (spheres)
                 CreateRandomSphere(targetCharacter.transform.position);
 

@@ -511,6 +511,9 @@ public class BalanceDemoStatistics : MonoBehaviour
         else if (currentSim.iterations.Count >= numIterations && currentSim.current.frameCount >= iterationDuration)
         {
             Debug.Log("Dumping info for simulation " + currentSimulation);
+            // The last iteration is finished here, and its ball goes before the next simulation.
+            DestroyAllBalls();
+            currentSim.FinishIteration(successfulFitnessThreshold);
 
             string dateString = System.DateTime.Now.ToShortDateString();
             string timeString = System.DateTime.Now.ToShortTimeString();

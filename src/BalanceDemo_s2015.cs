@@ -178,7 +178,12 @@ public class BalanceDemo_s2015 : MonoBehaviour
 		if (Input.GetMouseButton(0))
 		{
 			// LMB overrides a pending RMB impact; dropping impactTarget here means it is not
-			// applied on release.
+			// applied on release, so its aiming ends here.
+			if (impactTarget != null)
+			{
+				arrow.SetActive(false);
+				Screen.showCursor = true;
+			}
 			impactTarget = null;
 			
 			if (dragTarget == null)

@@ -148,7 +148,7 @@ public class ControlSplineFromAnimation : MonoBehaviour
 			if (!singleTrajectory && firstUpdateStep && ghostAnimator)
 			{
 				ghostAnimator.transform.position = ghostStartPos;
-				ghostAnimator.transform.rotation = new Quaternion();
+				ghostAnimator.transform.rotation = Quaternion.identity;
 				
 				ghostAnimator.enabled = false;
 			

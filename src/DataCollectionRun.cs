@@ -39,14 +39,14 @@ public class DataCollectionRun : MonoBehaviour {
         if(modifiedMotionGoalClass.Length > 0 && motionGoalPropertySteps > 0) {
             currentMotionGoalPropertyStep++;
             // After the last step the step counter wraps to 0 and the state is reset.
-            if(currentMotionGoalPropertyStep > motionGoalPropertySteps) {
+            if(currentMotionGoalPropertyStep >= motionGoalPropertySteps) {
                 currentMotionGoalPropertyStep = 0;
                 keepState = false;
             }   else {
                 keepState = this.keepOptimizerStateOnGoalChange;
             }
             // Step s maps to lower+s/(steps-1)*(upper-lower). For example, limits 0..1 with 5
-            // steps give 0, 0.25, 0.5, 0.75, 1; step index 5 is also reached and gives 1.25.
+            // steps give 0, 0.25, 0.5, 0.75, 1.
             float goalPropertyValue = motionGoalPropertyLowerLimit+((float)currentMotionGoalPropertyStep)/((float)motionGoalPropertySteps-1)*(motionGoalPropertyUpperLimit-motionGoalPropertyLowerLimit);
             bool goalFound = false;
             foreach(MotionGoal goal in optimizer.goals) {

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using RennoVex;
 using RennoVex.GUIUtils;
 using System.Diagnostics;
+using System.Globalization;
 using Debug=UnityEngine.Debug;
 
 public class DimensionReductionEditor : MonoBehaviour
@@ -339,32 +340,32 @@ public class DimensionReductionEditor : MonoBehaviour
     Quaternion readQuaternion(StreamReader reader)
     {
         Quaternion q = new Quaternion();
-        q.x = float.Parse(reader.ReadLine());
-        q.y = float.Parse(reader.ReadLine());
-        q.z = float.Parse(reader.ReadLine());
-        q.w = float.Parse( reader.ReadLine());
+        q.x = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        q.y = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        q.z = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        q.w = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
         return q;
     }
     void writeQuaternion(StreamWriter writer, Quaternion q)
     {
-        writer.WriteLine(q.x);
-        writer.WriteLine(q.y);
-        writer.WriteLine(q.z);
-        writer.WriteLine(q.w);
+        writer.WriteLine(q.x.ToString(CultureInfo.InvariantCulture));
+        writer.WriteLine(q.y.ToString(CultureInfo.InvariantCulture));
+        writer.WriteLine(q.z.ToString(CultureInfo.InvariantCulture));
+        writer.WriteLine(q.w.ToString(CultureInfo.InvariantCulture));
     }
     Vector3 readVector3(StreamReader reader)
     {
         Vector3 q = new Vector3();
-        q.x = float.Parse(reader.ReadLine());
-        q.y = float.Parse(reader.ReadLine());
-        q.z = float.Parse(reader.ReadLine());
+        q.x = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        q.y = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        q.z = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
         return q;
     }
     void writeVector3(StreamWriter writer, Vector3 v)
     {
-        writer.WriteLine(v.x);
-        writer.WriteLine(v.y);
-        writer.WriteLine(v.z);
+        writer.WriteLine(v.x.ToString(CultureInfo.InvariantCulture));
+        writer.WriteLine(v.y.ToString(CultureInfo.InvariantCulture));
+        writer.WriteLine(v.z.ToString(CultureInfo.InvariantCulture));
     }
     
 	void savePose(string fileName)
@@ -378,7 +379,7 @@ public class DimensionReductionEditor : MonoBehaviour
         physicsRig.poseToMotorAngles(poser.rig,ref angles);
         for (int i = 0; i < angles.Length; ++i)
         {
-            writer.WriteLine(angles[i]);
+            writer.WriteLine(angles[i].ToString(CultureInfo.InvariantCulture));
         }
         Transform mecanimRoot = poser.rig.bones[0].controlTransform;
         OdeBody physicsCurRoot = physicsRig.bones[0].rb;
@@ -410,7 +411,7 @@ public class DimensionReductionEditor : MonoBehaviour
 
 	void loadPose(string fileName)
 	{
-		FileStream stream = new FileStream(fileName, FileMode.Open);
+		FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 		StreamReader reader = new StreamReader(stream);
         string firstLine = reader.ReadLine();
 		int nFull = int.Parse(reader.ReadLine());
@@ -418,7 +419,7 @@ public class DimensionReductionEditor : MonoBehaviour
         float[] angles = new float[physicsRig.GetRigNumFreedoms()];
         for (int i = 0; i < angles.Length; ++i)
 		{
-            angles[i] = float.Parse(reader.ReadLine());
+            angles[i] = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
 		}
         physicsRig.motorAnglesToPose(angles, true);
         Rig.copyPose(physicsRig, poser.rig, false);

@@ -29,7 +29,7 @@
 			// while 4 and 16 are raw speeds.
 			def = new BoneDamageDef[]{
 		    // The neck will receive damage if it contacts faster than headVelThresh
-		    new BoneDamageDef(rig.mecanimBoneToBoneData[HumanBodyBones.Neck].rb.BodyId, headVelThresh * headVelThresh),
+		    new BoneDamageDef(rig.mecanimBoneToBoneData[HumanBodyBones.Neck].rb.BodyId, headVelThresh),
 		    
 		    new BoneDamageDef(rig.mecanimBoneToBoneData[HumanBodyBones.LeftUpperArm].rb.BodyId, 4.0f),
 		    new BoneDamageDef(rig.mecanimBoneToBoneData[HumanBodyBones.RightUpperArm].rb.BodyId, 4.0f),

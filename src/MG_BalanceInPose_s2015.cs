@@ -3,6 +3,7 @@ using RennoVex;
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 
 public class MG_BalanceInPose_s2015 : MotionGoal2 {
 
@@ -402,7 +403,7 @@ public class MG_BalanceInPose_s2015 : MotionGoal2 {
 	
 	private void loadTargetAnglesAndUpVector(string fileName)
 	{
-		FileStream fileToLoad = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
+		FileStream fileToLoad = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 		System.IO.StreamReader fromFile= new System.IO.StreamReader(fileToLoad);
 		
 		string str = "";
@@ -420,13 +421,13 @@ public class MG_BalanceInPose_s2015 : MotionGoal2 {
 		targetAngles = new float[numFreedoms];
 		for (int i=0; i<numFreedoms; i++)
 		{
-			targetAngles[i] = float.Parse(fromFile.ReadLine());
+			targetAngles[i] = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
         }
 		
 		
-		localUp.x = float.Parse(fromFile.ReadLine());
-		localUp.y = float.Parse(fromFile.ReadLine());
-		localUp.z = float.Parse(fromFile.ReadLine());
+		localUp.x = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
+		localUp.y = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
+		localUp.z = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
 		// The up vector is normalized so the upright term compares unit vectors.
 		localUp.Normalize();
 		
@@ -439,17 +440,17 @@ public class MG_BalanceInPose_s2015 : MotionGoal2 {
 		fromFile.ReadLine();
 		fromFile.ReadLine();
 		
-		defaultComDisp.x = float.Parse(fromFile.ReadLine());
-		defaultComDisp.y = float.Parse(fromFile.ReadLine());
-		defaultComDisp.z = float.Parse(fromFile.ReadLine());
+		defaultComDisp.x = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
+		defaultComDisp.y = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
+		defaultComDisp.z = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
 		
 		// Parse the local coordinates of bones
 		poseBones = new Vector3[rig.bones.Count];
 		for (int i = 0; i < rig.bones.Count; i++)
 		{
-			poseBones[i].x = float.Parse(fromFile.ReadLine());
-			poseBones[i].y = float.Parse(fromFile.ReadLine());
-			poseBones[i].z = float.Parse(fromFile.ReadLine());
+			poseBones[i].x = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
+			poseBones[i].y = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
+			poseBones[i].z = float.Parse(fromFile.ReadLine(), CultureInfo.InvariantCulture);
 		}
 		// On a parse failure this line is not reached and the stream stays open.
 		fromFile.Close();

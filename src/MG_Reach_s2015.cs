@@ -48,13 +48,13 @@ public class MG_Reach_s2015 : MotionGoal2 {
         // balance goal scores velocity.
         if ( reaching ) {
             varianceLevel = 0;
+			balanceGoal.scoreVelocity = false;
             float reactDist = (rig.mecanimBoneToBoneData[ HumanBodyBones.RightHand ].rb.position - reachTarget).magnitude;
             float reachDiff = reactDist / reachSd;
             cost += errf( reachDiff );
         }
         else {
             varianceLevel = 0.0f;
-			// Sets the flag but never clears it when reaching resumes.
 			balanceGoal.scoreVelocity = true;
         }
 

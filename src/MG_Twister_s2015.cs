@@ -148,8 +148,7 @@ public class MG_Twister_s2015 : MotionGoal2 {
 		cost += errf( headDiff );
 
         float handAvg = 0.5f * ( cachedPositions[ leftHandIdx ].y + cachedPositions[ rightHandIdx ].y );
-        // Compares the hand target with head height, so the computed hand average is unused.
-        float handHeightDiff = handTargetY - headHeight;
+        float handHeightDiff = handTargetY - handAvg;
 		handHeightDiff /= handTargetYSd;
 		cost += errf( handHeightDiff );
 

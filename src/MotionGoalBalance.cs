@@ -195,8 +195,8 @@ public class MotionGoalBalance : MotionGoal
         bool additionalContacts = false;
         for (int f = 0; f < nFrames; f++) {
             ResultFrame frame = frames [f];
-            Vector3 com = centerOfMass (frame);
-            List<Vector3> supportPoints = GetSupportPoints (frames [f], rig, ref additionalContacts);
+            com = centerOfMass (frame);
+            supportPoints = GetSupportPoints (frames [f], rig, ref additionalContacts);
             if (leftFootPath != null) {
                 leftFootPath.Add (com);
             }
@@ -240,8 +240,6 @@ public class MotionGoalBalance : MotionGoal
 
     void OnDrawGizmosSelected()
     {
-        // The class-level supportPoints and com fields are never assigned in updateOutputs; the
-        // local variables of the same names hide them.
         if (supportPoints != null) {
             Gizmos.color = Color.magenta;
             foreach (var pnt in supportPoints) {

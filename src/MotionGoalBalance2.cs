@@ -3,6 +3,7 @@ using RennoVex;
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 
 /// <summary>
 /// Fitness is the best frame (after the running-mean window fills) in which the torso and both legs
@@ -135,16 +136,16 @@ public class MotionGoalBalance2 : MotionGoal
     /// the angles are read but not kept.
     /// </summary>
     void loadTargetAnglesAndUpVector(string fileName){
-        FileStream fs = new FileStream (fileName, FileMode.Open);
+        FileStream fs = new FileStream (fileName, FileMode.Open, FileAccess.Read);
         StreamReader sr = new StreamReader (fs);
         sr.ReadLine(); //skip comment
         int n = int.Parse(sr.ReadLine());
         float[] tmpTargetAngles = new float[n];
         for (int i=0; i<n; ++i) {
-            tmpTargetAngles[i] = float.Parse(sr.ReadLine ());
+            tmpTargetAngles[i] = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
         }
-        this.localUp.x = float.Parse (sr.ReadLine ());
-        this.localUp.y = float.Parse (sr.ReadLine ());
-        this.localUp.z = float.Parse (sr.ReadLine ());
+        this.localUp.x = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
+        this.localUp.y = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
+        this.localUp.z = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
     }
 }

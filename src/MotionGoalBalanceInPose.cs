@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using UnityEngine;
 using RennoVex;
 
@@ -225,7 +226,7 @@ public class MotionGoalBalanceInPose : MotionGoal
         testPushedOutputsCount ();
     }
     void loadTargetAnglesAndUpVector(string fileName){
-        FileStream fs = new FileStream (fileName, FileMode.Open);
+        FileStream fs = new FileStream (fileName, FileMode.Open, FileAccess.Read);
         StreamReader sr = new StreamReader (fs);
         sr.ReadLine(); //skip comment
         int n = int.Parse(sr.ReadLine());
@@ -236,11 +237,11 @@ public class MotionGoalBalanceInPose : MotionGoal
         this.angles = new float[n];
         this.targetAngles = new float[n];
         for (int i=0; i<n; ++i) {
-            this.targetAngles[i] = float.Parse(sr.ReadLine ());
+            this.targetAngles[i] = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
         }
-        this.localUp.x = float.Parse (sr.ReadLine ());
-        this.localUp.y = float.Parse (sr.ReadLine ());
-        this.localUp.z = float.Parse (sr.ReadLine ());
+        this.localUp.x = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
+        this.localUp.y = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
+        this.localUp.z = float.Parse(sr.ReadLine(), CultureInfo.InvariantCulture);
         // Normalized so that rotating it gives a pure direction for the tilt angle.
         localUp.Normalize ();
     }

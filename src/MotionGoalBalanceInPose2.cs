@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 
 using System.IO;
+using System.Globalization;
 
 
 
@@ -93,9 +94,9 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 		rightThigh=rig.getBoneDataIdxForMecanimPart(HumanBodyBones.RightUpperLeg);
 
 		// Residual count must match what computeFrameFitness pushes: 3 COM displacement, 3 COM
-		// velocity and 3 up-vector values, plus one vector per bone, plus one float per degree of
-		// freedom when not in IK mode.
-		if (ikMode) {outputVariables=new float[rig.bones.Count*3+9];}
+		// velocity and 3 up-vector values, plus one velocity vector per bone, plus one position
+		// vector per bone in IK mode or one float per degree of freedom otherwise.
+		if (ikMode) {outputVariables=new float[rig.bones.Count*6+9];}
 		else {outputVariables=new float[rig.GetRigNumFreedoms() + rig.bones.Count*3 + 9];}//all rotations, node velocities, com points
 		
 		poseProbability=GetComponent<PoseProbability>();
@@ -232,7 +233,7 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 				Vector3 root=f.positions[0];
 				for (int ib = 0; ib < f.positions.Length; ib++)
 				{
-					Vector3 error=invRootMatrix*(f.positions[ib]-root);
+					Vector3 error=invRootMatrix*(f.positions[ib]-root)-poseBones[ib];
 					error/=poseIkStd;
 					if (updateResiduals) pushOutputVector3(error);
 					poseError += error.sqrMagnitude;
@@ -270,7 +271,7 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 		double groundContactFrame=1;
 		if (useGroundContacts)
 		{
-			computeGroundContactFitness(f);
+			groundContactFrame=computeGroundContactFitness(f);
 		}
 
 		float headingError=f.findHorizontalAngle(rig.getChestIndex());
@@ -397,7 +398,7 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 	//Parses the pose data from the og file format
 	void loadTargetAnglesAndUpVector(string fileName)
 	{
-		var stream = new FileStream(fileName, FileMode.Open);
+		var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 		StreamReader reader = new StreamReader(stream);
 		var line = reader.ReadLine();
 		var nDofs = int.Parse(reader.ReadLine());
@@ -410,11 +411,11 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 
 		for (int i=0;i<nDofs;i++)
 		{
-			this.targetAngles[i]=float.Parse(reader.ReadLine());
+			this.targetAngles[i]=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
 		}
-		localUp.x=float.Parse(reader.ReadLine());
-		localUp.y=float.Parse(reader.ReadLine());
-		localUp.z=float.Parse(reader.ReadLine());
+		localUp.x=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+		localUp.y=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+		localUp.z=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
 		localUp.Normalize();
 		reader.ReadLine();
 		reader.ReadLine();
@@ -423,15 +424,15 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 		reader.ReadLine();
 		reader.ReadLine();
 		reader.ReadLine();
-		defaultComDisp.x=float.Parse(reader.ReadLine());
-		defaultComDisp.y=float.Parse(reader.ReadLine());
-		defaultComDisp.z=float.Parse(reader.ReadLine());
+		defaultComDisp.x=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+		defaultComDisp.y=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+		defaultComDisp.z=float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
 		this.poseBones=new Vector3[this.rig.bones.Count];
 		for (int i = 0; i < this.rig.bones.Count; i++) 
 		{
-			this.poseBones[i].x = float.Parse (reader.ReadLine());
-			this.poseBones[i].y = float.Parse (reader.ReadLine());
-			this.poseBones[i].z = float.Parse (reader.ReadLine());
+			this.poseBones[i].x = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+			this.poseBones[i].y = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+			this.poseBones[i].z = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
 
 		}
 		reader.Close();

@@ -94,10 +94,11 @@ public class MotionGoalBalance_Tassa2012 : MotionGoal
 		//evaluate the frame at the prediction horizon
 
 		int frameIdx=(int)(predictionHorizon/timeStep);
-		// Only logged; frames[frameIdx] below still throws when out of range.
+		// Logged, and the last simulated frame is evaluated instead.
 		if (frameIdx>=nFrames)
 		{
 			Debug.LogError("Not enough frames for this goal!");
+			frameIdx=nFrames-1;
 		}
 		
 		{

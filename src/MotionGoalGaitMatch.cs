@@ -316,12 +316,12 @@ public class MotionGoalGaitMatch : MotionGoal
 			// Any bone outside the LEGS category is flagged groupable here.
 			bool groupable = bone.category != Rig.BoneData.Category.LEGS;
 
-			if (!groupable && matchVelocitiesMode == BoneMode.Legs){
+			if (groupable && matchVelocitiesMode == BoneMode.Legs){
 				continue;
 			}
 			Vector3 diff = frame1.velocities[i] - frame2.velocities[i];
 			float partDiff = evaluateGoodEnough(diff.magnitude, 0.4f, 0.1f, 2.0f, 5.0f);
-			if (!groupable && matchVelocitiesMode == BoneMode.LegsAndGrouped){
+			if (groupable && matchVelocitiesMode == BoneMode.LegsAndGrouped){
 				groupedError += partDiff;
 				groupedNodes++;
 			}

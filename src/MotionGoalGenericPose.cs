@@ -167,7 +167,7 @@ public class MotionGoalGenericPose : MotionGoal {
                 Vector3 positionErrorVector = localDesiredPosition-localSimulationPosition;
 
                 var b = rig.bones[j];
-                posError += positionErrorVector.sqrMagnitude;
+                float bonePosError = positionErrorVector.sqrMagnitude;
                     
                 Vector3 desiredVelocity = targetPose.bodyVelocities[j];
                 Vector3 simulationVelocity = sample.velocities[j];
@@ -177,9 +177,10 @@ public class MotionGoalGenericPose : MotionGoal {
                 for (int k = 0; k < positionPriorities.Count; k++) {
                     var priority = positionPriorities[k];
                     if (priority.isInGroup(rig, b.mecanimBone)) {
-                        posError *= priority.errorMultiplier;
+                        bonePosError *= priority.errorMultiplier;
                     }
                 }
+                posError += bonePosError;
             }
 
             Vector3 rootError = targetRootPosition-sampleRootPosition;

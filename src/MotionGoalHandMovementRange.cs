@@ -48,8 +48,8 @@ public class MotionGoalHandMovementRange : MotionGoal {
 			}
 		}
 
-		// When no motor matches the category, numNodes is 0 and the division is 0/0.
-		float x = targetValue - Mathf.Sqrt(acc / numNodes);
+		// When no motor matches the category, or there are no frames, the mean angle is 0.
+		float x = targetValue - Mathf.Sqrt(acc / Mathf.Max(numNodes, 1));
 		errorDisplay = outputVariables[0] = evaluateGoodEnough(x, 5.0f, 0.3f, 25.0f, 5.0f);
 		errorDisplayStdev = targetStdevs[0];
 	}

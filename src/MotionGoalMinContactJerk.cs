@@ -49,9 +49,9 @@ public class MotionGoalMinContactJerk : MotionGoal {
 				
 				Vector3 diffV = currV - priorV;
 				
-				// Each groupable bone takes its own output slot in bone order; more than six
-				// before the last slot would overrun into or past it.
-				bool groupable = (bone.category == Rig.BoneData.Category.LEGS) || (boneMode == BoneMode.All);
+				// Each groupable bone takes its own output slot in bone order while slots are left
+				// before the last one, which holds the group.
+				bool groupable = (bone.category == Rig.BoneData.Category.LEGS || boneMode == BoneMode.All) && accIndex < nTargets - 1;
 				if (groupable){
 					float t = diffV.magnitude;
 					outputVariables[accIndex++] += t;

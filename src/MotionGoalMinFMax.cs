@@ -25,7 +25,7 @@ public class MotionGoalMinFMax : MotionGoal
 
 	public override void updateOutputs (Rig rig, ResultFrame[] frames, int nFrames)
 	{
-		if (frames.Length == 0 || !active) {
+		if (frames.Length == 0 || nFrames == 0 || !active) {
 			errorDisplayStdev = errorDisplay = outputVariables [0] = 0;
 			return;
 		}

@@ -28,8 +28,9 @@ public class MotionGoalMinTorque : MotionGoal
 		Vector3 torqAcc = Vector3.zero;
 		// Starts at 1, skipping the root bone.
 		for (int i = 1; i < frame.nNodes; i++) {
-			Vector3 v = frame.torques [i];
 			Rig.BoneData bone = rig.bones[i];
+			float multiplier;
+			Vector3 v = frame.torques [i] * (torqueMultipliers.TryGetValue(bone.category, out multiplier) ? multiplier : 1);
 			torqAcc += new Vector3(v.x*v.x, v.y*v.y, v.z*v.z);
 		}
 		return torqAcc;

@@ -229,14 +229,13 @@ public class MotionGoalPoseNew : MotionGoal
 		// share of the loop's travel done by this mode.
 		Vector3 rootTargetPos = rootPositionTargetMultiplier * targetRootPosition;
 
-		// The buckets must be cleared here, since they hold sums from the last call. They are not
-		// cleared again between frames, so the sums for one frame carry over into the next.
-		for (int i = 0; i < prioritizedFitnesses.Length; i++)
-		{
-			prioritizedFitnesses[i] = 0;
-		}
 		for (int i = firstFrame; i < firstFrame + numFrames; i++)
 		{
+			// The buckets must be cleared for each frame, since they hold the sums of the last one.
+			for (int s = 0; s < prioritizedFitnesses.Length; s++)
+			{
+				prioritizedFitnesses[s] = 0;
+			}
 			ResultFrame resultFrame = frames[i];
 			for (int b = 0; b < rig.bones.Count; ++b)
 			{
@@ -313,8 +312,8 @@ public class MotionGoalPoseNew : MotionGoal
 				}
 			}
 			// The frame in the window with the best score wins, and its score becomes the fitness.
-			// If every frame scores 0, selectedFrame keeps its old value and the output becomes 1
-			// / 0.
+			// If every frame scores 0, selectedFrame keeps its old value and the output is capped
+			// at 30000.
 			if (currentFitness > fitness)
 			{
 				fitness = currentFitness;
@@ -322,13 +321,13 @@ public class MotionGoalPoseNew : MotionGoal
 			}
 		}
 		// deviation-fitness
-		outputVariables[0] = 1 / fitness;
+		outputVariables[0] = 1 / Mathf.Max(fitness, 1f / 30000);
 		this.fitness = fitness;
 	}
 
 	/// <summary>
-	/// The share of targetRootPosition to add for each mode. EndCopyStart is not listed, so it logs
-	/// an error and returns -100.
+	/// The share of targetRootPosition to add for each mode. An unlisted mode logs an error and
+	/// returns -100.
 	/// </summary>
 	public float rootPositionTargetMultiplier
 	{
@@ -342,7 +341,7 @@ public class MotionGoalPoseNew : MotionGoal
 			{
 				return 0.5f;
 			}
-			else if (mode == PoseTargetMode.End)
+			else if (mode == PoseTargetMode.End || mode == PoseTargetMode.EndCopyStart)
 			{
 				return 1f;
 			}

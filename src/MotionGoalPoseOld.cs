@@ -977,14 +977,13 @@ public class MotionGoalPoseOld : MotionGoal
             bool goalSet = false;
             foreach (MotionGoal goal in goals)
             {
-                // Only MotionGoalPoseNew goals count, and a later goal in the list overwrites
-                // goalSet from an earlier one.
+                // Only MotionGoalPoseNew goals count; any of them can set the keyframe.
                 MotionGoalPoseNew poseGoal = goal as MotionGoalPoseNew;
                 if (poseGoal != null)
                 {
                     if (poseGoal.target != null && poseGoal.active)
                     {
-                        goalSet = poseGoal.targetKeyframe(nKeyframes, isHalfLoop) == keyframe;
+                        goalSet |= poseGoal.targetKeyframe(nKeyframes, isHalfLoop) == keyframe;
                     }
                 }
             }

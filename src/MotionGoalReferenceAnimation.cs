@@ -216,9 +216,9 @@ public class MotionGoalReferenceAnimation : MotionGoal
   {
     int timeBased = motionOptimizer.smoothnessFrames;
 
-    // The first smoothnessFrames frames are not scored. With no frames after them, the fitness is
-    // 0.
-    if (nFrames <= timeBased)
+    // The first smoothnessFrames frames are not scored, and the last one is not compared. With no
+    // frames between them, the fitness is 0.
+    if (nFrames <= timeBased + 1)
     { // sometimes motion optimizer can generate nFrames < values than timeBased?
       fitness = 0;
       return;
@@ -307,9 +307,9 @@ public class MotionGoalReferenceAnimation : MotionGoal
     // physicsToUnityRotation => addition frame index correction
     Quaternion convertedRot = frame.odeBodies[rootIndex].physicsToUnityRotation(rot);
 
-    // The angle between two unit quaternions. The dot product is not made absolute, so q and -q,
-    // which are the same rotation, give about 2π instead of 0.
-    float angle = 2f * Mathf.Acos(Quaternion.Dot(convertedRot, referenceRot));
+    // The angle between two unit quaternions. The dot product is made absolute, so q and -q, which
+    // are the same rotation, give 0, and capped at 1 against rounding.
+    float angle = 2f * Mathf.Acos(Mathf.Min(1f, Mathf.Abs(Quaternion.Dot(convertedRot, referenceRot))));
     return angle * angle;
   }
 
@@ -477,7 +477,7 @@ public class MotionGoalReferenceAnimation : MotionGoal
 
     Quaternion convertedRot = frame.odeBodies[index].physicsToUnityRotation(rot);
 
-    float angle = 2f * Mathf.Acos(Quaternion.Dot(convertedRot, referenceRot));
+    float angle = 2f * Mathf.Acos(Mathf.Min(1f, Mathf.Abs(Quaternion.Dot(convertedRot, referenceRot))));
     return angle * angle;
   }
 
@@ -489,7 +489,7 @@ public class MotionGoalReferenceAnimation : MotionGoal
 
     Quaternion convertedRot = frame.odeBodies[index].physicsToUnityRotation(rot);
 
-    float angle = 2f * Mathf.Acos(Quaternion.Dot(convertedRot, referenceRot));
+    float angle = 2f * Mathf.Acos(Mathf.Min(1f, Mathf.Abs(Quaternion.Dot(convertedRot, referenceRot))));
     
     return angle * angle;
   }

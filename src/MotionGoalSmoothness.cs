@@ -110,10 +110,9 @@ public class MotionGoalSmoothness : MotionGoal
 				}
 			}
 		}
-		// With exactly two frames the jerk loop never runs, weightSum2 stays zero and jerkSum
-		// becomes NaN.
+		// With exactly two frames the jerk loop never runs, and jerkSum stays zero.
 		accSum /= weightSum1;
-		jerkSum /= weightSum2;
+		if (weightSum2 > 0) jerkSum /= weightSum2;
 		torqueSum /= weightSum3;
 
 		if (outputs) {

@@ -95,10 +95,9 @@ public class MotionGoalStayStraight : MotionGoal
 	float getFrameError(MotionGoal.ResultFrame frame, int boneIndex, int relativeToBoneIndex)
 	{
 		Vector3 up = Vector3.up;
-		if (reference!=null	&& enablePoseReference)
+		// The reference direction runs between the two bones, so it needs relativeToBone.
+		if (reference!=null	&& enablePoseReference && relativeToBoneIndex >= 0)
 		{
-			// The reference direction is indexed with relativeToBoneIndex, so this branch needs
-			// relativeToBone to be set or the index is -1.
 			up = reference.jointBodyPositions[relativeToBoneIndex]-reference.jointBodyPositions[boneIndex];
 		}
 		Vector3 vec;

@@ -46,8 +46,8 @@ public class MotionGoalUpright : MotionGoal
 		{
 			float cosa,cosb;
 			torsoDir(frames[i],out cosa,out cosb);
-			// The product is zero when either segment is vertical, e.g. cosa 1 and cosb 0 gives 0.
-			float dev = (1-cosa*cosa)*(1-cosb*cosb);
+			// Each segment adds its own deviation, e.g. cosa 1 and cosb 0 gives 1.
+			float dev = (1-cosa*cosa)+(1-cosb*cosb);
 			if (dev < maxDev)
 			{
 				maxDev = dev;

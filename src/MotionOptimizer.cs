@@ -1168,6 +1168,7 @@ public class MotionOptimizer : MonoBehaviour
 
     private void computeMlFeatures(float[] features)
     {
+        rig.getCurrentSteppedPoseFromCharacter(ref currentPose);
         if(dimredFeature!=null){
             dimredFeature.fullToReduced(new PinnedArray<float>(currentPose), new PinnedArray<float>(features));
         }else{
@@ -1252,9 +1253,9 @@ public class MotionOptimizer : MonoBehaviour
         for (int i = 0; i < prunedSamples.getCount(); i++)
         {
             var s = prunedSamples.getSample(i);
-            Marshal.Copy(s.getInputs().ToIntPtr(), samples, 0, dim);
+            Marshal.Copy(s.getInputs().ToIntPtr(), tempSampleBuffer, 0, nInputs);
 
-            Marshal.Copy(samples, 0, s.getInputs().ToIntPtr(), dim);
+            Marshal.Copy(tempSampleBuffer, 0, s.getInputs().ToIntPtr(), nInputs);
         }
         opt.landscapeUpdated(prunedSamples);
 

@@ -639,7 +639,7 @@ public class MotionOptimizer3 : MonoBehaviour {
                 // limit.
                 if (currTime < fmaxLimitEndTime)
                 {
-                    for (int i = nFullPoseParams; i < nControlDimensions; i++)
+                    for (int i = nFullPoseParams; i < control.arr.Length; i++)
                     {
                         control[i] = Mathf.Min(control[i], tempFmaxLimit);
                     }
@@ -954,6 +954,11 @@ public class MotionOptimizer3 : MonoBehaviour {
                 threadEvents[j].Reset();
             }
             opt.startPlanningStep(i);
+            // The parents' jerk history and effort level as they were before this loop overwrites
+            // them.
+            Vector3[][] parentPrevVels = Array.ConvertAll(contexts, x => (Vector3[])x.prevVel.Clone());
+            Vector3[][] parentVels = Array.ConvertAll(contexts, x => (Vector3[])x.vel.Clone());
+            float[] parentVarianceLevels = Array.ConvertAll(contexts, x => x.varianceLevel);
             for (int j = 0; j < nSamples; j++)
             {
                 SimulationContext c = contexts[j];
@@ -978,11 +983,11 @@ public class MotionOptimizer3 : MonoBehaviour {
                     // children of this sample can restore it.
                     UnityOde.saveOdeState(c.physicsContext, c.physicsContext);
                     
-                    SimulationContext prev = contexts[opt.getPreviousSampleIdx(j)];
+                    int prev = opt.getPreviousSampleIdx(j);
 
-                    c.varianceLevel = prev.varianceLevel;
-                    Array.Copy(prev.prevVel, c.prevVel, c.prevVel.Length);
-                    Array.Copy(prev.vel, c.vel, c.prevVel.Length);
+                    c.varianceLevel = parentVarianceLevels[prev];
+                    Array.Copy(parentPrevVels[prev], c.prevVel, c.prevVel.Length);
+                    Array.Copy(parentVels[prev], c.vel, c.prevVel.Length);
                     
                     
                 }

@@ -43,7 +43,7 @@ public class MultiPoseEditorCameraControls : MonoBehaviour {
         Quaternion dirRot = transform.rotation;
         // Stores the starting offset from a pure look-at rotation, so every frame keeps the
         // camera's initial tilt relative to the target.
-        baseRotation = dirRot * Quaternion.Inverse(tmpRot);
+        baseRotation = Quaternion.Inverse(dirRot) * tmpRot;
     }
 
     private Quaternion baseRotation;
@@ -83,10 +83,9 @@ public class MultiPoseEditorCameraControls : MonoBehaviour {
                 transform.RotateAround(centerPos, Vector3.up, -90);
             }
 
+            // The orbit angle follows the mouse movement times cameraRotateSpeed, whatever the
+            // frame rate.
             Vector3 mouseDelta = Input.mousePosition - previousMousePos;
-            // Turns the mouse movement into pixels per second, so the orbit angle per frame
-            // follows mouse speed times cameraRotateSpeed.
-            mouseDelta /= Time.deltaTime;
 
             transform.RotateAround(centerPos, Vector3.up, -cameraRotateSpeed * mouseDelta.x);
         }

@@ -233,6 +233,11 @@ public class PhysicalInterpolationResultsGUI : MonoBehaviour
 				resCur.fitness = Math.Log10(resCur.fitness) + maxValue;
 				resNext.fitness = Math.Log10(resNext.fitness) + maxValue;
 			}
+			else {
+				// The linear curve is offset by the smallest value, as the log curve is.
+				resCur.fitness -= minValue;
+				resNext.fitness -= minValue;
+			}
 
 			resCur.fitness *= yGridStride;
 			resNext.fitness *= yGridStride;

@@ -149,8 +149,10 @@ public class Pose {
 			Quaternion otherBodyRot = otherPose.jointBodyRotationsWithBoneless [i];
 			Quaternion rotDiff = bodyRot * Quaternion.Inverse (otherBodyRot);
 			// ToAngleAxis yields degrees despite the variable name, hence the Deg2Rad conversion
-			// below; a 90 degree change over 0.5 s gives about 3.14 rad/s.
+			// below; a 90 degree change over 0.5 s gives about 3.14 rad/s. An angle over 180
+			// degrees is taken the short way.
 			rotDiff.ToAngleAxis (out float radAngle, out Vector3 axis);
+			if (radAngle > 180) radAngle -= 360;
 			axis.Normalize ();
 			float radPerSecAng = Mathf.Deg2Rad * radAngle / time;
 
@@ -191,10 +193,10 @@ public class Pose {
 			// the as-found positions.
 			Vector3 bodyPos = jointBodyPositions [i] + time * bodyVelocities [i];
 			Vector3 angVel = this.bodyAngularVelocities [i];
-			// A zero angular velocity makes np NaN, so the resulting rotation is undefined for a
-			// body that is not turning.
+			// A zero angular velocity gives a zero axis, and a body that is not turning keeps its
+			// rotation.
 			float angm = angVel.magnitude;
-			Vector3 np = angVel / angm;
+			Vector3 np = angVel.normalized;
 			// Radians to degrees, since AngleAxis takes degrees: 2 rad/s over 0.1 s gives about
 			// 11.46 degrees.
 			angm *= 57.29578f;

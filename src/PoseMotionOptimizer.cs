@@ -241,6 +241,8 @@ public class PoseMotionOptimizer : MonoBehaviour
             minValues[ik * nValuesPerFrame + nPoseParams + nExtraParams] = minTimeS / nKeyFrames;
             maxValues[ik * nValuesPerFrame + nPoseParams + nExtraParams] = maxTimeS / nKeyFrames;
         }
+        // A cached pose guess has the old keyframe count.
+        backgroundSimulationInitialGuesses = null;
         nOutputs = 0;
         foreach (MotionGoal g in goals)
         {
@@ -633,6 +635,11 @@ public class PoseMotionOptimizer : MonoBehaviour
         }
         while (totalTime > 0 && resultIdx < nFrames && simulationRoundRunning)
         {
+            if (resultIdx >= threadContext.results.Length)
+            {
+                UnityEngine.Debug.LogError("Not enough result frames, needed " + resultIdx + " have " + threadContext.results.Length);
+                break; // not enough result frames, contact simulation can generate large numbers of new contacts for otherwise stable solution.
+            }
             MotionGoal.ResultFrame resultFrame = threadContext.results[resultIdx];
             // The state is recorded before stepping, so frame 0 is the initial pose and each frame
             // shows the state at the start of its step.
@@ -643,13 +650,6 @@ public class PoseMotionOptimizer : MonoBehaviour
                 Rig.BoneData boneData = rig.bones[i];
                 resultFrame.readFrom(boneData, i, true);
 
-            }
-            // This check runs after results[resultIdx] has already been indexed, so it cannot stop
-            // an out-of-range access.
-            if (resultIdx >= threadContext.results.Length)
-            {
-                UnityEngine.Debug.LogError("Not enough result frames, needed " + resultIdx + " have " + threadContext.results.Length);
-                break; // not enough result frames, contact simulation can generate large numbers of new contacts for otherwise stable solution.
             }
             threadContext.nResultFrames = resultIdx+1;
             AdvanceSample(timeStep, ref threadContext.inputs, 0, ref threadContext.controlParams, threadContext);
@@ -694,8 +694,7 @@ public class PoseMotionOptimizer : MonoBehaviour
 		    dispRunTimeS = (Time.time - runStartTimeS);
             recordResult(simulationContext, finishedRunFitness, dispRunTimeS);
             earlierSimulatedSamples = 0;
-            // runsLeft is decremented here. NewBestResult may already have decremented it when it
-            // set runFinished.
+            // runsLeft is decremented here only, also for a run that NewBestResult ended.
             if ((runsLeft -= 1) <= 0) {
                 if (SimulationFinished != null) {
                     SimulationFinished();
@@ -784,8 +783,8 @@ public class PoseMotionOptimizer : MonoBehaviour
 
     /// <summary>
     /// Builds nKeyFrames guesses, each nInputs long. Guess m uses nKeyFrames - m keyframes for the
-    /// motion and repeats the ending pose in the remaining m keyframes. The result is cached, so
-    /// later changes to goals or poses do not affect it.
+    /// motion and repeats the ending pose in the remaining m keyframes. The result is cached until
+    /// initKeyframes, so later changes to goals or poses do not affect it.
     /// </summary>
     private PinnedArray<float> GenerateInitialGuessFromPoses(float[] currentPose)
     {
@@ -890,10 +889,10 @@ public class PoseMotionOptimizer : MonoBehaviour
         lock (samplingLock)
         {
             // Check run time
-            if (maxRoundCount >= 0)
+            if (maxRoundCount > 0)
             {
                 // roundCount counts completed rounds. With maxRoundCount = 3 the fourth call ends
-                // the run instead of starting a round.
+                // the run instead of starting a round; 0 sets no limit.
                 if (roundCount++ >= maxRoundCount)
                 {
                     roundCount = 0;
@@ -1320,13 +1319,8 @@ public class PoseMotionOptimizer : MonoBehaviour
                     runFinished = true;
                     finishedRunFitness = fitness;
                     stopSimulation();
-                    if (--runsLeft <= 0)
-                    {
-                        if (SimulationFinished!=null)
-                        {
-                            SimulationFinished();
-                        }
-                    } else
+                    // Update counts the run and raises SimulationFinished after the last one.
+                    if (runsLeft > 1)
                     {
                         return false;
                     }
@@ -1558,12 +1552,14 @@ public class PoseMotionOptimizer : MonoBehaviour
 	    missingPositionBy.y = 0;
 	    missingTargetBy = missingPositionBy;
 
-	    // Requires smoothToRig to be set. The clip end is placed relative to that rig's root.
-	    Rig.BoneData boneData = smoothToRig.bones[0];
-	    Transform bone = boneData.controlTransform;
-        Vector3 pos = bone.position + missingPositionBy;
+	    // With smoothToRig set, the clip end is placed relative to that rig's root.
+	    if (smoothToRig != null) {
+	        Rig.BoneData boneData = smoothToRig.bones[0];
+	        Transform bone = boneData.controlTransform;
+            Vector3 pos = bone.position + missingPositionBy;
 
-        matchAnimationEndPosition = pos;
+            matchAnimationEndPosition = pos;
+	    }
 
         return AnimationUtilities.createClip(targetCharacter,displayedResults, frameOffset, numFrames, 1.0f / Time.fixedDeltaTime, rig,numSmoothedFrames,smoothFromRig,smoothToRig,missingPositionBy,targetAnimationEndRotation, smoothNonMotored, smoothOnlyLastFrameError);
     }

@@ -68,6 +68,7 @@ public class PoseProbability : MonoBehaviour {
 	/// </summary>
 	public void preCalculateAnimation() {
 		totalFramesPreCalculated = 0;
+		allPreCalculated.Clear ();
 		foreach (AnimationClip clip in clips) {
 			AnimationUtilities.setSingleStateAnimation (animator, clip, true, false);
 			animator.Update(0.0f);
@@ -106,7 +107,8 @@ public class PoseProbability : MonoBehaviour {
 			return;
 		}
 
-		flann = new PoseProbabilityFLANN ();
+		// Built aside and published once learned, since other threads query the current index.
+		PoseProbabilityFLANN flann = new PoseProbabilityFLANN ();
 
 		int motorAngles = motionOptimizer.rig.GetRigNumFreedoms ();
 		int bones = motionOptimizer.rig.bones.Count;
@@ -165,6 +167,7 @@ public class PoseProbability : MonoBehaviour {
 		// Saving the parameters after building lets parametersChanged detect when the index needs
 		// rebuilding.
 		flann.learn(totalFramesPreCalculated,sampleDim,(SWIGTYPE_p_float)flatSamples);
+		this.flann = flann;
 
 
 		previousJointAngleDiffSd = jointAngleDiffSd;

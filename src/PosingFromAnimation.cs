@@ -189,7 +189,8 @@ public class PosingFromAnimation : MonoBehaviour
         else
         {
             findingStartPoint = true;
-            transitionPoint.apply(0f);
+            // Posed at the clip end, normalized time 1, which the start-point stage waits for.
+            transitionPoint.apply(1f - normalizedTime);
         }
         findingVelocities = true;
     }

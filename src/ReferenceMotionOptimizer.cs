@@ -611,7 +611,8 @@ public class ReferenceMotionOptimizer : MonoBehaviour
         if (remainder < 0) {
             //control path finished, time to generate new guess or extend the motion
             float extra = -remainder; //time overshoot
-            if (hasLearnedGuesses){
+            // The estimate buffers are shared by the worker threads.
+            if (hasLearnedGuesses) lock (optimizerLock) {
                 //use estimates
                 if(estimatePrev == null) {
                     estimatePrev = new PinnedArray<float>(nValuesPerFrame);
@@ -852,6 +853,7 @@ public class ReferenceMotionOptimizer : MonoBehaviour
                         }else{
                             System.Array.Copy(bestSOMSample.arr,0,somSample.arr,0,2);
                             System.Array.Copy(bestSOMSample.arr,0,samplesSomSpace,2*processedSampleIdx,2);
+                            learnedGuesses.somSample(somSample[0], somSample[1], fullSample);
                             usedBestSOM = true;
                         }
                         addSampleToSimulateAndEvaluate(fullSample.arr);

@@ -168,7 +168,8 @@ public class ResultsGUI : MonoBehaviour {
 	}
 	
 	public void OnGUI() {
-		if ( !shouldShowGUI() )
+		// Camera.current is not the main camera during OnGUI, so only the buffer choice counts.
+		if ( bufferSize == BufferSize.None )
 			return;
 		
 		// The label text is cut to 6 characters instead of being numerically rounded.

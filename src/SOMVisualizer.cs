@@ -36,6 +36,7 @@ public class SOMVisualizer : MonoBehaviour {
 				
 				// The U-matrix has one cell fewer than the map in each direction, so the texture
 				// is (cols-1) x (rows-1); a 10x8 map gives a 9x7 texture.
+				if( somViewTexture != null ) Destroy( somViewTexture );
 				somViewTexture = new Texture2D( learnedGuesses.somCols - 1, learnedGuesses.somRows - 1, TextureFormat.RGB24, false );
 				for( int i = 0; i != learnedGuesses.somRows - 1; ++i ){
 					for( int j = 0; j != learnedGuesses.somCols - 1; ++j ){
@@ -67,9 +68,9 @@ public class SOMVisualizer : MonoBehaviour {
 			
 			//draw 'em samples
 			float[] somXY = motionOptimizer.getSamplesSomSpace();
-			// somXY holds row,col pairs, so the step is 2 and the bound is capped by the array
-			// length.
-			for( int j=0; j!= Math.Min(motionOptimizer.nSamples, somXY.Length); j+=2 ){
+			// somXY holds row,col pairs, so the step is 2 and the bound, two values a sample, is
+			// capped by the array length.
+			for( int j=0; j < Math.Min(2*motionOptimizer.nSamples, somXY.Length); j+=2 ){
 				somSamplesTexture.SetPixel( (int)(factor*somXY[j+1]), (int)(factor*somXY[j]), Color.black );
 			}
 

@@ -54,8 +54,8 @@ public class SplineTest : MonoBehaviour {
 				if (currentIndex> valuesAndTimes.Length-2)
 					finished=true;
 				float remaining=step-d;
-				if (remaining>0.0001f)
-					spline.step(d,valuesAndTimes[currentIndex].x,valuesAndTimes[currentIndex].y-currentTime,valuesAndTimes[currentIndex+1].x,valuesAndTimes[currentIndex+1].y-currentTime);
+				if (remaining>0.0001f && !finished)
+					spline.step(remaining,valuesAndTimes[currentIndex].x,valuesAndTimes[currentIndex].y-currentTime,valuesAndTimes[currentIndex+1].x,valuesAndTimes[currentIndex+1].y-currentTime);
 				currentTime+=remaining;
 			}
 			Debug.DrawLine (new Vector3(prevTime,prevValue,0.0f)*scale,new Vector3(currentTime,spline.currentValue,0.0f)*scale);

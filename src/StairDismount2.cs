@@ -54,8 +54,10 @@ public class StairDismount2 : MonoBehaviour {
 		} else if (Input.GetMouseButtonDown(0)) {
 			UnityOde.setCurrentOdeContext(0);
 			Ray r=Camera.main.ScreenPointToRay(Input.mousePosition);	
-			impactTarget=FindClosestBodyToRay(r,out dragDepth,out dragStart);
-			if (impactTarget!=null) {
+			// A click on empty space leaves a pending impact its body.
+			OdeBody clicked=FindClosestBodyToRay(r,out dragDepth,out dragStart);
+			if (clicked!=null) {
+				impactTarget=clicked;
 				dragStartLocal=impactTarget.transform.InverseTransformPoint(dragStart);
 				dragEnd=dragStart;
 				dragging=true;			
@@ -69,8 +71,9 @@ public class StairDismount2 : MonoBehaviour {
 		} else if (Input.GetMouseButtonDown(1)) {
 			UnityOde.setCurrentOdeContext(0);
 			Ray r=Camera.main.ScreenPointToRay(Input.mousePosition);	
-			impactTarget=FindClosestBodyToRay(r,out dragDepth,out dragStart);
-			if (impactTarget!=null) {
+			OdeBody clicked=FindClosestBodyToRay(r,out dragDepth,out dragStart);
+			if (clicked!=null) {
+				impactTarget=clicked;
 				// Right click pushes straight along the view ray from the hit point at once,
 				// without dragging.
 				AddImpact(impactTarget,dragStart,r.direction*5.0f);
@@ -121,6 +124,7 @@ public class StairDismount2 : MonoBehaviour {
 						point=pair.point;
 					}
 				} else {
+					smallestDistanceToCamera=Vector3.Distance(Camera.main.transform.position,pair.point);
 					closestBody=pair.body;	
 					point=pair.point;
 				}

@@ -217,6 +217,7 @@ public class StairDismount3 : MonoBehaviour {
 						point=pair.point;
 					}
 				} else {
+					smallestDistanceToCamera=Vector3.Distance(Camera.main.transform.position,pair.point);
 					closestBody=pair.body;	
 					point=pair.point;
 				}

@@ -107,7 +107,7 @@ public class WalkingAnimationEditor : MonoBehaviour {
 			Rig.BoneData bd = rig.bones[i];
 			Transform t = bd.controlTransform;
 			Vector3 bodyPos = pose.jointBodyPositions[i];
-			Quaternion bodyRot = Quaternion.identity;
+			Quaternion bodyRot = pose.jointBodyRotations[i];
 			// Bones without a control transform are skipped with a warning, leaving the rest of
 			// the pose applied.
 			if (t == null) {

@@ -33,7 +33,7 @@ public class EditorCameraControls : MonoBehaviour
             Quaternion lookAtRotation = transform.rotation;
             // Stores the offset from the straight look-at rotation back to the starting rotation,
             // so the starting view angle can be reapplied after each LookAt.
-            baseRotation = lookAtRotation * Quaternion.Inverse(baseResetRotation);
+            baseRotation = Quaternion.Inverse(lookAtRotation) * baseResetRotation;
         }
 	}
     
@@ -96,10 +96,9 @@ public class EditorCameraControls : MonoBehaviour
             }
 
             // Camera rotation around the vertical axis via horizontal mouse movement
+            // For example, 50 px at a speed of 0.10 turn the camera 5 degrees, whatever the frame
+            // rate.
             Vector3 deltaMouse = Input.mousePosition - previousMousePos;
-            // Turns the pixel change into pixels per second. For example, at 50 px/s and a speed
-            // of 0.10 the camera turns 5 degrees this frame.
-            deltaMouse /= Time.deltaTime;
             transform.RotateAround(rotationPoint, Vector3.up, -cameraRotateSpeed * deltaMouse.x);
 		}
 

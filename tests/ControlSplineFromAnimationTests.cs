@@ -19,6 +19,38 @@ public class ControlSplineFromAnimationTests
     }
 
     [Fact]
+    public void TheReferenceGoalScoresRotationsOfEitherSignAlikeAndNoComparedFrameZero()
+    {
+        Run.Scene("ControlSplineFromAnimation");
+        Run.For(0.3f);
+        ReferenceMotionOptimizer optimizer = Scenes.Character.GetComponent<ReferenceMotionOptimizer>();
+        optimizer.waitForThreadsDone();
+        UnityOde.setCurrentOdeContext(0);
+        MotionGoalReferenceAnimation goal = Scenes.Character.GetComponent<MotionGoalReferenceAnimation>();
+        // Frames past the goal's minimum horizon.
+        MotionGoal.ResultFrame[] frames = new MotionGoal.ResultFrame[optimizer.smoothnessFrames + (int)(goal.horizonMinTime / optimizer.timeStep) + 10];
+        for (int i = 0; i < frames.Length; i++)
+        {
+            frames[i] = optimizer.constructEmptyResultFrame();
+            optimizer.readStateToResults(frames[i]);
+        }
+        goal.updateOutputs(optimizer.rig, frames, frames.Length);
+        double fitness = goal.fitness;
+        Assert.True(fitness > 0);
+        foreach (MotionGoal.ResultFrame frame in frames)
+            for (int b = 0; b < frame.rotations.Length; b++)
+            {
+                Quaternion q = frame.rotations[b];
+                frame.rotations[b] = new Quaternion(-q.x, -q.y, -q.z, -q.w);
+            }
+        goal.updateOutputs(optimizer.rig, frames, frames.Length);
+        Assert.Equal(fitness, goal.fitness, 4);
+
+        goal.updateOutputs(optimizer.rig, frames, optimizer.smoothnessFrames + 1);
+        Assert.Equal(0, goal.fitness);
+    }
+
+    [Fact]
     public void FrameByFrameAdvancesAndDumpsStatesThatLoadBack()
     {
         Run.InTempDirectory(() =>

@@ -86,5 +86,11 @@ public class FiltersTests
         Assert.Equal(4f, v.x, 3);
         spline.getVal(-1, out v, out q);
         Assert.Equal(0f, v.x, 3);
+
+        // Keys in different directions from the origin: the position runs on the segment between them.
+        spline.addPoint(new AnimationSpline.ControlPoint { t = 5, v = new Vector3(0, 4, 0), q = Quaternion.identity });
+        spline.getVal(4, out v, out q);
+        Assert.Equal(2f, v.x, 3);
+        Assert.Equal(2f, v.y, 3);
     }
 }

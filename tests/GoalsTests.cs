@@ -8,10 +8,11 @@ public class GoalsTests
 {
     static MotionOptimizer Optimizer { get { return Scenes.Character.GetComponent<MotionOptimizer>(); } }
 
-    /// <summary>The Goals scene with the goal, a few frames in, so that the optimizer has initialized it and the feet touch the ground.</summary>
-    static T Goal<T>() where T : MotionGoal
+    /// <summary>The Goals scene with the goal (or the named scene that has it), a few frames in, so that the optimizer has initialized it and the feet touch the ground.</summary>
+    static T Goal<T>(string scene = "Goals") where T : MotionGoal
     {
-        Run.Scene("Goals", typeof(T).Name);
+        if (scene == "Goals") Run.Scene(scene, typeof(T).Name);
+        else Run.Scene(scene);
         Run.For(0.2f);
         Optimizer.waitForThreadsDone();
         UnityOde.setCurrentOdeContext(0);
@@ -71,9 +72,34 @@ public class GoalsTests
     public void PostureGoalsPreferTheUprightCharacterToATiltedOne()
     {
         Action<int, MotionGoal.ResultFrame> tilted = Turned(Quaternion.AngleAxis(60, Vector3.right));
-        AssertPrefers(Goal<MotionGoalUpright>(), Keep, tilted);
+        MotionGoalUpright upright = Goal<MotionGoalUpright>();
+        AssertPrefers(upright, Keep, tilted);
         AssertPrefers(Goal<MotionGoalBalance>(), Keep, tilted);
         AssertPrefers(Goal<MotionGoalBalance_Tassa2012>(), Keep, tilted);
+
+        // Upright's two segments (rig bones 0-1 and 1-8 over 0-2 and 0-5): one frame leans 20 degrees
+        // as a whole, one keeps the lower segment vertical and bends the upper one level. The leaning
+        // one is the more upright.
+        MotionGoal.ResultFrame[] frames = Frames(Keep, 2);
+        Quaternion lean = Quaternion.AngleAxis(20, Vector3.right);
+        Vector3[] segments = { Vector3.zero, Vector3.up, Vector3.down, Vector3.down, Vector3.up };
+        int[] bones = { 0, 1, 2, 5, 8 };
+        for (int b = 0; b < bones.Length; b++)
+        {
+            frames[0].positions[bones[b]] = lean * (bones[b] == 8 ? 2 * Vector3.up : segments[b]);
+            frames[1].positions[bones[b]] = bones[b] == 8 ? Vector3.up + Vector3.right : segments[b];
+        }
+        upright.updateOutputs(Optimizer.rig, frames, 2);
+        Assert.True(upright.outputVariables[1] < 0.5f, "the bent frame was taken: " + upright.outputVariables[1]);
+
+        // A pose reference with no relative bone keeps the bone's own up direction.
+        MotionGoalStayStraight straight = Goal<MotionGoalStayStraight>();
+        straight.bone = Scenes.Character.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Chest);
+        frames = Frames(tilted);
+        double ownUp = Score(straight, frames);
+        var none = new System.Collections.Generic.Dictionary<int, Vector3>();
+        straight.reference = new Pose(new System.Collections.Generic.List<Quaternion>(), new System.Collections.Generic.List<float>(), none, new System.Collections.Generic.Dictionary<int, Quaternion>(), none, new System.Collections.Generic.Dictionary<int, Quaternion>(), 0, 0);
+        Assert.Equal(ownUp, Score(straight, frames));
     }
 
     [Fact]
@@ -95,10 +121,47 @@ public class GoalsTests
         };
         AssertPrefers(Goal<MotionGoalMinMovement>(), Keep, moving);
         AssertPrefers(Goal<MotionGoalConstVel>(), Keep, moving);
-        AssertPrefers(Goal<MotionGoalMinContactJerk>(), Keep, (f, frame) =>
+        Action<int, MotionGoal.ResultFrame> jerky = (f, frame) =>
         {
             for (int i = 0; i < frame.angularVelocities.Length; i++) frame.angularVelocities[i] = Vector3.right * (f % 2 == 0 ? 5 : -5);
-        });
+        };
+        MotionGoalMinContactJerk jerk = Goal<MotionGoalMinContactJerk>();
+        AssertPrefers(jerk, Keep, jerky);
+        // Every bone of the rig, more than its output slots, is scored.
+        jerk.boneMode = BoneMode.All;
+        AssertPrefers(jerk, Keep, jerky);
+    }
+
+    [Fact]
+    public void GoalsScoreTooFewFramesWithFiniteValues()
+    {
+        // Fewer frames than Tassa2012's prediction horizon: the last one is evaluated.
+        Assert.False(double.IsNaN(Score(Goal<MotionGoalBalance_Tassa2012>(), Frames(Keep, 3))));
+
+        MotionGoalHandMovementRange range = Goal<MotionGoalHandMovementRange>();
+        MotionGoal.ResultFrame[] frames = Frames(Keep);
+        range.updateOutputs(Optimizer.rig, frames, 0);
+        Assert.False(float.IsNaN(range.outputVariables[0]));
+        MotionGoalMinFMax fmax = Scenes.Character.GetComponent<MotionGoalMinFMax>();
+        fmax.updateOutputs(Optimizer.rig, frames, 0);
+        Assert.False(double.IsNaN(fmax.fitness));
+        // Two frames have an acceleration but no jerk.
+        Assert.False(double.IsNaN(Score(Scenes.Character.GetComponent<MotionGoalSmoothness>(), Frames(Keep, 2))));
+    }
+
+    [Fact]
+    public void BalanceInPose2ZeroesFramesWithTheHipsOnTheGroundAndInIkModeScoresTheBonesAgainstThePose()
+    {
+        MotionGoalBalanceInPose2 goal = Goal<MotionGoalBalanceInPose2>("StairDismount");
+        int hips = Optimizer.rig.mecanimBoneToBoneData[HumanBodyBones.Hips].rb.BodyId;
+        AssertPrefers(goal, Keep, (f, frame) => frame.contacts = frame.contacts.Append(new MotionGoal.ResultFrame.Contact { bodyId1 = hips, bodyId2 = 0 }).ToArray());
+
+        // At rest, so that the velocity terms do not hide the pose's.
+        Action<int, MotionGoal.ResultFrame> still = (f, frame) => Array.Clear(frame.velocities);
+        goal.ikMode = true;
+        goal.Init(Optimizer.rig);
+        int hand = Optimizer.rig.getBoneDataIdxForMecanimPart(HumanBodyBones.LeftHand);
+        AssertPrefers(goal, still, (f, frame) => { still(f, frame); frame.positions[hand] += Vector3.up * 0.3f; });
     }
 
     [Fact]

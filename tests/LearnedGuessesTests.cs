@@ -65,6 +65,12 @@ public class LearnedGuessesTests
         MotionGoal.ResultFrame frame = optimizer.constructEmptyResultFrame();
         optimizer.readStateToResults(frame);
         for (int i = 0; i < frame.motorAngles.Length; i++) frame.motorAngles[i] += 30;
-        Assert.NotEqual(0, Scenes.Character.GetComponent<PoseProbability>().flannErrorSquared(frame));
+        PoseProbability probability = Scenes.Character.GetComponent<PoseProbability>();
+        float error = probability.flannErrorSquared(frame);
+        Assert.NotEqual(0, error);
+        // Initialized again, it samples its clips anew.
+        probability.initialize();
+        Assert.Equal(probability.clips.Count, probability.allPreCalculated.Count);
+        Assert.Equal(error, probability.flannErrorSquared(frame), 3);
     }
 }

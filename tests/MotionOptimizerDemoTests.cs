@@ -72,6 +72,8 @@ public class MotionOptimizerDemoTests
         Run.InTempDirectory(() =>
         {
             Run.Scene("BalanceDemoStatistics");
+            // No ball: every iteration keeps its balance, the last one of a setting too.
+            GameObject.Find("BalanceDemoStatistics").GetComponent<BalanceDemoStatistics>().framesBeforeBallThrow = 1000;
             // The settings with 5 and 10 samples finish first.
             Run.For(10);
             string folder = Assert.Single(Directory.GetDirectories(".", "statistics_*"));
@@ -81,6 +83,7 @@ public class MotionOptimizerDemoTests
             Assert.True(log.Length >= 3, string.Join("\n", log));
             Assert.Equal(new[] { "0", "5" }, new[] { log[1].Split(',')[2], log[1].Split(',').Last() });
             Assert.Equal(new[] { "1", "10" }, new[] { log[2].Split(',')[2], log[2].Split(',').Last() });
+            Assert.Equal("1.00000", log[1].Split(',')[3]);
             Assert.True(File.Exists(Path.Combine(folder, "statistics-1.csv")));
         });
     }

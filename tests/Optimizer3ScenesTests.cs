@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -53,5 +56,44 @@ public class Optimizer3ScenesTests
         Assert.True(optimizer.currentStateCost > before + 100, "cost " + before + " became " + optimizer.currentStateCost);
         Run.For(0.05f, "hold LeftShift\nkey Alpha1");
         Assert.True(optimizer.currentStateCost < before + 50, "cost " + before + " became " + optimizer.currentStateCost);
+
+        // The hand height target is held against the hands.
+        optimizer.WaitThreads();
+        UnityOde.setCurrentOdeContext(0);
+        MG_Twister_s2015 twister = Scenes.Character.GetComponent<MG_Twister_s2015>();
+        float hands = (Rig.mecanimBoneToBoneData[HumanBodyBones.LeftHand].rb.position.y + Rig.mecanimBoneToBoneData[HumanBodyBones.RightHand].rb.position.y) / 2;
+        twister.handTargetY = hands;
+        double atHands = twister.computeFrameSquaredCost(Rig, 0, out float variance);
+        twister.handTargetY = Rig.mecanimBoneToBoneData[HumanBodyBones.Neck].rb.position.y;
+        Assert.True(atHands < twister.computeFrameSquaredCost(Rig, 0, out variance), "a hand target at the hands costs " + atHands);
+    }
+
+    [Fact]
+    public void TheBalanceGoalReadsItsPoseFileInAnyLocaleAndReachingStopsItsVelocityTerm()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Run.Scene("BalanceDemo_s2015");
+            Run.For(0.05f);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        MG_BalanceInPose_s2015 balance = Scenes.Character.GetComponent<MG_BalanceInPose_s2015>();
+        float[] angles = File.ReadLines(Scenes.Data("standing_pose.txt")).Skip(2).Take(balance.targetAngles.Length).Select(l => float.Parse(l, CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(angles, balance.targetAngles);
+
+        Scenes.Character.GetComponent<MotionOptimizer3>().WaitThreads();
+        UnityOde.setCurrentOdeContext(0);
+        MG_Reach_s2015 reach = Scenes.Character.GetComponent<MG_Reach_s2015>();
+        reach.reaching = false;
+        reach.computeFrameSquaredCost(Rig, 0, out float variance);
+        Assert.True(balance.scoreVelocity);
+        reach.reaching = true;
+        reach.computeFrameSquaredCost(Rig, 0, out variance);
+        Assert.False(balance.scoreVelocity);
     }
 }

@@ -135,6 +135,23 @@ public class PhysicsTests
         Assert.True(results[0].x > 1);
     }
 
+    [Fact]
+    public void AWorkerWhoseWorkThrowsTakesTheNextWork()
+    {
+        var manager = new WorkerThreadManager(1);
+        bool ran = false;
+        string log = Run.Logged(() =>
+        {
+            manager.submit(o => { throw new System.InvalidOperationException("work failed"); }, null);
+            manager.waitAll();
+            manager.submit(o => ran = true, null);
+            manager.waitAll();
+        });
+        Assert.Contains("work failed", log);
+        Assert.True(ran);
+        Assert.Equal(0, manager.nThreadsBusy());
+    }
+
     /// <summary>A 10 kg bar hanging from a kinematic body by a motored joint, without gravity.</summary>
     static T Jointed<T>(OdeJointDefinition def, out OdeBody child) where T : OdeJoint
     {

@@ -158,6 +158,39 @@ public class RigTests
     }
 
     [Fact]
+    public void TheSplineTestStepsThroughItsKeysAlsoWithAStepThatDoesNotDivideThem()
+    {
+        Run.Scene("SplineTest");
+        SplineTest test = GameObject.Find("Spline").GetComponent<SplineTest>();
+        test.step = 7;
+        Assert.DoesNotContain("Exception", Run.Logged(() => Run.For(0.1f)));
+        RecursiveTCBSpline spline = (RecursiveTCBSpline)typeof(SplineTest).GetField("spline", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(test);
+        // The stepping ends at the last key but one.
+        Assert.Equal(test.valuesAndTimes[test.valuesAndTimes.Length - 2].x, spline.currentValue, 1);
+    }
+
+    [Fact]
+    public void PoseVelocitiesTakeTheShortWayBetweenRotationsOfEitherSign()
+    {
+        Rig rig = PlaceholderRig();
+        Pose Turned(Quaternion hips)
+        {
+            var positions = new System.Collections.Generic.Dictionary<int, Vector3>();
+            var rotations = new System.Collections.Generic.Dictionary<int, Quaternion>();
+            for (int i = 0; i < rig.bones.Count; i++)
+            {
+                positions[i] = Vector3.zero;
+                rotations[i] = i == 0 ? hips : Quaternion.identity;
+            }
+            return new Pose(new System.Collections.Generic.List<Quaternion>(), new System.Collections.Generic.List<float>(), positions, rotations, positions, rotations, 0, 0);
+        }
+        Quaternion back = Quaternion.AngleAxis(-5, Vector3.up);
+        Pose from = Turned(new Quaternion(-back.x, -back.y, -back.z, -back.w)), to = Turned(Quaternion.AngleAxis(5, Vector3.up));
+        to.getVelocitiesFromDifferenceTo(from, 1, rig);
+        Assert.Equal(10 * Mathf.Deg2Rad, to.bodyAngularVelocities[0].y, 3);
+    }
+
+    [Fact]
     public void SoftThresholdsAndSegmentsFollowTheirRules()
     {
         Assert.Equal(0, Utils.dualSoftThresholdGt(0.5, 1, 2));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -11,6 +12,9 @@ public class WalkingAnimationEditorTests
     public void SettingThePosesAndSimulatingOptimizesAWalkLoopAndPlaysIt()
     {
         Run.Scene("WalkingAnimationEditor");
+        // The first level starts from the guess built from the poses.
+        Optimizer.initialGuessRounds = 1;
+        Optimizer.poseInitialGuesses = true;
         string log = Run.Logged(() =>
         {
             Run.For(0.5f, "click Set >>\n0.1 click Passing pose\n0.2 click Set >>\n0.3 click Simulate");
@@ -18,8 +22,47 @@ public class WalkingAnimationEditorTests
             Run.Until(() => Optimizer.numDisplayedResults > 0 && Optimizer.resultFitness > 0, 200);
         });
         Assert.Contains("Simulating with 8 goals", log);
+        Assert.DoesNotContain("Exception", log);
         Assert.True(Optimizer.numDisplayedResults > 0, "no result is played");
         Assert.True(Optimizer.resultFitness > 0, "the result fitness stays " + Optimizer.resultFitness);
+        // The level's best is kept for the next levels.
+        Assert.Contains(Optimizer.prevBestSample, v => v != 0);
+    }
+
+    [Fact]
+    public void APoseGoalScoresTheBestFrameOfItsWindowWithAFiniteOutput()
+    {
+        Run.Scene("WalkingAnimationEditor");
+        Run.For(0.1f, "click Set >>");
+        RennoVex.Rig rig = Optimizer.rig;
+        MotionGoalPoseNew goal = Scenes.Character.GetComponents<MotionGoalPoseNew>().First(g => g.target != null);
+        goal.updateTargets(rig);
+        goal.isHalfLoop = false;
+        goal.mode = PoseTargetMode.End;
+        goal.targetRootPosition = Vector3.right;
+        // Frames in the target pose, at the end of the loop's travel.
+        MotionGoal.ResultFrame[] frames = new MotionGoal.ResultFrame[9];
+        for (int f = 0; f < frames.Length; f++)
+        {
+            frames[f] = new MotionGoal.ResultFrame(rig.bones.Count, rig.GetRigNumFreedoms());
+            for (int b = 0; b < rig.bones.Count; b++) frames[f].positions[b] = goal.target.jointBodyPositions[b] + Vector3.right;
+        }
+        double Fitness()
+        {
+            goal.updateOutputs(rig, frames, frames.Length);
+            return goal.fitness;
+        }
+        double window = Fitness();
+        Assert.True(window > 0);
+        goal.frameThreshold = 0;
+        Assert.Equal(window, Fitness(), 6);
+        goal.mode = PoseTargetMode.EndCopyStart;
+        Assert.Equal(window, Fitness(), 6);
+
+        foreach (MotionGoal.ResultFrame frame in frames)
+            for (int b = 0; b < rig.bones.Count; b++) frame.positions[b] += Vector3.up * 10;
+        Assert.Equal(0, Fitness());
+        Assert.False(float.IsInfinity(goal.outputVariables[0]));
     }
 
     [Fact]

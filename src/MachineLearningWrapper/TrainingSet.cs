@@ -321,9 +321,9 @@ namespace MachineLearningWrapper
                 {
                     //check if sample already has a replacement
                     var filteredSet = pairset.Where(pair => !replacements.ContainsKey(pair.Sample.index));
-                    //order matched samples by worst fitness
-                    //choose the first that has worse fitness than the candidate sample
-                    var curPair = filteredSet.OrderBy(pair => pair.Sample.fitness).FirstOrDefault(pair => pair.NewSample.fitness > pair.Sample.fitness);
+                    //order the candidates by best fitness
+                    //choose the first that has better fitness than the matched sample
+                    var curPair = filteredSet.OrderByDescending(pair => pair.NewSample.fitness).FirstOrDefault(pair => pair.NewSample.fitness > pair.Sample.fitness);
                     if (curPair != null)
                     {
                         replacements.Add(curPair.Sample.index, Tuple.Create(curPair.NewSample, curPair.NewFeature));

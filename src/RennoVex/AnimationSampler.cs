@@ -146,16 +146,13 @@ namespace RennoVex
 		}
 
 		static Vector3 rotationDifference(ref Quaternion prevRot,ref Quaternion thisRot){
-			//quaternions in different hemispheres are only reported
-			if(Quaternion.Dot(prevRot,thisRot)<0){
-				Debug.LogError("Different hemispheres not handled");
-			}
-			// Quaternions q and -q are the same rotation; opposite hemispheres are only logged
-			// here, which can yield a long-way angle near 360 degrees.
+			// Quaternions q and -q are the same rotation; opposite hemispheres give an angle over
+			// 180 degrees, which is taken the short way.
 			Quaternion dr = thisRot * Quaternion.Inverse(prevRot);//rotation from previous to this
 			float angle;
 			Vector3 axis;
 			dr.ToAngleAxis(out angle,out axis);
+			if (angle > 180) angle -= 360;
 			// ToAngleAxis gives degrees; converted to radians, e.g. 90 degrees becomes about
 			// 1.571.
 			return (float)Math.PI/180*angle*axis;

@@ -44,7 +44,7 @@ namespace RennoVex
 			} else{
 				// Example: keys at 1 and 3 with t=2.5 give w=0.75.
 				float w=(t-before.t)/(after.t-before.t);				
-				vOut=Vector3.Slerp(before.v,after.v,w);
+				vOut=Vector3.Lerp(before.v,after.v,w);
 				qOut=Quaternion.Slerp(before.q,after.q,w);
 			}
 			return true;

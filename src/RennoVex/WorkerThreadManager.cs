@@ -53,9 +53,9 @@ namespace RennoVex
                         }
                         catch (Exception e)
                         {
-                            // A throwing work item stops this thread for good, leaving the pool
-                            // one thread short.
-                            terminate = true; error = e; Debug.LogError(e);
+                            // A throwing work item is logged, and the thread stays in the pool
+                            // for the next work.
+                            error = e; Debug.LogError(e);
                         }
                     }
                     // Cleared before the done signal, so a waiter woken by it already sees this
