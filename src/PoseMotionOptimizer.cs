@@ -1952,10 +1952,7 @@ public class PoseMotionOptimizer : MonoBehaviour
                         }
                         break;
                     }
-                    // The offset advances by the searched bone's freedom count, not the current
-                    // loop bone's, so it is only correct when all earlier motored bones have the
-                    // same count.
-                    motorOffset += boneData.numFreedoms;
+                    motorOffset += tmpBoneData.numFreedoms;
                 }
 
                 boneRelativePosition += parentJointPos;

@@ -106,7 +106,9 @@ public class WalkingAnimationEditor : MonoBehaviour {
 		for (int i=0;i<poser.rig.bones.Count;i++) {
 			Rig.BoneData bd = rig.bones[i];
 			Transform t = bd.controlTransform;
-			Vector3 bodyPos = pose.jointBodyPositions[i];
+			// The pose holds physics bodies placed at the physics character, so the poser's are
+			// found through the physics rig, back at the poser.
+			Vector3 bodyPos = pose.jointBodyPositions[i] - startRootOffset;
 			Quaternion bodyRot = pose.jointBodyRotations[i];
 			// Bones without a control transform are skipped with a warning, leaving the rest of
 			// the pose applied.
@@ -116,7 +118,7 @@ public class WalkingAnimationEditor : MonoBehaviour {
 			}
 			Vector3 controlPos;
 			Quaternion controlRot;
-			bd.rb.physicsToControlledTransform (bodyPos, bodyRot, out controlPos, out controlRot);
+			physicsRig.bones[i].rb.physicsToControlledTransform (bodyPos, bodyRot, out controlPos, out controlRot);
 			t.position = controlPos;
 			t.localRotation = pose.localRotations[i];
 		}

@@ -48,6 +48,18 @@ public class LearnedGuessesTests
     }
 
     [Fact]
+    public void TheSomViewDrawsAnOddNumberOfSamples()
+    {
+        Run.InTempDirectory(() =>
+        {
+            Learn();
+            Run.Scene("ViewSavedDump", "1");
+            Scenes.Character.GetComponent<ReferenceMotionOptimizer>().nSamples = 15;
+            Assert.DoesNotContain("Exception", Run.Logged(() => Run.For(0.3f)));
+        });
+    }
+
+    [Fact]
     public void AClickOnTheFloorSteersTheLocomotionGoalAndThePoseModelScores()
     {
         Run.Scene("Locomotion", "1");

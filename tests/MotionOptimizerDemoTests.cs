@@ -47,8 +47,12 @@ public class MotionOptimizerDemoTests
     public void AltSpaceStartsThrowingBalls()
     {
         Run.Scene("BalanceDemo");
+        // A ball that knocks the character down before the next one restarts the run, which
+        // clears the balls, so every frame is looked at.
+        bool thrown = false;
+        FrameLoop.FrameEnded += () => thrown |= GameObject.FindGameObjectsWithTag("Ball").Length > 0;
         Run.For(4.2f, "0.1 hold LeftAlt\n0.1 key Space\n0.2 release LeftAlt");
-        Assert.NotEmpty(GameObject.FindGameObjectsWithTag("Ball"));
+        Assert.True(thrown);
     }
 
     [Fact]

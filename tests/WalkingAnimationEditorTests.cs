@@ -66,6 +66,44 @@ public class WalkingAnimationEditorTests
     }
 
     [Fact]
+    public void GaitMatchInItsLegsModeComparesTheVelocitiesOfTheLegsOnly()
+    {
+        Run.Scene("WalkingAnimationEditor");
+        Run.For(0.1f, "click Set >>");
+        RennoVex.Rig rig = Optimizer.rig;
+        MotionGoalGaitMatch gait = Scenes.Character.GetComponent<MotionGoalGaitMatch>();
+        float Mismatch(HumanBodyBones moving)
+        {
+            MotionGoal.ResultFrame[] frames = new MotionGoal.ResultFrame[2];
+            for (int f = 0; f < frames.Length; f++)
+            {
+                frames[f] = new MotionGoal.ResultFrame(rig.bones.Count, rig.GetRigNumFreedoms());
+                frames[f].contacts = new MotionGoal.ResultFrame.Contact[0];
+            }
+            frames[1].velocities[rig.getBoneDataIdxForMecanimPart(moving)] = Vector3.right * 2;
+            gait.updateOutputs(rig, frames, frames.Length);
+            return gait.outputVariables[3];
+        }
+        Assert.True(Mismatch(HumanBodyBones.LeftFoot) > 0);
+        Assert.Equal(0, Mismatch(HumanBodyBones.LeftHand));
+    }
+
+    [Fact]
+    public void SwitchingPoseTabsShowsEachSavedPoseInThePoser()
+    {
+        Run.Scene("WalkingAnimationEditor");
+        Run.For(0.1f);
+        Transform[] bones = GameObject.Find("Poser").GetComponent<RennoVex.Poser>().rig.bones.Select(b => b.controlTransform).ToArray();
+        Vector3[] extreme = bones.Select(b => b.position).ToArray();
+        // The passing pose is the extreme one raised.
+        Run.For(0.1f, "click Passing pose");
+        bones[0].position += Vector3.up * 0.2f;
+        Run.For(0.1f, "click Extreme pose");
+        for (int i = 0; i < bones.Length; i++)
+            Assert.True(Vector3.Distance(extreme[i], bones[i].position) < 0.01f, bones[i].name + " is at " + bones[i].position + ", not " + extreme[i]);
+    }
+
+    [Fact]
     public void PhysicsOnlyStepsThePhysicsWithoutOptimizingAndResetRestoresIt()
     {
         Run.Scene("WalkingAnimationEditor");
