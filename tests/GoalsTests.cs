@@ -22,13 +22,10 @@ public class GoalsTests
     /// <summary>Frames of the standing character, each changed by change(frame index, frame).</summary>
     static MotionGoal.ResultFrame[] Frames(Action<int, MotionGoal.ResultFrame> change, int n = 15)
     {
-        RennoVex.Rig rig = Optimizer.rig;
         MotionGoal.ResultFrame[] frames = new MotionGoal.ResultFrame[n];
         for (int f = 0; f < n; f++)
         {
-            frames[f] = new MotionGoal.ResultFrame(rig.bones.Count, rig.GetRigNumFreedoms());
-            frames[f].readGlobalState(rig);
-            for (int i = 0; i < rig.bones.Count; i++) frames[f].readFrom(rig.bones[i], i, true);
+            frames[f] = Run.Frame(Optimizer.rig);
             change(f, frames[f]);
         }
         return frames;

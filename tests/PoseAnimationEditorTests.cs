@@ -65,9 +65,7 @@ public class PoseAnimationEditorTests
             MotionGoal.ResultFrame[] frames = new MotionGoal.ResultFrame[10];
             for (int f = 0; f < frames.Length; f++)
             {
-                frames[f] = new MotionGoal.ResultFrame(rig.bones.Count, rig.GetRigNumFreedoms());
-                frames[f].readGlobalState(rig);
-                for (int b = 0; b < rig.bones.Count; b++) frames[f].readFrom(rig.bones[b], b, true);
+                frames[f] = Run.Frame(rig);
                 if (moved != null) frames[f].positions[rig.getBoneDataIdxForMecanimPart(moved.Value)] += Vector3.right * 0.1f;
             }
             return frames;

@@ -45,6 +45,15 @@ public static class Run
         return log.ToString();
     }
 
+    /// <summary>A result frame of the rig's bodies as they are in the current physics context.</summary>
+    public static MotionGoal.ResultFrame Frame(RennoVex.Rig rig)
+    {
+        MotionGoal.ResultFrame frame = new MotionGoal.ResultFrame(rig.bones.Count, rig.GetRigNumFreedoms());
+        frame.readGlobalState(rig);
+        for (int i = 0; i < rig.bones.Count; i++) frame.readFrom(rig.bones[i], i, true);
+        return frame;
+    }
+
     public static Vector3 Bone(HumanBodyBones bone)
     {
         return Scenes.Character.GetComponent<Animator>().GetBoneTransform(bone).position;
