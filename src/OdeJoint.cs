@@ -9,7 +9,7 @@ public abstract class OdeJoint : MonoBehaviour
     public static bool drawGizmos = true;
 
     // ODE 0.16 joint parameters; a motor's second and third axes add 0x100 and 0x200.
-    protected const int dParamLoStop = 0, dParamHiStop = 1, dParamVel = 2, dParamFMax = 5, dParamCFM = 8, dParamStopERP = 9, dParamGroup = 0x100;
+    public const int dParamLoStop = 0, dParamHiStop = 1, dParamVel = 2, dParamFMax = 5, dParamCFM = 8, dParamStopERP = 9, dParamGroup = 0x100;
 
     public OdeJointDefinition def = new OdeJointDefinition();
 

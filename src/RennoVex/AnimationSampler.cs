@@ -155,7 +155,7 @@ namespace RennoVex
 			if (angle > 180) angle -= 360;
 			// ToAngleAxis gives degrees; converted to radians, e.g. 90 degrees becomes about
 			// 1.571.
-			return (float)Math.PI/180*angle*axis;
+			return Mathf.Deg2Rad*angle*axis;
 
 		}
 

@@ -829,7 +829,7 @@ namespace RennoVex
 		{
 			if (b.hinge != null)
 			{
-				UnityOde.odeJointSetHingeParam(b.hinge.JointId, 2, Mathf.Deg2Rad * degreesPerSecond[0]);
+				UnityOde.odeJointSetHingeParam(b.hinge.JointId, OdeJoint.dParamVel, Mathf.Deg2Rad * degreesPerSecond[0]);
 			}
 			else
 			{

@@ -63,7 +63,7 @@ namespace RennoVex
                     workLoad = null;
                     // The shared done event is auto-reset, so several finishes close together may
                     // wake a waiter only once.
-                    _ = doneEvent.Set();
+                    doneEvent.Set();
                 }
                 terminated = true;
             }
@@ -111,7 +111,7 @@ namespace RennoVex
             // waiter.
             while (nThreadsBusy() == threads.Count)
             {//wait until one thread finishes
-                _ = this.doneEvent.WaitOne();
+                this.doneEvent.WaitOne();
             }
             //allocate thread
             for (int thi = 0; thi < threads.Count; ++thi)
@@ -140,7 +140,7 @@ namespace RennoVex
             threads[threadIdx].context = context;
             // The work and context are stored before the signal so the thread reads both on
             // waking.
-            _ = threads[threadIdx].waitEvent.Set();//signal the thread to start work
+            threads[threadIdx].waitEvent.Set();//signal the thread to start work
         }
         public bool isWorking()
         {
@@ -170,7 +170,7 @@ namespace RennoVex
             {
                 threads[thi].workLoad = null;
                 threads[thi].terminate = true;
-                _ = threads[thi].waitEvent.Set();
+                threads[thi].waitEvent.Set();
             }
         }
     };
