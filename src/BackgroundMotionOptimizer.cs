@@ -152,8 +152,7 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 	[HideInInspector]
 	public int prevBestSampleKeyframes = -1;
 	[HideInInspector]
-	public float[] prevBestSample = null // the previous saved best sample, for initial guess
-		;
+	public float[] prevBestSample = null; // the previous saved best sample, for initial guess
 
 	public bool estimateStartingVelocities = true;
 	public int[] bonesToDefault = new int[1] {2};
@@ -256,8 +255,7 @@ public class BackgroundMotionOptimizer : MonoBehaviour {
 		opt.setSize(10, maxSamples);
 		// Only goals enabled at this point are counted. Enabling a goal later does not add its
 		// outputs to the sampler sizes.
-		MotionGoal[] tmpGoals = targetCharacter.GetComponents<MotionGoal>();
-		goals = tmpGoals.Where(g=>g.enabled).ToArray();
+		goals = targetCharacter.GetComponents<MotionGoal>().Where(g=>g.enabled).ToArray();
 
 		// Reset keyframes to make sure that the number of output variables is not zero for submitted jobs.
 		initKeyframes();

@@ -928,11 +928,11 @@ public class MotionOptimizer : MonoBehaviour
     }
 
     private void addSampleToSimulateAndEvaluate(float[] sampleInputs) {
-        for (int i2 = 0; i2 < nInputs; i2++)
+        for (int i = 0; i < nInputs; i++)
         {
             // Every queued input is clamped to its bounds. Seeds from old results, the database or
             // the balance pose therefore always stay in range.
-            samples[generatedSampleIdx * dim + i2] = Math.Min(maxValues[i2], Math.Max(minValues[i2], sampleInputs[i2]));
+            samples[generatedSampleIdx * dim + i] = Math.Min(maxValues[i], Math.Max(minValues[i], sampleInputs[i]));
         }
         generatedSampleIdx++;
     }
@@ -984,17 +984,17 @@ public class MotionOptimizer : MonoBehaviour
             }
 
         }
-        var expl = GetComponent<MotionGoalBalanceInPose>();
+        var balanceGoal = GetComponent<MotionGoalBalanceInPose>();
         float[] balancingPose = null;
-        if (expl)
+        if (balanceGoal)
         {
-            balancingPose = expl.targetAngles;
+            balancingPose = balanceGoal.targetAngles;
         }else
         {
-            var expl2 = GetComponent<MotionGoalBalanceInPose2>();
-            if(expl2!=null && !expl2.onTheBack)
+            var balanceGoal2 = GetComponent<MotionGoalBalanceInPose2>();
+            if(balanceGoal2!=null && !balanceGoal2.onTheBack)
             {
-                balancingPose = expl2.targetAngles;
+                balancingPose = balanceGoal2.targetAngles;
             }
         }
         var fmaxGoal = GetComponent<MotionGoalMinFMax>();

@@ -174,7 +174,7 @@ public class MotionOptimizer3 : MonoBehaviour {
             // Full-dimension bounds come from the joint stops. Each bone adds numFreedoms
             // consecutive entries in bone order, mapped to the first, second and third stop pairs.
             // Any freedom past the third only advances the index.
-            int diskIdx = 0;
+            int angleIdx = 0;
 
             minAngles = new float[nFullPoseParams];
             maxAngles = new float[nFullPoseParams];
@@ -188,24 +188,24 @@ public class MotionOptimizer3 : MonoBehaviour {
                     {
                         case 0:
                             OdeJointDefinition def = bd.joint.def;
-                            minAngles[diskIdx] = def.lostop;
-                            maxAngles[diskIdx] = def.histop;
-                            angleRanges[diskIdx] = maxAngles[diskIdx] - minAngles[diskIdx];
+                            minAngles[angleIdx] = def.lostop;
+                            maxAngles[angleIdx] = def.histop;
+                            angleRanges[angleIdx] = maxAngles[angleIdx] - minAngles[angleIdx];
                             break;
                         case 1:
                             def = bd.joint.def;
-                            minAngles[diskIdx] = def.lostop2;
-                            maxAngles[diskIdx] = def.histop2;
-                            angleRanges[diskIdx] = maxAngles[diskIdx] - minAngles[diskIdx];
+                            minAngles[angleIdx] = def.lostop2;
+                            maxAngles[angleIdx] = def.histop2;
+                            angleRanges[angleIdx] = maxAngles[angleIdx] - minAngles[angleIdx];
                             break;
                         case 2:
                             def = bd.joint.def;
-                            minAngles[diskIdx] = def.lostop3;
-                            maxAngles[diskIdx] = def.histop3;
-                            angleRanges[diskIdx] = maxAngles[diskIdx] - minAngles[diskIdx];
+                            minAngles[angleIdx] = def.lostop3;
+                            maxAngles[angleIdx] = def.histop3;
+                            angleRanges[angleIdx] = maxAngles[angleIdx] - minAngles[angleIdx];
                             break;
                     }
-                    diskIdx++;
+                    angleIdx++;
 
                 }
             }
@@ -216,8 +216,7 @@ public class MotionOptimizer3 : MonoBehaviour {
 
         //////////////////////////////
         //INIT GOALS
-        MotionGoal2[] allGoals = GetComponents<MotionGoal2>();
-        goals = allGoals.Where(g => g.enabled).ToArray();
+        goals = GetComponents<MotionGoal2>().Where(g => g.enabled).ToArray();
 
         Debug.Log("MotionOptimizer3 found " + goals.Length + " enabled goal components");
 
@@ -1088,8 +1087,8 @@ public class MotionOptimizer3 : MonoBehaviour {
             currentStateCost = 0;
             for (int i = 0; i < goals.Length; i++)
             {
-                float temp;
-                    currentStateCost += goals[i].computeFrameSquaredCost(masterContext.rig, 0, out temp, true);
+                float varianceLevel;
+                    currentStateCost += goals[i].computeFrameSquaredCost(masterContext.rig, 0, out varianceLevel, true);
             }
 
             //HACK

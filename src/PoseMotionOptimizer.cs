@@ -170,8 +170,7 @@ public class PoseMotionOptimizer : MonoBehaviour
 
         setOptimizerInitialState();
 
-        MotionGoal[] allGoals =((MotionGoal[])GetComponents<MotionGoal>());
-        goals = allGoals.Where(g=>g.enabled).ToArray();
+        goals = GetComponents<MotionGoal>().Where(g=>g.enabled).ToArray();
 
         initKeyframes();
     }
@@ -306,8 +305,7 @@ public class PoseMotionOptimizer : MonoBehaviour
         currentSimulationContactSoftCFM = targetContactSoftCFM;
         gravity = gravityVal;
 
-        // A plane with normal (0, 0, 1) at offset 0 in ODE's coordinate frame serves as the ground
-        // plane.
+        // The plane y = 0 (normal (0, 1, 0), offset 0) serves as the ground plane.
         int plane = UnityOde.odeCreatePlane(0, 0, 1, 0, 0);
         Debug.Log("Ground plane: " + plane);
 
@@ -1773,13 +1771,13 @@ public class PoseMotionOptimizer : MonoBehaviour
             {
                 if (cameraOriginalPos != null)
                 {
-                    Vector3 playbackCameraQQ =
+                    Vector3 cameraTargetPos =
                         backAndForthTranslation + translation;
-                    playbackCameraQQ.x += 0.7f;
-                    playbackCameraQQ.y += displayedResults[displayedResultsFrameIndex].positions[0].y -
+                    cameraTargetPos.x += 0.7f;
+                    cameraTargetPos.y += displayedResults[displayedResultsFrameIndex].positions[0].y -
                                           displayedResults[0].positions[0].y;
-                    setPlaybackCameraPosition(playbackCamera, cameraOriginalPos.Value + playbackCameraQQ);
-                    setPlaybackCameraPosition(playbackFrontCamera, frontCameraOriginalPos.Value + playbackCameraQQ);
+                    setPlaybackCameraPosition(playbackCamera, cameraOriginalPos.Value + cameraTargetPos);
+                    setPlaybackCameraPosition(playbackFrontCamera, frontCameraOriginalPos.Value + cameraTargetPos);
                 }
             }
             if (bodyRootNewPos != null)
@@ -1894,7 +1892,7 @@ public class PoseMotionOptimizer : MonoBehaviour
             gravityVal = value;
             if (value)
             {
-                // Gravity is applied along -y, while the ground plane above uses normal (0, 0, 1).
+                // Gravity is applied along -y, against the ground plane's normal (0, 1, 0).
                 UnityOde.odeWorldSetGravity(0.0f, -9.81f, 0.0f);
             }
             else
@@ -1912,7 +1910,7 @@ public class PoseMotionOptimizer : MonoBehaviour
     private Vector3 getBoneRelativePosition(ref float[] targetPose, Rig.BoneData boneData) {
         Vector3 boneRelativePosition = Vector3.zero;
         Vector3 parentJointPos = Vector3.zero;
-        bool firstHack = true;
+        bool isFirstBone = true;
         Rig.BoneData tmpBoneData;
         Rig.BoneData iterBone = boneData.parent;
         int jointLocalHierarchyIdx = -1;
@@ -1964,10 +1962,10 @@ public class PoseMotionOptimizer : MonoBehaviour
                 // The joint position is pushed out by the bone thickness along its direction. For
                 // the first bone only half of that is used.
                 parentJointPos += parentJointPos.normalized * boneData.thickness;
-                if (firstHack)
+                if (isFirstBone)
                 {
                     parentJointPos *= 0.5f;
-                    firstHack = false;
+                    isFirstBone = false;
                 }
 
                 iterBone = boneData.parent;
@@ -2589,7 +2587,7 @@ public class PoseMotionOptimizer : MonoBehaviour
             for (int i = 0; i < interpolated.Count; i++)
             {
                 double valSum = 0;
-                double minTime = 0;
+                double logSum = 0;
                 double idxSum = 0;
                 // Triangular smoothing over ±recordSmoothAveraging samples, with edges clamped.
                 // For example, with a window of 30 the weight is 1 at the centre and 0 at ±30.
@@ -2600,11 +2598,11 @@ public class PoseMotionOptimizer : MonoBehaviour
                     if (sample >= interpolated.Count) sample = interpolated.Count - 1;
                     float mul = 1 - Mathf.Abs(j) / (float)recordSmoothAveraging;
                     valSum += mul * interpolated[sample];
-                    minTime += mul * fitnessLogLin[2][sample];
+                    logSum += mul * fitnessLogLin[2][sample];
                     idxSum += mul;
                 }
                 fitnessLogLin[1].Add(valSum / idxSum);
-                fitnessLogLin[3].Add(minTime / idxSum);
+                fitnessLogLin[3].Add(logSum / idxSum);
             }
             combined.Add(fpn.Key,fitnessLogLin);
         }

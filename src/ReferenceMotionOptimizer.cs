@@ -171,11 +171,11 @@ public class ReferenceMotionOptimizer : MonoBehaviour
             Debug.LogError("maxTimeS must be positive!");
         }
         
-        List<Rig.BoneData> rv = new List<Rig.BoneData>();
+        List<Rig.BoneData> motoredBones = new List<Rig.BoneData>();
         for (int i=0; i != rig.bones.Count; i++)
         {
             if (rig.bones[i].joint != null && rig.bones[i].motor != null)
-                rv.Add(rig.bones[i]);
+                motoredBones.Add(rig.bones[i]);
         }
 
         nPoseParams = rig.GetRigNumFreedoms();
@@ -194,9 +194,9 @@ public class ReferenceMotionOptimizer : MonoBehaviour
         int bidx=0;
         // Limits are collected per bone in axis order 1, 2, 3, skipping bones without a joint or
         // motor. bidx must end at nPoseParams for the copies below to line up.
-        for (int i = 0; i != rv.Count;i++ )
+        for (int i = 0; i != motoredBones.Count;i++ )
         {
-            Rig.BoneData bone = rv[i];
+            Rig.BoneData bone = motoredBones[i];
             if (bone.numFreedoms > 0)
             {
                 OdeJointDefinition def = bone.joint.def;
@@ -292,7 +292,7 @@ public class ReferenceMotionOptimizer : MonoBehaviour
         samples = new float[maxSamples * dim];
         samplesSomSpace = new float[maxSamples*2];
         tempSampleBuffer = new float[dim];
-        Debug.Log("Initialized: poseParams: "+nPoseParams+" maxfreedom: "+rv.Count*3+", valuesPerFrame: "+nValuesPerFrame+", keyFrames: "+nKeyFrames+", in: " + nInputs + ", out: " + nOutputs + ", dim: " + dim);
+        Debug.Log("Initialized: poseParams: "+nPoseParams+" maxfreedom: "+motoredBones.Count*3+", valuesPerFrame: "+nValuesPerFrame+", keyFrames: "+nKeyFrames+", in: " + nInputs + ", out: " + nOutputs + ", dim: " + dim);
         results.Clear();
         oldResults = new MotionGoal.ResultFrame[smoothnessFrames];
         for (int i = 0; i != smoothnessFrames; i++)
