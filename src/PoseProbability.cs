@@ -73,9 +73,9 @@ public class PoseProbability : MonoBehaviour {
 			AnimationUtilities.setSingleStateAnimation (animator, clip, true, false);
 			animator.Update(0.0f);
 			var startFrameInfo = animator.GetCurrentAnimationClipState (0) [0];
-			float animationStartTime = startFrameInfo.clip.length;
+			float animationLength = startFrameInfo.clip.length;
 			// Adding 0.5 before the int cast rounds to the nearest count instead of truncating.
-			int sampleCount = (int)(0.5f + animationStartTime/motionOptimizer.timeStep);
+			int sampleCount = (int)(0.5f + animationLength/motionOptimizer.timeStep);
 
 			totalFramesPreCalculated += sampleCount;
 
@@ -122,18 +122,18 @@ public class PoseProbability : MonoBehaviour {
 			for (int frame = 0; frame != pre.framesAmount; ++frame) {
 				//MotorAngle
 				for (int i=0;i!=motorAngles;++i) {
-					flatSamples.arr[j++] = (float)Mathf.Deg2Rad * pre.angles[frame][i] / jointAngleDiffSd/motorAngles;
+					flatSamples.arr[j++] = Mathf.Deg2Rad * pre.angles[frame][i] / jointAngleDiffSd/motorAngles;
 				}
 				//angular velocity
 				for (int i=0;i!=bones;++i) {
-					flatSamples.arr[j++] = (float)Mathf.Deg2Rad * pre.angularVelocities[frame][i].x / angularVelErrorSd/bones;
-					flatSamples.arr[j++] = (float)Mathf.Deg2Rad * pre.angularVelocities[frame][i].y / angularVelErrorSd/bones;
-					flatSamples.arr[j++] = (float)Mathf.Deg2Rad * pre.angularVelocities[frame][i].z / angularVelErrorSd/bones;
+					flatSamples.arr[j++] = Mathf.Deg2Rad * pre.angularVelocities[frame][i].x / angularVelErrorSd/bones;
+					flatSamples.arr[j++] = Mathf.Deg2Rad * pre.angularVelocities[frame][i].y / angularVelErrorSd/bones;
+					flatSamples.arr[j++] = Mathf.Deg2Rad * pre.angularVelocities[frame][i].z / angularVelErrorSd/bones;
 				}
 				//bone world y pos
 				for (int i=0;i!=bones;++i) {
 					// Height divisor is clamped to a small positive value so zero cannot divide.
-					flatSamples.arr[j++] = (float)pre.positions[frame][i].y / Math.Max(heightDiffSd,0.00001f)/bones;
+					flatSamples.arr[j++] = pre.positions[frame][i].y / Math.Max(heightDiffSd,0.00001f)/bones;
 				}
 				int endEffectorsCount = endEffectorIndices.Count;
 				foreach (int endeff in endEffectorIndices) {
@@ -212,17 +212,17 @@ public class PoseProbability : MonoBehaviour {
 		for (int i=0;i!=motorAngles;++i ) {
 			// Feature order and scaling must match constructFLANN exactly, or distances compare
 			// unlike values.
-			query.arr[j++] = (float)Mathf.Deg2Rad * frame.motorAngles[i]/ jointAngleDiffSd/motorAngles;
+			query.arr[j++] = Mathf.Deg2Rad * frame.motorAngles[i]/ jointAngleDiffSd/motorAngles;
 		}
 		//angular velocity
 		for (int i=0;i!=bones;++i) {
-			query.arr[j++] = (float)Mathf.Deg2Rad * frame.angularVelocities[i].x / angularVelErrorSd/bones;
-			query.arr[j++] = (float)Mathf.Deg2Rad * frame.angularVelocities[i].y / angularVelErrorSd/bones;
-			query.arr[j++] = (float)Mathf.Deg2Rad * frame.angularVelocities[i].z / angularVelErrorSd/bones;
+			query.arr[j++] = Mathf.Deg2Rad * frame.angularVelocities[i].x / angularVelErrorSd/bones;
+			query.arr[j++] = Mathf.Deg2Rad * frame.angularVelocities[i].y / angularVelErrorSd/bones;
+			query.arr[j++] = Mathf.Deg2Rad * frame.angularVelocities[i].z / angularVelErrorSd/bones;
 		}
 		//bone world y pos
 		for (int i=0;i!=bones;++i) {
-			query.arr[j++] = (float)frame.positions[i].y / Math.Max(heightDiffSd,0.00001f)/bones ;
+			query.arr[j++] = frame.positions[i].y / Math.Max(heightDiffSd,0.00001f)/bones ;
 		}
 		int endEffectorsCount = endEffectorIndices.Count;
 		foreach (int endeff in endEffectorIndices) {
@@ -262,30 +262,30 @@ public class PoseProbability : MonoBehaviour {
 	private Vector3 getCOM(MotionGoal.ResultFrame frame) {
 		//COM of the system
 		float totalMass = 0.0f;
-		Vector3 cop = Vector3.zero;
+		Vector3 com = Vector3.zero;
 		for (int b = 0; b != frame.odeBodies.Length; ++b) {
 			OdeBody odeBody = frame.odeBodies [b];
 			totalMass += odeBody.mass;
-			cop += odeBody.mass * frame.positions[b];
+			com += odeBody.mass * frame.positions[b];
 	
 		}
-		cop *= 1.0f / totalMass;
+		com *= 1.0f / totalMass;
 
-		return cop;
+		return com;
 	}
 	private Vector3 getCOMVelocity(MotionGoal.ResultFrame frame) {
 		//COM of the system
 		float totalMass = 0.0f;
-		Vector3 cop = Vector3.zero;
+		Vector3 comVelocity = Vector3.zero;
 		for (int b = 0; b != frame.odeBodies.Length; ++b) {
 			OdeBody odeBody = frame.odeBodies [b];
 			totalMass += odeBody.mass;
-			cop += odeBody.mass * frame.velocities[b];
+			comVelocity += odeBody.mass * frame.velocities[b];
 
 		}
-		cop *= 1.0f / totalMass;
+		comVelocity *= 1.0f / totalMass;
 
-		return cop;
+		return comVelocity;
 	}
 	int totalFramesPreCalculated;
 }

@@ -245,7 +245,7 @@ public class LearnedGuesses : MonoBehaviour
 				targetVel = Vector3.zero;
 			}
 		}
-		features[idx++] = (float)targetRot;
+		features[idx++] = targetRot;
 		idx = pushVector(idx, features, targetVel);	
 		lastDeltaHorAngle = targetRot;
 		lastDeltaVelocity = targetVel;
