@@ -406,8 +406,7 @@ public class MG_BalanceInPose_s2015 : MotionGoal2 {
 		FileStream fileToLoad = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 		System.IO.StreamReader fromFile= new System.IO.StreamReader(fileToLoad);
 		
-		string str = "";
-		str = fromFile.ReadLine();
+		fromFile.ReadLine();
 		// The first line is skipped and the second gives the freedom count; a mismatch is logged
 		// but loading continues.
 		int numFreedoms = int.Parse(fromFile.ReadLine());

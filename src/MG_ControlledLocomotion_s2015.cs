@@ -47,19 +47,19 @@ public class MG_ControlledLocomotion_s2015 : MotionGoal2 {
 
 	private Vector3 centerOfMassVel( Rig rig ) {
 		float totalMass = 0;
-		Vector3 com = Vector3.zero;
+		Vector3 comVel = Vector3.zero;
 		
 		for( int i=0; i<rig.bones.Count; i++ ) {
 			float mass = rig.bones[i].cachedMass;
 			OdeBody body = rig.bones[i].rb;
 
 			totalMass += mass;
-			com += mass * body.velocity;
+			comVel += mass * body.velocity;
 		}
-		com *= 1.0f / totalMass;
+		comVel *= 1.0f / totalMass;
 
 		// Return computed value
-		return com;
+		return comVel;
 	}
 
 	public override double computeFrameSquaredCost( Rig rig, float timeSeconds, out float varianceLevel, bool outputDebug=false ) {

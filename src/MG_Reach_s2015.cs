@@ -49,8 +49,8 @@ public class MG_Reach_s2015 : MotionGoal2 {
         if ( reaching ) {
             varianceLevel = 0;
 			balanceGoal.scoreVelocity = false;
-            float reactDist = (rig.mecanimBoneToBoneData[ HumanBodyBones.RightHand ].rb.position - reachTarget).magnitude;
-            float reachDiff = reactDist / reachSd;
+            float reachDist = (rig.mecanimBoneToBoneData[ HumanBodyBones.RightHand ].rb.position - reachTarget).magnitude;
+            float reachDiff = reachDist / reachSd;
             cost += errf( reachDiff );
         }
         else {

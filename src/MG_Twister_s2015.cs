@@ -72,19 +72,19 @@ public class MG_Twister_s2015 : MotionGoal2 {
 
 	private Vector3 centerOfMassVel( Rig rig ) {
 		float totalMass = 0;
-		Vector3 com = Vector3.zero;
+		Vector3 comVel = Vector3.zero;
 		
 		for( int i=0; i<rig.bones.Count; i++ ) {
 			float mass = rig.bones[i].cachedMass;
 			OdeBody body = rig.bones[i].rb;
 
 			totalMass += mass;
-			com += mass * body.velocity;
+			comVel += mass * body.velocity;
 		}
-		com *= 1.0f / totalMass;
+		comVel *= 1.0f / totalMass;
 
 		// Return computed value
-		return com;
+		return comVel;
 	}
     
 	private static float errf( float val ) {
@@ -154,10 +154,10 @@ public class MG_Twister_s2015 : MotionGoal2 {
 
 		for( int i=0; i<4; i++ ) {
 			if ( targetsActive[ i ] ) {
-				Vector3 targetTarget = targetPositions[ i ] - cachedPositions[ targetBoneIds[ i ] ];
-				targetTarget /= targetSd;
+				Vector3 targetDiff = targetPositions[ i ] - cachedPositions[ targetBoneIds[ i ] ];
+				targetDiff /= targetSd;
 
-				cost += errf( targetTarget.magnitude );
+				cost += errf( targetDiff.magnitude );
                 if ( outputDebug ) {
                     Debug.DrawLine( targetPositions[i], targetPositions[i] + Vector3.up );
                 }

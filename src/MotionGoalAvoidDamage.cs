@@ -16,11 +16,10 @@ public class MotionGoalAvoidDamage : MotionGoal
     public MotionGoalAvoidDamage (){
         contactSpeedThreshold = 2.0f;// in meters {per second; speed component in contact normal direction}
         // assumes that allowed damage parts (e.g. most limb parts) are not included in inverted pendulum list.
-        HashSet<HumanBodyBones> list = new HashSet<HumanBodyBones> ();
-        list.Add (HumanBodyBones.Head);
-        list.Add (HumanBodyBones.Neck);
-        list.Add (HumanBodyBones.Hips);
-        notAllowed = list;
+        notAllowed = new HashSet<HumanBodyBones> ();
+        notAllowed.Add (HumanBodyBones.Head);
+        notAllowed.Add (HumanBodyBones.Neck);
+        notAllowed.Add (HumanBodyBones.Hips);
     }
 
     public override void updateOutputs (RennoVex.Rig rig, ResultFrame[] frames, int nFrames)

@@ -181,9 +181,9 @@ public class MotionGoalBalance : MotionGoal
             errorDisplay = 0f;
             return;
         }
-        List<Vector3> leftFootPath = null;
+        List<Vector3> comPath = null;
         if (visualize) {
-            leftFootPath = new List<Vector3>();
+            comPath = new List<Vector3>();
         }
         errorDisplay = outputVariables [0] = 30000f;
 
@@ -197,8 +197,8 @@ public class MotionGoalBalance : MotionGoal
             ResultFrame frame = frames [f];
             com = centerOfMass (frame);
             supportPoints = GetSupportPoints (frames [f], rig, ref additionalContacts);
-            if (leftFootPath != null) {
-                leftFootPath.Add (com);
+            if (comPath != null) {
+                comPath.Add (com);
             }
             float comDistanceFromSupportPolygon = ProjectedCOMDistance2ToSupportPolygon (com, ref supportPoints);
             float punishmentValue = 1.0f;
@@ -223,7 +223,7 @@ public class MotionGoalBalance : MotionGoal
         computeDefaultGaussianFitness ();
 
         if (visualize) {
-            paths.Add (leftFootPath);
+            paths.Add (comPath);
             pathColors.Add (additionalContacts ? Color.red : visualizationColor);
         }
     }

@@ -67,9 +67,9 @@ public class MotionGoalBalance2 : MotionGoal
         float currentAngle = angle;//In order to not modify fitness when modifying meanDev
         for (int f = 0; f < nFrames; f++) {
             ResultFrame frame = frames [f];
-            var tmp = frame.positions [hipBody];
+            var hipPos = frame.positions [hipBody];
             if (hipPath != null) {
-                hipPath.Add (tmp);
+                hipPath.Add (hipPos);
             }
             tiltedUp = frame.rotations [0] * localUp;
             angle = Vector3.Angle (tiltedUp, new Vector3 (0, 1, 0));
@@ -80,7 +80,7 @@ public class MotionGoalBalance2 : MotionGoal
             meanSqVel.putSample (vel.x * vel.x + vel.z * vel.z);
             double fit = Utils.dualSoftThresholdLt (meanDev.output, goodEnoughAngleDev, badAngleDev);
             // Pelvis height is softly required to be within 0.05 of minPelvisY or above it.
-            fit *= Utils.dualSoftThresholdGt (tmp.y, minPelvisY-0.05, minPelvisY+0.05);
+            fit *= Utils.dualSoftThresholdGt (hipPos.y, minPelvisY-0.05, minPelvisY+0.05);
             // The first windowSize frames are skipped so the running mean is full before a frame
             // can score.
             if(f>=windowSize){
@@ -88,7 +88,7 @@ public class MotionGoalBalance2 : MotionGoal
                     maxFitness = fit;
                     if(errorDisplayMode == ErrorDisplayMode.CURRENT_BEST){
                         meanAngleDevDisplay = meanDev.output;
-                        pelvisYDisplay = tmp.y;
+                        pelvisYDisplay = hipPos.y;
                     }
                 }
                 maxFitness = Math.Max (maxFitness, fit);

@@ -97,8 +97,8 @@ public class MotionGoalBalanceInPose : MotionGoal
         float y0 = frames.Average (f => centerOfMass (f).y);
         float z0 = frames.Average (f => centerOfMass (f).z);
         return frames.Average (f => {
-            Vector3 cer = centerOfMass (f)-new Vector3(x0, y0, z0);
-            return Vector3.Dot(cer, cer);
+            Vector3 comDiff = centerOfMass (f)-new Vector3(x0, y0, z0);
+            return Vector3.Dot(comDiff, comDiff);
         });
     }
 
@@ -135,9 +135,9 @@ public class MotionGoalBalanceInPose : MotionGoal
             return;
         }
 
-        List<Vector3> leftFootPath = null;
+        List<Vector3> path = null;
         if (visualize) {
-            leftFootPath = new List<Vector3>();
+            path = new List<Vector3>();
         }
 
         float tiltDev = 0f;
@@ -216,11 +216,11 @@ public class MotionGoalBalanceInPose : MotionGoal
 
         // Runs shorter than minFrames get almost no weight and full weight from goodEnoughFrames
         // on; the get-up part is not scaled by it.
-        double minFrames_ = Utils.dualSoftThresholdGt (nFrames, minFrames, goodEnoughFrames);
-        fitness = minFrames_ * (upperBodyOnlyWeight * upperBodyFit + fullBodyWeight * fullBodyFit) + getUpWeight * maxGetUpFit;
+        double frameCountWeight = Utils.dualSoftThresholdGt (nFrames, minFrames, goodEnoughFrames);
+        fitness = frameCountWeight * (upperBodyOnlyWeight * upperBodyFit + fullBodyWeight * fullBodyFit) + getUpWeight * maxGetUpFit;
 
         if (visualize) {
-            paths.Add (leftFootPath);
+            paths.Add (path);
             pathColors.Add (visualizationColor);
         }
         testPushedOutputsCount ();

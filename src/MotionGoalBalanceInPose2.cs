@@ -400,7 +400,7 @@ public class MotionGoalBalanceInPose2 : MotionGoal
 	{
 		var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 		StreamReader reader = new StreamReader(stream);
-		var line = reader.ReadLine();
+		reader.ReadLine();
 		var nDofs = int.Parse(reader.ReadLine());
 		if (this.rig.GetRigNumFreedoms()!=nDofs)
 		{

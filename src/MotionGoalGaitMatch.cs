@@ -82,9 +82,9 @@ public class MotionGoalGaitMatch : MotionGoal
 		int contactChangeCount = 0;
 		// -1 means no leg contact seen yet; int.MaxValue marks airtime after a contact, so the
 		// next touchdown counts as a change even on the same bone.
-		int priorBodyId = -1;
+		int priorBoneIdx = -1;
 
-		int bodyIdForLeaveSpeed = -1;
+		int boneIdxForLeaveSpeed = -1;
 		int badContacts = 0;
 		int multiLegContacts = 0;
 		float badAngles = 0;
@@ -107,8 +107,8 @@ public class MotionGoalGaitMatch : MotionGoal
 			// A frame with no contacts counts toward airtime, and airtime after a first contact
 			// forces the next contact to register as a change.
 			if (resultFrame.contacts.Length == 0){
-				if (priorBodyId >= 0){
-					priorBodyId = int.MaxValue;
+				if (priorBoneIdx >= 0){
+					priorBoneIdx = int.MaxValue;
 				}
 				nAirTimeFrameEstimate++;
 				// If the window ends airborne, the estimate becomes -nFrames, so the airtime
@@ -123,7 +123,7 @@ public class MotionGoalGaitMatch : MotionGoal
 				multiLegContacts += resultFrame.contacts.Length - 1;
 			}
 
-			bool haveConstactNow = false;
+			bool haveContactNow = false;
 			int nLegs = 0;
 
 			foreach (ResultFrame.Contact contact in resultFrame.contacts){
@@ -151,14 +151,12 @@ public class MotionGoalGaitMatch : MotionGoal
 							}
 							else{
 								nLegs++;
-								if (i != priorBodyId){
-									if (priorBodyId >= 0){										
+								if (i != priorBoneIdx){
+									if (priorBoneIdx >= 0){										
 										contactChangeCount++;
 									}
-									// The bone index, not the physics body id, is stored, so it is
-									// compared with i and used to index velocities later.
-									bodyIdForLeaveSpeed = priorBodyId = i;
-									haveConstactNow = true;
+									boneIdxForLeaveSpeed = priorBoneIdx = i;
+									haveContactNow = true;
 
 									if (hitGroundSpeedTarget){
 										float clipSpeedErr = Mathf.Abs (resultFrame.velocities[i].y - hitGroundSpeed);
@@ -175,7 +173,7 @@ public class MotionGoalGaitMatch : MotionGoal
 									}
 								}
 								else{
-									haveConstactNow = true;
+									haveContactNow = true;
 								}
 							}							
 						}
@@ -185,12 +183,12 @@ public class MotionGoalGaitMatch : MotionGoal
 
 			singleLegFrames += nLegs;
 
-			if (!haveConstactNow && bodyIdForLeaveSpeed >= 0){
+			if (!haveContactNow && boneIdxForLeaveSpeed >= 0){
 				// Post-increment: the leave speed is sampled exactly once, on the
 				// (leaveGroundFramesAfter+1)th contact-free frame after the last leg contact.
 				if (leaveGroundFrameCount++ == leaveGroundFramesAfter){
 					if (leaveGroundSpeedTarget){
-						float velDiff = Mathf.Abs (resultFrame.velocities[bodyIdForLeaveSpeed].y - leaveGroundSpeed);
+						float velDiff = Mathf.Abs (resultFrame.velocities[boneIdxForLeaveSpeed].y - leaveGroundSpeed);
 						goodLeaveGround *= 1.0f + evaluateGoodEnough(velDiff, 0.2f, 0.2f, 0.5f, 5.0f);
 					}
 				}

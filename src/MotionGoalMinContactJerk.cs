@@ -20,7 +20,7 @@ public class MotionGoalMinContactJerk : MotionGoal {
 	
 	public override void updateTargets(Rig rig)
 	{
-		for (int i = 0; i < 6; i++){
+		for (int i = 0; i < nTargets - 1; i++){
 			targets[i] = 0.0f;
 			targetStdevs[i] = 1.0f;
 		}
@@ -53,8 +53,7 @@ public class MotionGoalMinContactJerk : MotionGoal {
 				// before the last one, which holds the group.
 				bool groupable = (bone.category == Rig.BoneData.Category.LEGS || boneMode == BoneMode.All) && accIndex < nTargets - 1;
 				if (groupable){
-					float t = diffV.magnitude;
-					outputVariables[accIndex++] += t;
+					outputVariables[accIndex++] += diffV.magnitude;
 				}else if (boneMode != BoneMode.Legs){
 					groupAcc += diffV.magnitude;
 					groupedBones ++;

@@ -456,8 +456,7 @@ public class MotionGoalPoseNew : MotionGoal
           continue;
         }
 
-        Quaternion? targetRot;
-        targetRot = null;
+        Quaternion? targetRot = null;
         for (int i = 0; i < rig.bones.Count; ++i)
         {
           if (rig.bones[i] == d)

@@ -281,7 +281,7 @@ public class MotionGoalPoseOld : MotionGoal
             return;
         }
         float minError = float.MaxValue;
-        bool debugging = false;
+        bool anyFrameKept = false;
 
         int pivotIndex = getStartFrameIndex(nFrames, isHalfLoop);
         int startIndex = pivotIndex;
@@ -327,7 +327,7 @@ public class MotionGoalPoseOld : MotionGoal
             int numPositionErrors = 0;
             float kneeError = 0;
 
-            float veocityErrors = 0;
+            float velocityErrors = 0;
 
 
             ResultFrame result = frames[frameIndex];
@@ -481,7 +481,7 @@ public class MotionGoalPoseOld : MotionGoal
                                     // absolute speeds.
                                     velocityError = (targetDeltaV - resultDeltaV).magnitude * velocityErrorImportance;
                                     velocityError = MotionGoal.evaluateGoodEnough(velocityError, 0.1f, 0.5f, 1.0f, 2f);
-                                    veocityErrors += velocityError;
+                                    velocityErrors += velocityError;
                                     numVelocityErrors++;
                                 }
 
@@ -593,11 +593,11 @@ public class MotionGoalPoseOld : MotionGoal
                                         distBack.x *= mul;
                                     }
 
-                                    float yMuliply = distFront.magnitude;
-                                    float xMultiply = distBack.magnitude;
+                                    float frontDistance = distFront.magnitude;
+                                    float backDistance = distBack.magnitude;
 
-                                    float dFront = (1.0f + MotionGoal.evaluateGoodEnough(yMuliply, 0.1f, 0.1f, 0.3f, 10f));
-                                    float dBack = (1.0f + MotionGoal.evaluateGoodEnough(xMultiply, 0.1f, 0.1f, 0.15f, 50f));
+                                    float dFront = (1.0f + MotionGoal.evaluateGoodEnough(frontDistance, 0.1f, 0.1f, 0.3f, 10f));
+                                    float dBack = (1.0f + MotionGoal.evaluateGoodEnough(backDistance, 0.1f, 0.1f, 0.15f, 50f));
                                     // Combines the two feet multiplicatively: (1+a)(1+b)-1, which
                                     // stays 0 only when both are 0.
                                     distE = dFront * dBack - 1.0f;
@@ -613,18 +613,17 @@ public class MotionGoalPoseOld : MotionGoal
                                 else
                                 {
                                     // Used when no travel is expected: the result stride is
-                                    // compared with the target stride. The names are swapped
-                                    // relative to their contents.
-                                    Vector3 originalTargetDist = resultFront.Value - pos;
-                                    Vector3 originalResultDist = targetFront.Value - target_.Value;
-                                    Vector3 distM = originalResultDist - originalTargetDist;
+                                    // compared with the target stride.
+                                    Vector3 originalResultDist = resultFront.Value - pos;
+                                    Vector3 originalTargetDist = targetFront.Value - target_.Value;
+                                    Vector3 distM = originalTargetDist - originalResultDist;
                                     // A flipped sign in x or y means the feet are reversed, so the
                                     // mismatch is scaled by 2.5 for each flipped axis.
-                                    if ((originalTargetDist.x < 0) != (originalResultDist.x < 0))
+                                    if ((originalResultDist.x < 0) != (originalTargetDist.x < 0))
                                     {
                                         distM *= 2.5f;
                                     }
-                                    if ((originalTargetDist.y < 0) != (originalResultDist.y < 0))
+                                    if ((originalResultDist.y < 0) != (originalTargetDist.y < 0))
                                     {
                                         distM *= 2.5f;
                                     }
@@ -703,14 +702,14 @@ public class MotionGoalPoseOld : MotionGoal
             }
             error -= 1;
 
-            // debugging acts as a "first frame seen" flag. The first frame is always kept, and
-            // later frames are kept only when they do not score worse.
-            if (debugging && error > minError)
+            // The first frame is always kept, and later frames are kept only when they do not score
+            // worse.
+            if (anyFrameKept && error > minError)
             {
                 continue;
             }
             minError = error;
-            debugging = true;
+            anyFrameKept = true;
 
             displayYError = yError;
             bodyYdisp = currentBodyY;
@@ -724,15 +723,15 @@ public class MotionGoalPoseOld : MotionGoal
 
             displayTargetFrameIndex = pivotIndex;
 
-            int args = 0;
+            int outputIdx = 0;
             // The output is the target minus the shaped error, not the raw height, so it matches
             // target 0 exactly when the error is zero.
-            setGlobalOutput(args++, getGlobalTarget(0) - yError);
-            setGlobalOutput(args++, groupedAngleErrors);
-            setGlobalOutput(args++, headAngleErrors);
+            setGlobalOutput(outputIdx++, getGlobalTarget(0) - yError);
+            setGlobalOutput(outputIdx++, groupedAngleErrors);
+            setGlobalOutput(outputIdx++, headAngleErrors);
             if (minimizeFrameThreshold)
             {
-                setGlobalOutput(args++, frameIndex - pivotIndex);
+                setGlobalOutput(outputIdx++, frameIndex - pivotIndex);
                 displayFrameTreshold = frameIndex - pivotIndex;
             }
 
@@ -750,7 +749,7 @@ public class MotionGoalPoseOld : MotionGoal
                 }
                 float velocityError = targetXVelocity - xVelocity;
 
-                setGlobalOutput(args++, velocityError);
+                setGlobalOutput(outputIdx++, velocityError);
                 this.targetXVelocityError = (velocityError * velocityError) / ((targetXVelocityStdevMul * stdev) * (targetXVelocityStdevMul * stdev));
             }
 
@@ -807,7 +806,7 @@ public class MotionGoalPoseOld : MotionGoal
                 displayKneeError = kneeError;
                 if (numVelocityErrors > 0)
                 {
-                    displayVelocityError = veocityErrors / numVelocityErrors;
+                    displayVelocityError = velocityErrors / numVelocityErrors;
                 }
                 else
                 {

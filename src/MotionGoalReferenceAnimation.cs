@@ -94,7 +94,7 @@ public class MotionGoalReferenceAnimation : MotionGoal
     {
       return;
     }
-    int timeBased = motionOptimizer.smoothnessFrames;
+    int smoothnessFrames = motionOptimizer.smoothnessFrames;
 
     int referenceFrame;
     if (csfa.singleTrajectory)
@@ -104,7 +104,7 @@ public class MotionGoalReferenceAnimation : MotionGoal
       // above.
       referenceFrame = (int)(motionOptimizer.savedBestSampleTimeElapsed / motionOptimizer.timeStep);
     } else {
-      referenceFrame = Math.Max(0, csfa.clipOffsetFrames - timeBased);
+      referenceFrame = Math.Max(0, csfa.clipOffsetFrames - smoothnessFrames);
     }
 
 
@@ -179,10 +179,10 @@ public class MotionGoalReferenceAnimation : MotionGoal
 
   private float endEffectorContactDiffSquared(MotionGoal.ResultFrame frame, int frameIndex)
   {
-    var endEffectorIndices = new ArrayList { 5, 8};
+    var footIndices = new ArrayList { 5, 8};
     float diff = 0;
 
-    foreach (int index in endEffectorIndices)
+    foreach (int index in footIndices)
     {
       bool referenceDown = referenceFootDown(frameIndex, index);
       bool actualDown = actualFootDown(frame, index);
@@ -214,19 +214,19 @@ public class MotionGoalReferenceAnimation : MotionGoal
 
   public override void updateOutputs(RennoVex.Rig rig, MotionGoal.ResultFrame[] frames, int nFrames)
   {
-    int timeBased = motionOptimizer.smoothnessFrames;
+    int smoothnessFrames = motionOptimizer.smoothnessFrames;
 
     // The first smoothnessFrames frames are not scored, and the last one is not compared. With no
     // frames between them, the fitness is 0.
-    if (nFrames <= timeBased + 1)
-    { // sometimes motion optimizer can generate nFrames < values than timeBased?
+    if (nFrames <= smoothnessFrames + 1)
+    { // sometimes motion optimizer can generate nFrames < values than smoothnessFrames?
       fitness = 0;
       return;
     }
 
-    // Frames from timeBased up to nFrames - 2 are compared with the clip frames from
+    // Frames from smoothnessFrames up to nFrames - 2 are compared with the clip frames from
     // clipOffsetFrames onward.
-    int horizonLength = nFrames - 1 - timeBased;
+    int horizonLength = nFrames - 1 - smoothnessFrames;
 
     // Only frames from this index on are searched for the best match. For example, 0.5 s at a step
     // of 0.02 gives 25, limited to the horizon length.
@@ -237,7 +237,7 @@ public class MotionGoalReferenceAnimation : MotionGoal
     for (int i = 0; i != horizonLength; i++)
     {
       int referenceFrame = csfa.clampIndex(i + csfa.clipOffsetFrames);
-      MotionGoal.ResultFrame resultFrame = frames[timeBased + i];
+      MotionGoal.ResultFrame resultFrame = frames[smoothnessFrames + i];
 
       horizonFitness += jointAngleDiffSquared(resultFrame, referenceFrame) / (averagePoseErrorSd * averagePoseErrorSd);
       horizonFitness += jointVelocityDiffSquared(resultFrame, referenceFrame) / (averageVelErrorSd * averageVelErrorSd);
@@ -259,7 +259,7 @@ public class MotionGoalReferenceAnimation : MotionGoal
     for (int i = minFrameForHorizon; i != horizonLength; i++)
     {
       int referenceFrame = csfa.clampIndex(i + csfa.clipOffsetFrames);
-      MotionGoal.ResultFrame resultFrame = frames[timeBased + i];
+      MotionGoal.ResultFrame resultFrame = frames[smoothnessFrames + i];
 
       float err = totalFrameError(resultFrame, referenceFrame);
       if (err < minError)
@@ -315,10 +315,10 @@ public class MotionGoalReferenceAnimation : MotionGoal
 
   private float rootVelocityDiffSquared(ResultFrame frame, int frameIndex)
   {
-    Vector3 vel = csfa.preCalculated.angularVelocities[frameIndex][rootIndex];
-    Vector3 referenceVel = frame.angularVelocities[rootIndex];
+    Vector3 referenceVel = csfa.preCalculated.angularVelocities[frameIndex][rootIndex];
+    Vector3 vel = frame.angularVelocities[rootIndex];
 
-    Vector3 ang = vel - referenceVel;
+    Vector3 ang = referenceVel - vel;
 
     // Angular velocities are treated as degrees and changed to radians so they match the other
     // angle errors.
@@ -349,10 +349,10 @@ public class MotionGoalReferenceAnimation : MotionGoal
 
     for (int i = 0; i != frame.velocities.Length; i++)
     {
-      Vector3 vel = csfa.preCalculated.angularVelocities[frameIndex][i];
-      Vector3 referenceVel = frame.angularVelocities[i];
+      Vector3 referenceVel = csfa.preCalculated.angularVelocities[frameIndex][i];
+      Vector3 vel = frame.angularVelocities[i];
 
-      Vector3 ang = vel - referenceVel;
+      Vector3 ang = referenceVel - vel;
 
       float angle = Mathf.Deg2Rad * ang.magnitude;
       totalDiff += angle * angle;

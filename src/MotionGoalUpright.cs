@@ -39,18 +39,17 @@ public class MotionGoalUpright : MotionGoal
 	public override void updateOutputs(RennoVex.Rig rig, MotionGoal.ResultFrame[] frames, int nFrames)
 	{
 		if (frames.Length==0) return;
-		// Despite its name this holds the smallest deviation seen, so the outputs come from the
-		// most upright frame.
-		float maxDev = float.MaxValue;
+		// The outputs come from the most upright frame.
+		float minDev = float.MaxValue;
 		for (int i=0; i<nFrames; i++)
 		{
 			float cosa,cosb;
 			torsoDir(frames[i],out cosa,out cosb);
 			// Each segment adds its own deviation, e.g. cosa 1 and cosb 0 gives 1.
 			float dev = (1-cosa*cosa)+(1-cosb*cosb);
-			if (dev < maxDev)
+			if (dev < minDev)
 			{
-				maxDev = dev;
+				minDev = dev;
 				outputVariables[0] = 1-cosa*cosa;
 				outputVariables[1] = 1-cosb*cosb;
 			}
