@@ -98,8 +98,7 @@ public class ControlSplineFromAnimation : MonoBehaviour
             validateLimits();
         }
 
-        // Converts radians to degrees for display.
-        maxAngularVelInDegDisplay = 57.29578f * sampler.maxAngularVelocity(preCalculated);
+        maxAngularVelInDegDisplay = Mathf.Rad2Deg * sampler.maxAngularVelocity(preCalculated);
 		
 		// The animator is turned off so it no longer overwrites the simulated pose.
 		animator.enabled = false;

@@ -951,8 +951,7 @@ public class MotionGoalPoseOld : MotionGoal
             }
             else
             {
-                // Converts radians to degrees.
-                float angle = 57.29578f * Pose.quatToAngle(rotation.Value, bone);
+                float angle = Mathf.Rad2Deg * Pose.quatToAngle(rotation.Value, bone);
                 initialGuesses[guessIndex] = angle;
                 guessIndex += bone.numFreedoms;
             }

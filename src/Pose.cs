@@ -199,7 +199,7 @@ public class Pose {
 			Vector3 np = angVel.normalized;
 			// Radians to degrees, since AngleAxis takes degrees: 2 rad/s over 0.1 s gives about
 			// 11.46 degrees.
-			angm *= 57.29578f;
+			angm *= Mathf.Rad2Deg;
 			Quaternion angRot = Quaternion.AngleAxis (time * angm, np);
 			Quaternion bodyRot = angRot * jointBodyRotations [i];
 
@@ -315,7 +315,7 @@ public class Pose {
 	public void setJointAngle(Rig rig, int i, float angle) {
 		Rig.BoneData bone = rig.bones [i];
 		Vector3 eulers = localRotations [i].eulerAngles;
-		float degs = 57.29578f * angle;
+		float degs = Mathf.Rad2Deg * angle;
 		if (bone.hingeAxis == 0) {
 			eulers.x = degs + bone.defaultEulers.x;
 		} else if (bone.hingeAxis == 1) {
@@ -327,7 +327,7 @@ public class Pose {
 	}
 
 	public static Quaternion angleToQuat(float angle,Rig.BoneData data) {
-		return data.defaultRotation * Quaternion.AngleAxis (57.29578f * angle,hingeAxes [data.hingeAxis]);
+		return data.defaultRotation * Quaternion.AngleAxis (Mathf.Rad2Deg * angle,hingeAxes [data.hingeAxis]);
 	}
 
 	/// <summary>
