@@ -173,8 +173,8 @@ public class BalanceDemo : MonoBehaviour
         while (simulating)
         {
             
-            float time3 = UnityEngine.Random.Range(1.5f, 4.0f);
-            yield return new WaitForSeconds(time3);
+            float waitSeconds = UnityEngine.Random.Range(1.5f, 4.0f);
+            yield return new WaitForSeconds(waitSeconds);
 
             while (optimizer.paused)
                 yield return null;
@@ -287,9 +287,9 @@ public class BalanceDemo : MonoBehaviour
 
         for (int i = 0; i < contacts; i++)
         {
-            int body1; int body2; Vector3 pos; Vector3 normal; Vector3 force;
+            int body1; int body2; Vector3 pos; Vector3 normal; Vector3 vel;
 
-            UnityOde.odeGetContactInfo(i, out body1, out body2, out pos, out normal, out force);
+            UnityOde.odeGetContactInfo(i, out body1, out body2, out pos, out normal, out vel);
             // Body id 0 is treated as the ground in contact data.
             int groundId = 0;
             bool hasGround = body1 == groundId || body2 == groundId;
@@ -309,9 +309,9 @@ public class BalanceDemo : MonoBehaviour
 
         for (int i = 0; i < contacts; i++)
         {
-            int body1; int body2; Vector3 pos; Vector3 normal; Vector3 force;
+            int body1; int body2; Vector3 pos; Vector3 normal; Vector3 vel;
 
-            UnityOde.odeGetContactInfo(i, out body1, out body2, out pos, out normal, out force);
+            UnityOde.odeGetContactInfo(i, out body1, out body2, out pos, out normal, out vel);
             if (body1 == body.BodyId || body2 == body.BodyId)
             {
 

@@ -52,7 +52,7 @@ public class BalanceDemoStatistics : MonoBehaviour
         optimizer = targetCharacter.transform.root.GetComponent<MotionOptimizer>();
         // Every statistics step runs inside the optimizer's between-frames callback, so it stays
         // in step with optimizer frames rather than Unity frames.
-        optimizer.betweenFrames = onBetweenOptimizerFrames2;
+        optimizer.betweenFrames = onBetweenOptimizerFrames;
 
         this.previousTime = Time.realtimeSinceStartup;
 
@@ -461,7 +461,7 @@ public class BalanceDemoStatistics : MonoBehaviour
         System.IO.File.WriteAllText(logDirectory + "statistics_log.csv", string.Join(",", tokens) + "\n");
     }
 
-    void onBetweenOptimizerFrames2()
+    void onBetweenOptimizerFrames()
     {
         if (optimizer.paused)
         {
@@ -481,11 +481,8 @@ public class BalanceDemoStatistics : MonoBehaviour
         {
             if (optimizer.resultFitnessDisplay >= initialFitnessThreshold)
             {
-                // The saved slot is written literally as 5, and the restore reads
-                // balancePoseSaveSlot, which is also 5. The two must stay equal, or restarts will
-                // read a different state.
                 UnityOde.setCurrentOdeContext(0);
-                UnityOde.saveOdeState(5);
+                UnityOde.saveOdeState(balancePoseSaveSlot);
                 optimizer.saveControlParams();
                 currentSimulation = 0;
                 Debug.Log("Found good enough balance pose, starting simulation..");
@@ -696,12 +693,12 @@ public class BalanceDemoStatistics : MonoBehaviour
 
     private void CreateSphereFromCamera(Vector3 target)
     {
-        Vector3 dirUpPla = Camera.main.transform.position - target;
-        dirUpPla.y = 0.0f;
-        dirUpPla.Normalize();
+        Vector3 dirToCamera = Camera.main.transform.position - target;
+        dirToCamera.y = 0.0f;
+        dirToCamera.Normalize();
 
-        Vector3 position = targetCharacter.transform.position + dirUpPla * 3 + Vector3.up * 2f;
-        Vector3 velocity = -5f * dirUpPla;
+        Vector3 position = targetCharacter.transform.position + dirToCamera * 3 + Vector3.up * 2f;
+        Vector3 velocity = -5f * dirToCamera;
         float radius = 0.3f;
 
         CreateSphere(position, velocity, radius);
@@ -754,8 +751,8 @@ public class BalanceDemoStatistics : MonoBehaviour
             int b2;
             Vector3 pos = Vector3.zero;
             Vector3 normal = Vector3.zero;
-            Vector3 depth = Vector3.zero;
-            UnityOde.odeGetContactInfo(i, out b1, out b2, out pos, out normal, out depth);
+            Vector3 vel = Vector3.zero;
+            UnityOde.odeGetContactInfo(i, out b1, out b2, out pos, out normal, out vel);
 
             // Body id 0 stands for the ground here. A target id of 0 is ignored, so it cannot
             // match itself.
@@ -782,8 +779,8 @@ public class BalanceDemoStatistics : MonoBehaviour
             int b2;
             Vector3 pos = Vector3.zero;
             Vector3 normal = Vector3.zero;
-            Vector3 depth = Vector3.zero;
-            UnityOde.odeGetContactInfo(i, out b1, out b2, out pos, out normal, out depth);
+            Vector3 vel = Vector3.zero;
+            UnityOde.odeGetContactInfo(i, out b1, out b2, out pos, out normal, out vel);
 
             if (b1 == body.BodyId || b2 == body.BodyId)
             {

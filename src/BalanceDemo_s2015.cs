@@ -152,10 +152,10 @@ public class BalanceDemo_s2015 : MonoBehaviour
                 // Aiming is driven by the mouse offset since the press, scaled by rotationScale
                 // degrees per pixel, e.g. 3 pixels right at scale 10 yaws the arrow by -30
                 // degrees.
-                Vector3 tempMousePos = Input.mousePosition - dragStartMousePos;
+                Vector3 mouseOffset = Input.mousePosition - dragStartMousePos;
                 
-                tempMousePos *= rotationScale;
-                arrow.transform.rotation = dragStartRotation * Quaternion.Euler(-tempMousePos.y, -tempMousePos.x, 0);
+                mouseOffset *= rotationScale;
+                arrow.transform.rotation = dragStartRotation * Quaternion.Euler(-mouseOffset.y, -mouseOffset.x, 0);
 				arrow.transform.position = impactTarget.transform.TransformPoint(dragStartLocal);
 			}
 		}
@@ -260,12 +260,12 @@ public class BalanceDemo_s2015 : MonoBehaviour
 				spherePlane = new Plane(mouseNormal, optimizer.rig.bones[0].rb.position);
 			}
 			
-			float ret = 0;
+			float rayDistance = 0;
 			
-			if (spherePlane.Raycast(ray, out ret))
+			if (spherePlane.Raycast(ray, out rayDistance))
 			{
 				avoidSphere.SetActive(true);
-				avoidSphere.transform.position = ray.origin + ret * ray.direction;
+				avoidSphere.transform.position = ray.origin + rayDistance * ray.direction;
 				reachGoal.reaching = true;
 				reachGoal.reachTarget = avoidSphere.transform.position;
                 // The left arm's scale is raised only while a reach target exists and reset to 1

@@ -23,8 +23,8 @@ public class CharacterOpacityControl : MonoBehaviour {
 	
     public bool visible {
         set {
-            foreach(Renderer ferer in this.renderers) {
-                ferer.enabled = value;
+            foreach(Renderer rend in this.renderers) {
+                rend.enabled = value;
             }
         }
     }
@@ -46,10 +46,10 @@ public class CharacterOpacityControl : MonoBehaviour {
                 }
                 transparentMaterials = new List<Material>();
                 oldMaterials = new List<Material>();
-                foreach(Renderer ferer in this.renderers) {
+                foreach(Renderer rend in this.renderers) {
                     // Looks for a transparent variant by name prefix and falls back to
                     // Transparent/Diffuse when it is not found.
-                    string transparentShaderName = "Transparent/" + ferer.material.shader.name;
+                    string transparentShaderName = "Transparent/" + rend.material.shader.name;
                     Shader transparentShader = Shader.Find(transparentShaderName);
                     if(transparentShader == null) {
                         Debug.Log("Shader "+transparentShaderName+" not found, defaulting to "+defaultShaderName);
@@ -58,7 +58,7 @@ public class CharacterOpacityControl : MonoBehaviour {
                     Material mat = new Material(transparentShader);
                     // The material property gives a per-renderer instance, so other objects
                     // sharing the original are not affected.
-                    Material old = ferer.material;
+                    Material old = rend.material;
                     mat.mainTexture = old.mainTexture;
                     mat.mainTextureScale = old.mainTextureScale;
                     mat.mainTextureOffset = old.mainTextureOffset;
@@ -68,7 +68,7 @@ public class CharacterOpacityControl : MonoBehaviour {
                     mat.SetTexture("_BumpMap",old.GetTexture("_BumpMap"));
                     mat.SetTextureOffset("_BumpMap",old.GetTextureOffset("_BumpMap"));
                     mat.SetTextureScale("_BumpMap",old.GetTextureScale("_BumpMap"));
-                    ferer.material = mat;
+                    rend.material = mat;
                     transparentMaterials.Add(mat);
                     // oldMaterials, transparentMaterials and renderers stay index-aligned, which
                     // the restore loops rely on.
@@ -104,9 +104,9 @@ public class CharacterOpacityControl : MonoBehaviour {
     }
 
     private void recursiveAddRenderers(Transform current) {
-        Renderer mesh = current.GetComponent<Renderer>();
-        if(mesh!=null) {
-            this.renderers.Add(mesh);
+        Renderer rend = current.GetComponent<Renderer>();
+        if(rend!=null) {
+            this.renderers.Add(rend);
         }
         int nChildren = current.childCount;
         for(int i=0;i<nChildren;i++) {

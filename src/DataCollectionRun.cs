@@ -83,13 +83,13 @@ public class DataCollectionRun : MonoBehaviour {
 
 
     private bool loadNextSimulationRound(PoseMotionOptimizer optimizer, PoseAnimationEditor editor) {
-        bool continuee = true;
+        bool continues = true;
         currentSimulationRelativeRound++;
         // Wraps to the first file and marks the context with a 1.
         if(currentSimulationRelativeRound >= simulationRoundFilenames.Length) {
             currentSimulationRelativeRound = 0;
             optimizer.simulationContext += "1";
-            continuee = false;
+            continues = false;
         }
 
         optimizer.simulationContext += "0";
@@ -99,9 +99,9 @@ public class DataCollectionRun : MonoBehaviour {
 
         // Overwrites the context, so the markers appended above are lost.
         optimizer.simulationContext = simulationRoundFilename+optimizer.recordSeparator+optimizer.runsLeft+optimizer.recordSeparator;
-        optimizer.simulationContext += continuee?"1":"0";
+        optimizer.simulationContext += continues?"1":"0";
 
-        return continuee;
+        return continues;
     }
 
 }

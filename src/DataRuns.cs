@@ -17,9 +17,9 @@ public class DataRuns : MonoBehaviour {
 
 	// Use this for initialization
 	void Start () {
-        var sortedArray = GetComponents(typeof(DataCollectionRun));
+        var runs = GetComponents(typeof(DataCollectionRun));
         // Only enabled runs are used, in component order.
-        dataCollectionRuns = sortedArray.Cast<DataCollectionRun>().Where(g=>g.enabled).ToArray();
+        dataCollectionRuns = runs.Cast<DataCollectionRun>().Where(g=>g.enabled).ToArray();
 	}
 
     /**

@@ -102,7 +102,7 @@ public class SOMVisualizer : MonoBehaviour {
 	//tells where the mouse is on the SOM view
 	public bool pickedRowCol(ref float row, ref float col){
 
-		col = ((float)Input.mousePosition.x - somViewX)/somViewScale;
+		col = (Input.mousePosition.x - somViewX)/somViewScale;
 		// Screen y grows upward but GUI y grows downward, so it is flipped before subtracting the
 		// view offset; integer division snaps the row to a whole cell.
 		row = ((int)(Screen.height - Input.mousePosition.y) - somViewY)/somViewScale;

@@ -16,7 +16,6 @@ public class SceneBox : MonoBehaviour
     /// </summary>
     void Update()
     {
-        Vector3 pos = transform.position;
         Vector3 scale = transform.lossyScale;
         if (initialized)
         { 

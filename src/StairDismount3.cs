@@ -125,7 +125,7 @@ public class StairDismount3 : MonoBehaviour {
 		nImpactFrames=4;
 		optimizer.setTemporaryFmaxLimit(10,0.4f);
 	}
-	void triggerExposion() {
+	void triggerExplosion() {
 		Ray r=Camera.main.ScreenPointToRay(Input.mousePosition);
 		// The explosion point is where the mouse ray meets the ground plane y=0; a ray missing the
 		// plane does nothing.
@@ -142,7 +142,7 @@ public class StairDismount3 : MonoBehaviour {
 	}
 	void Update () {
 		if (Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2)) {
-			triggerExposion();
+			triggerExplosion();
 			labelBody=null;
 		}
 		if (Input.GetMouseButtonUp(0)) {

@@ -18,7 +18,7 @@ public class ViewSavedDump : MonoBehaviour {
     int lastClipOffsetFrames = -10;
     int lastViewMLGuessIndex = -10;
 
-    int first = 10;
+    int framesToSkip = 10;
 
     public string saveToFilePrefix = string.Empty;
 
@@ -33,8 +33,8 @@ public class ViewSavedDump : MonoBehaviour {
     void FixedUpdate ()
     {
         // Skips the first ten physics steps before loading anything.
-        if (first > 0) {
-            first--;
+        if (framesToSkip > 0) {
+            framesToSkip--;
             return;
         }
 
