@@ -121,10 +121,10 @@ public class AnimationUtilities
         // The last result frame inside the requested window, index startFrame+nResultFrames-1.
         MotionGoal.ResultFrame lastFrame = resultFrames[startFrame+nResultFrames-1];
         float[] smoothToMotorAngles = null;
-        float[] smothedMotorAngles = null;
+        float[] smoothedMotorAngles = null;
         if(smoothOnlyLastFrameError && nSmoothFrames > 0) {
             smoothToMotorAngles = new float[lastFrame.motorAngles.Length];
-            smothedMotorAngles = new float[lastFrame.motorAngles.Length];
+            smoothedMotorAngles = new float[lastFrame.motorAngles.Length];
             physicsRig.poseToMotorAngles(smoothToRig,ref smoothToMotorAngles);
             for(int m=0;m<smoothToMotorAngles.Length;m++) {
                 // After this loop, smoothToMotorAngles holds the per-motor offset from the last
@@ -145,8 +145,8 @@ public class AnimationUtilities
                 smoothFactor = 1-(nResultFrames-targetFrameIndex-1)/((float)nSmoothFrames);
             }
             if(smoothOnlyLastFrameError && smoothFactor > 0) {
-                for(int m=0;m<smothedMotorAngles.Length;m++) {
-                    smothedMotorAngles[m] = frame.motorAngles[m]+smoothFactor*smoothToMotorAngles[m];
+                for(int m=0;m<smoothedMotorAngles.Length;m++) {
+                    smoothedMotorAngles[m] = frame.motorAngles[m]+smoothFactor*smoothToMotorAngles[m];
                 }
 
                     RennoVex.Rig.BoneData bone = physicsRig.bones[0];
@@ -171,7 +171,7 @@ public class AnimationUtilities
                     Debug.Log("Target: "+(100*smoothPosition)+" now: "+(100*ode.transform.position) );
 
 
-                    physicsRig.motorAnglesToPose(smothedMotorAngles, true);
+                    physicsRig.motorAnglesToPose(smoothedMotorAngles, true);
                 
             }   else {
                 for(int i=0;i<nBones;i++) {

@@ -23,7 +23,7 @@ public class ControlSplineFromAnimation : MonoBehaviour
    /// <summary>
    /// FixedUpdate skips its first 5 calls before sampling the animation.
    /// </summary>
-   private int first = 5;
+   private int framesToSkip = 5;
    public float fitnessThreshold = 0.3f;
    public float continueThreshold = 0.01f;
 
@@ -129,9 +129,9 @@ public class ControlSplineFromAnimation : MonoBehaviour
 	
 	void FixedUpdate()
 	{
-		if (first>0)
+		if (framesToSkip>0)
 		{
-			first--;
+			framesToSkip--;
 			return;
 		}
 		if (!posesFound)

@@ -160,19 +160,18 @@ public class DimensionReductionEditor : MonoBehaviour
 		weights = new PinnedArray<float>(nReduced);
 		minValues = new PinnedArray<float>(nReduced);
 		maxValues = new PinnedArray<float>(nReduced);        
-        int nData_;
-        nData_ = nData;
+        int nSamples = nData;
         // The sample count for the reduction is built from three parts: the poses, a mirrored copy
         // of each pose when mirroring is on, and a +/- pair per freedom when uniformDeviation > 0.
         // Example: nData = 3, nFull = 10, both on gives 3*2 + 10*2 = 26 rows.
-        if (mirroring) nData_ *= 2;
-        if (uniformDeviation > 0) nData_ += nFull * 2;
+        if (mirroring) nSamples *= 2;
+        if (uniformDeviation > 0) nSamples += nFull * 2;
         // reducedData and the bounds arrays are sized before the nData < 2 early return, so the
         // GUI can index them even when no reduction was computed; dimredOk stays false in that
         // case.
-        reducedData = new PinnedArray<float>(nReduced * nData_);
+        reducedData = new PinnedArray<float>(nReduced * nSamples);
         if (nData < 2) return;
-		float[] motorAnglesArr=new float[nFull*nData_];
+		float[] motorAnglesArr=new float[nFull*nSamples];
         Debug.Log("Updating dimension reduction (nPoses = " + nData + ", nFull = " + nFull);
 		for (int i = 0; i < nData;++i)
 		{
@@ -197,7 +196,7 @@ public class DimensionReductionEditor : MonoBehaviour
             // Each step of 2 fills a +/- pair for one freedom, so dim = (i - offSet) / 2 runs from
             // 0 to nFull-1 across the 2*nFull extra rows. Example: offSet = 6 gives i = 6 and 7
             // for dim 0, and i = 8 and 9 for dim 1.
-            for (int i = offSet; i < nData_; i += 2)
+            for (int i = offSet; i < nSamples; i += 2)
             {
                 // The deviation samples all start from motorAngles[0], so this block needs at
                 // least one stored pose; the nData < 2 return above guarantees that.
@@ -212,9 +211,9 @@ public class DimensionReductionEditor : MonoBehaviour
         for (int i = 0; i < motorAnglesArr.Length; ++i) dimredstr = dimredstr + motorAnglesArr[i] + ", ";
         Debug.Log(dimredstr);
 		PinnedArray<float> motorAnglesPinned=new PinnedArray<float>(motorAnglesArr);
-        // The row count passed here must equal nData_, so the layout built above and the array
+        // The row count passed here must equal nSamples, so the layout built above and the array
         // size must stay in step.
-        dimred.update(nFull, nReduced, nData_, motorAnglesPinned);                                        
+        dimred.update(nFull, nReduced, nSamples, motorAnglesPinned);                                        
         dimred.getReducedDimensionBounds(minValues, maxValues);
         Debug.Log("Updated dimension reduction with " + nData + " poses and dimensions nFull=" + nFull + " nReduced=" + nReduced);
         string str="Bounds: ";
@@ -413,7 +412,7 @@ public class DimensionReductionEditor : MonoBehaviour
 	{
 		FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 		StreamReader reader = new StreamReader(stream);
-        string firstLine = reader.ReadLine();
+        reader.ReadLine();
 		int nFull = int.Parse(reader.ReadLine());
         if (nFull != physicsRig.GetRigNumFreedoms()) Debug.LogError("Incompatible rig!");
         float[] angles = new float[physicsRig.GetRigNumFreedoms()];
@@ -438,16 +437,16 @@ public class DimensionReductionEditor : MonoBehaviour
 		motorAngles = new List<float[]>();
         storedPoses = new List<MyPose>();
         posePartPositions = new List<Dictionary<int, Vector3>>();
-		int lineCount = int.Parse(reader.ReadLine());
+		int nPoses = int.Parse(reader.ReadLine());
 		nReduced=int.Parse(reader.ReadLine());
 		// A non-negative argument overrides the nReduced stored in the file; the default -1 keeps
 		// the file value.
 		if (_nReduced>=0) nReduced=_nReduced;
-		if (lineCount > 0)
+		if (nPoses > 0)
 		{
 			int poseLen = int.Parse(reader.ReadLine());
 			// --- Poses
-			for (int i = 0; i < lineCount; ++i)
+			for (int i = 0; i < nPoses; ++i)
 			{
 				poses.Add(new List<Quaternion>());
 				for (int j = 0; j < poseLen; ++j)
@@ -466,7 +465,7 @@ public class DimensionReductionEditor : MonoBehaviour
 			{
 				Debug.LogError("Rig not compatible!");
 			}
-			for (int i = 0; i < lineCount; ++i)
+			for (int i = 0; i < nPoses; ++i)
 			{
 				motorAngles.Add(new float[nMotors]);
 				for (int j = 0; j < nMotors; ++j)
@@ -476,13 +475,13 @@ public class DimensionReductionEditor : MonoBehaviour
 
 			}
             // The bone count applies to every stored pose; the loop runs once per saved pose
-            // (lineCount).
-            int posesInStore = int.Parse(reader.ReadLine());
+            // (nPoses).
+            int nStoredBones = int.Parse(reader.ReadLine());
             // --- store poses
-            for (int i = 0; i < lineCount; ++i)
+            for (int i = 0; i < nPoses; ++i)
             {
                 storedPoses.Add(new MyPose());
-                for (int j = 0; j < posesInStore; ++j)
+                for (int j = 0; j < nStoredBones; ++j)
                 {
                     Vector3 v;
                     v.x = float.Parse(reader.ReadLine());
@@ -503,7 +502,7 @@ public class DimensionReductionEditor : MonoBehaviour
         // load, with an empty posePartPositions list.
         if (!reader.EndOfStream)
         {
-            for (int i = 0; i < lineCount; ++i)
+            for (int i = 0; i < nPoses; ++i)
             {
                 posePartPositions.Add(new Dictionary<int, Vector3>());
                 int nPositions = int.Parse(reader.ReadLine());
@@ -533,14 +532,14 @@ public class DimensionReductionEditor : MonoBehaviour
         FileStream stream = new FileStream(fileName, FileMode.Open);
         StreamReader reader = new StreamReader(stream);
         
-        string firstLine = reader.ReadLine();
-        int lineCount = int.Parse(reader.ReadLine());
+        reader.ReadLine();
+        int nPoses = int.Parse(reader.ReadLine());
         int nMotors=int.Parse(reader.ReadLine());
         if (nMotors != physicsRig.GetRigNumFreedoms())
         {
             Debug.LogError("Incompatible rig!");
         }
-        for (int i = 0; i < lineCount; ++i)
+        for (int i = 0; i < nPoses; ++i)
         {
             float[] angles = new float[nMotors];
             for (int j = 0; j < nMotors; ++j)
@@ -667,10 +666,10 @@ public class DimensionReductionEditor : MonoBehaviour
                 motorAngles.Add(new float[physicsRig.GetRigNumFreedoms()]);
                 posePartPositions.Add(new Dictionary<int, Vector3>());
                 storedPoses.Add(new MyPose());
-                int temp = currentIdx;
+                int previousIdx = currentIdx;
                 currentIdx = poses.Count - 1;
                 updateStoredPose();
-                currentIdx = temp;
+                currentIdx = previousIdx;
             }
             if (GUILayout.Button("del") && poses.Count > 0)
             {
@@ -829,8 +828,8 @@ public class DimensionReductionEditor : MonoBehaviour
                         showBackprojectedPose();
                     }
                 }
-                GUIStyle style2 = GUI.skin.GetStyle("Label");
-                style2.alignment = TextAnchor.MiddleCenter;
+                GUIStyle labelStyle = GUI.skin.GetStyle("Label");
+                labelStyle.alignment = TextAnchor.MiddleCenter;
                 // Each training point is labelled with its pose index; pairs are (x, y), so i/2 is
                 // the sample number.
                 for (int i = 0; i < reducedData.arr.Length; i += 2)
@@ -899,11 +898,11 @@ public class DimensionReductionEditor : MonoBehaviour
         GL.Begin(GL.LINES);
         GL.Color(Color.red);
         
-        float size2 = 300;
+        float size = 300;
         float margin = 10f;
         // This matches the GUI plot rectangle: GUI y grows downward from the top, while GL ortho y
         // grows upward, hence the 1 - y below.
-        Rect region = new Rect(margin, Screen.height - size2 - 2f * margin+margin, size2, size2);
+        Rect region = new Rect(margin, Screen.height - size - 2f * margin+margin, size, size);
         Vector2 mins=new Vector2(minValues[0],minValues[1]), maxs = new Vector2(maxValues[0], maxValues[1]);
         // Consecutive samples from the circular buffer are joined with line segments, so the trail
         // covers at most the last 20 points.

@@ -37,13 +37,13 @@ public class MultiPoseEditorCameraControls : MonoBehaviour {
     // Use this for initialization
     void Start() {
         previousMousePos = Input.mousePosition;
-        Quaternion tmpRot = transform.rotation;
+        Quaternion startRotation = transform.rotation;
         transform.LookAt(targetPosition);
 
-        Quaternion dirRot = transform.rotation;
+        Quaternion lookAtRotation = transform.rotation;
         // Stores the starting offset from a pure look-at rotation, so every frame keeps the
         // camera's initial tilt relative to the target.
-        baseRotation = Quaternion.Inverse(dirRot) * tmpRot;
+        baseRotation = Quaternion.Inverse(lookAtRotation) * startRotation;
     }
 
     private Quaternion baseRotation;

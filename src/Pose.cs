@@ -118,11 +118,11 @@ public class Pose {
 			Rig.BoneData bone = rig.bones [i];
 			Rig.BoneData physicsBone = physicsRig.bones [i];
 			Transform t = bone.controlTransform;
-			physicsBone.rb.controlledToPhysics (t.position, t.rotation, out Vector3 pos, out Quaternion phys2unityRot);
+			physicsBone.rb.controlledToPhysics (t.position, t.rotation, out Vector3 pos, out Quaternion physicsRot);
 			Debug.Log ("Pos: " + t.position + " Phys " + i + ": " + pos);
 			Vector3 jointBodyPos = (pos + translation);
 			jointBodyPositions.Add (i, jointBodyPos);
-			jointBodyRotations.Add (i, phys2unityRot);
+			jointBodyRotations.Add (i, physicsRot);
 		}
 	}
 
@@ -148,13 +148,12 @@ public class Pose {
 
 			Quaternion otherBodyRot = otherPose.jointBodyRotationsWithBoneless [i];
 			Quaternion rotDiff = bodyRot * Quaternion.Inverse (otherBodyRot);
-			// ToAngleAxis yields degrees despite the variable name, hence the Deg2Rad conversion
-			// below; a 90 degree change over 0.5 s gives about 3.14 rad/s. An angle over 180
-			// degrees is taken the short way.
-			rotDiff.ToAngleAxis (out float radAngle, out Vector3 axis);
-			if (radAngle > 180) radAngle -= 360;
+			// ToAngleAxis yields degrees, hence the Deg2Rad conversion below; a 90 degree change
+			// over 0.5 s gives about 3.14 rad/s. An angle over 180 degrees is taken the short way.
+			rotDiff.ToAngleAxis (out float degAngle, out Vector3 axis);
+			if (degAngle > 180) degAngle -= 360;
 			axis.Normalize ();
-			float radPerSecAng = Mathf.Deg2Rad * radAngle / time;
+			float radPerSecAng = Mathf.Deg2Rad * degAngle / time;
 
 			Vector3 angVel = radPerSecAng * axis;
 			bodyAngularVelocities.Add (angVel);
@@ -247,7 +246,7 @@ public class Pose {
 		Dictionary<String, Quaternion> jointRotationsByName = new Dictionary<string, Quaternion> ();
 		Dictionary<String, Quaternion> bodyRotationsByName = new Dictionary<string, Quaternion> ();
 		Dictionary<String, Vector3> bodyPositionsByName = new Dictionary<string, Vector3> ();
-		Dictionary<String, bool> isHinge = new Dictionary<string, bool> ();
+		Dictionary<String, bool> isSideBone = new Dictionary<string, bool> ();
 		Dictionary<String, float> motorAnglesByName = new Dictionary<string, float> ();
 
 		for (int i = 0; i < localRotations.Count; i++) {
@@ -271,9 +270,9 @@ public class Pose {
 				motorAnglesByName [name] = motorAngles [i];
 				// Only side bones are marked for motor angle copying; centre bones keep their own
 				// angles from the copied list.
-				isHinge [name] = true;
+				isSideBone [name] = true;
 			} else {
-				isHinge [name] = false;
+				isSideBone [name] = false;
 			}
 			jointRotationsByName [name] = quat;
 			bodyRotationsByName [name] = jointBodyRotations [i];
@@ -298,7 +297,7 @@ public class Pose {
 			}
 			// Throws if a side bone's counterpart name has no entry, so every LT bone needs an RT
 			// partner.
-			if (isHinge [name]) {
+			if (isSideBone [name]) {
 				float motorAngle = motorAnglesByName [name];
 				mirrored.setJointAngle (rig, i, motorAngle);
 				mirrored.motorAngles [i] = motorAngle;

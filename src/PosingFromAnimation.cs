@@ -145,13 +145,13 @@ public class PosingFromAnimation : MonoBehaviour
         {
             AnimatorStateInfo currentState = transitionPoint.animator.GetCurrentAnimatorStateInfo(0);
             float animationLength = currentState.length;
-            float normalizedTime = currentState.normalizedTime;
+            float stateNormalizedTime = currentState.normalizedTime;
             // Read from the state, so with a 2 s clip and normalized 0.2 this is 0.4 s, the time
             // step later used to divide pose differences.
             float currentTimeS = currentState.normalizedTime * animationLength;
             // The 0.01 tolerance is needed because frame steps rarely land exactly on the target
             // normalized time.
-            if (Mathf.Abs(normalizedTime - targetSpeedCalculationDeltaRelTime) < 0.01f)
+            if (Mathf.Abs(stateNormalizedTime - targetSpeedCalculationDeltaRelTime) < 0.01f)
             {
                 speedCalculationDeltaS = currentTimeS;
                 CharacterOpacityControl opacityControl = speedPosingRig.GetComponent<CharacterOpacityControl>();

@@ -52,8 +52,8 @@ public class WalkingAnimationEditor : MonoBehaviour {
 
 	// Use this for initialization
 	void Start () {
-		// optimizer is used here and on the next line before the null check at line 67, so that
-		// check never protects these calls.
+		// optimizer is used here and on the next line before its null check below, so that check
+		// never protects these calls.
 		optimizer.initialize();
 		physicsRig = optimizer.rig;
 		if (targetCharacter!=null) {
@@ -464,8 +464,8 @@ public class WalkingAnimationEditor : MonoBehaviour {
 
 		bool? stableVelocityEnabled = this.stableVelocityEnabled;
 		if (stableVelocityEnabled!=null) {
-			// On the first GUI pass the value is forced to false, and line 423 writes it back, so
-			// the stable velocity goals are switched off when the editor first draws.
+			// On the first GUI pass the value is forced to false, and the setter below writes it
+			// back, so the stable velocity goals are switched off when the editor first draws.
 			bool stableVelocityEnabledVal = (firstDisableExtraGoals?false:stableVelocityEnabled.Value);
 			float stabVelCurrVal = Mathf.Log10 (stableVelocityStdevMul);
 			float stabVelNewVal = showSlider (true, ref stableVelocityEnabledVal, stabVelCurrVal, 3.0f, -1.0f, "Velocity Smoothness", "Low", "High", typeof(MotionGoalStableVelocity));
@@ -652,9 +652,9 @@ public class WalkingAnimationEditor : MonoBehaviour {
 			this.gaitLengthTarget = gaitLengthTarget;
 			optimizer.globalStdMultiplier = 1;
 			optimizer.nSetKeyFrames = baseNKeyframes;
-			MotionGoalGaitMatch cgm = gaitMatchGoal;
-			if (cgm!=null) {
-				cgm.contactChangeCountTarget = 1;
+			MotionGoalGaitMatch gaitMatch = gaitMatchGoal;
+			if (gaitMatch!=null) {
+				gaitMatch.contactChangeCountTarget = 1;
 			}
 		} else {
 			float gaitLengthTarget = this.gaitLengthTarget;
@@ -662,9 +662,9 @@ public class WalkingAnimationEditor : MonoBehaviour {
 			this.gaitLengthTarget = gaitLengthTarget;
 			optimizer.globalStdMultiplier = 2;
 			optimizer.nSetKeyFrames = baseNKeyframes*2;
-			MotionGoalGaitMatch cgm = gaitMatchGoal;
-			if (cgm!=null) {
-				cgm.contactChangeCountTarget = 2;
+			MotionGoalGaitMatch gaitMatch = gaitMatchGoal;
+			if (gaitMatch!=null) {
+				gaitMatch.contactChangeCountTarget = 2;
 			}
 		}
 		// Only pose goals whose mode belongs to the current loop type are left active.
@@ -742,9 +742,9 @@ public class WalkingAnimationEditor : MonoBehaviour {
 					mgStraight.reference = aPose;
 					continue;
 				}
-				MotionGoalGaitMatch mgMomentum = goal as MotionGoalGaitMatch;
-				if (mgMomentum!=null) {
-					mgMomentum.startPose = aPose;
+				MotionGoalGaitMatch mgGaitMatch = goal as MotionGoalGaitMatch;
+				if (mgGaitMatch!=null) {
+					mgGaitMatch.startPose = aPose;
 					continue;
 				}
 			}
@@ -1148,18 +1148,18 @@ public class WalkingAnimationEditor : MonoBehaviour {
 	float minTorqueStdMul {
 		get {
 			foreach (MotionGoal goal in optimizer.goals) {
-				MotionGoalMinTorque poseGoal = goal as MotionGoalMinTorque;
-				if (poseGoal!=null) {
-					return poseGoal.stdMultiplier;
+				MotionGoalMinTorque torqueGoal = goal as MotionGoalMinTorque;
+				if (torqueGoal!=null) {
+					return torqueGoal.stdMultiplier;
 				}
 			}
 			return 0;
 		}
 		set {
 			foreach (MotionGoal goal in optimizer.goals) {
-				MotionGoalMinTorque poseGoal = goal as MotionGoalMinTorque;
-				if (poseGoal!=null) {
-					poseGoal.stdMultiplier = value;
+				MotionGoalMinTorque torqueGoal = goal as MotionGoalMinTorque;
+				if (torqueGoal!=null) {
+					torqueGoal.stdMultiplier = value;
 				}
 			}
 		}
