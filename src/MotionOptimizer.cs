@@ -624,7 +624,7 @@ public class MotionOptimizer : MonoBehaviour
         if(optimizeFmax){
             // The four force values are the per-category force limits. While a temporary limit is
             // active, each is capped at tempFmaxLimit.
-            for(int i=0;i<4;i++){
+            for(int i=0;i<nExtraParams;i++){
                 if(ctx.simulationTime<fmaxLimitEndTime)
                     ctx.tempFloats[i] = Math.Min(tempFmaxLimit,ctx.controlParams[i+nFull].currentValue);
                 else

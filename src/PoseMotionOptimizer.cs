@@ -471,7 +471,7 @@ public class PoseMotionOptimizer : MonoBehaviour
 	        if (optimizeFmax) {
 				// The four force categories follow the pose parameters in controlParams. Before
 				// fmaxLimitEndTime they are capped at tempFmaxLimit.
-				for (int i = 0; i < 4; i++) {
+				for (int i = 0; i < nExtraParams; i++) {
 					if (ctx.simulationTime < fmaxLimitEndTime) {
 						ctx.tempFloats[i] = Math.Min(tempFmaxLimit, ctx.controlParams[i + nPoseParams].currentValue);
 					} else {

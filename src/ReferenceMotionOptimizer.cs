@@ -661,7 +661,7 @@ public class ReferenceMotionOptimizer : MonoBehaviour
             }
             rig.driveMotorsToTarget(timeStep / internalSteps, ctx.tempFloats);
             if(optimizeFmax){
-                for (int j = 0; j < 4; j++) {
+                for (int j = 0; j < nExtraParams; j++) {
                     ctx.tempFloats[j] = ctx.controlParams[j+nPoseParams].currentValue;
                 }
                 rig.setFMaxForEachCategory(ctx.tempFloats);
@@ -779,7 +779,7 @@ public class ReferenceMotionOptimizer : MonoBehaviour
             threadContext.controlParams[i].setCurrentValue(samples[sampleoffset+i]);
         }
         if(optimizeFmax){
-            for (int j = 0; j < 4; j++) {
+            for (int j = 0; j < nExtraParams; j++) {
                 threadContext.tempFloats[j] = threadContext.controlParams[j+nPoseParams].currentValue;
             }
             rig.setFMaxForEachCategory(threadContext.tempFloats);
