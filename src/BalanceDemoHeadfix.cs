@@ -42,7 +42,6 @@ public class BalanceDemoHeadfix : MonoBehaviour
         // from vertical speed.
         vel.y = Mathf.Min(vel.y, 0);
         rig.mecanimBoneToBoneData[HumanBodyBones.Neck].rb.updateTransfromFromPhysics();
-        var trans = headTransform;
 
         var velocity = new Vector3(0, 0, 0);
         var strength = 0f;
@@ -50,7 +49,7 @@ public class BalanceDemoHeadfix : MonoBehaviour
         var max_angle_amt = 0f;
         if (reachGoal.reaching)
         {
-            velocity = reachGoal.reachTarget - trans.position;
+            velocity = reachGoal.reachTarget - headTransform.position;
             strength = 1;
             max_angle_amt = 0.75f;
             max_angle = 90f;
@@ -69,7 +68,7 @@ public class BalanceDemoHeadfix : MonoBehaviour
         // rest.
         if (velocity.sqrMagnitude > 0.1f)
         {
-            var v2 = trans.InverseTransformDirection(velocity);
+            var v2 = headTransform.InverseTransformDirection(velocity);
 
             var raw = Quaternion.LookRotation(v2);
 
@@ -88,6 +87,6 @@ public class BalanceDemoHeadfix : MonoBehaviour
         }
         // Each frame closes 10% of the gap, giving smooth head motion at the frame rate.
         deltaRotation = Quaternion.Slerp(deltaRotation, delta, 0.1f);
-        trans.localRotation = initialRotation * deltaRotation;
+        headTransform.localRotation = initialRotation * deltaRotation;
     }
 }

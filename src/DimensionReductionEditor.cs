@@ -354,11 +354,11 @@ public class DimensionReductionEditor : MonoBehaviour
     }
     Vector3 readVector3(StreamReader reader)
     {
-        Vector3 q = new Vector3();
-        q.x = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
-        q.y = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
-        q.z = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
-        return q;
+        Vector3 v = new Vector3();
+        v.x = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        v.y = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        v.z = float.Parse(reader.ReadLine(), CultureInfo.InvariantCulture);
+        return v;
     }
     void writeVector3(StreamWriter writer, Vector3 v)
     {

@@ -31,8 +31,7 @@ public class MotionGoalAvoidDamage : MotionGoal
         if (nFrames < 2)
             return 0f;
         float maxContactSpeed = 0f;
-        // Frame 0 is skipped because its comment marks it as the current rig state, not a
-        // predicted step.
+        // Frame 0 is skipped: it is the current rig state, not a predicted step.
         for (int i = 1; i < nFrames; ++i) {
             ResultFrame currentFrame = frames [i]; // idx 0 is same as rig status
             for (int ci = 0; ci < currentFrame.contacts.Length; ++ci) {

@@ -68,16 +68,16 @@ public class MotionGoalLocomotion : MotionGoal {
 		}
 
 		// show current fitness of current state
-		ResultFrame tmpFrame = motionOptimizer.constructEmptyResultFrame();
-		motionOptimizer.readStateToResults(tmpFrame);
+		ResultFrame currentFrame = motionOptimizer.constructEmptyResultFrame();
+		motionOptimizer.readStateToResults(currentFrame);
 		
-		flannDiffDisplay = Mathf.Sqrt(poseProbability.flannErrorSquared(tmpFrame));
-		actualVelocityDisplay = tmpFrame.getCOMVelocity();
+		flannDiffDisplay = Mathf.Sqrt(poseProbability.flannErrorSquared(currentFrame));
+		actualVelocityDisplay = currentFrame.getCOMVelocity();
 		
-		balanceVelDiffDisplay = Mathf.Sqrt(balanceVelDiffSquared(tmpFrame, dampedVelocityTarget));
+		balanceVelDiffDisplay = Mathf.Sqrt(balanceVelDiffSquared(currentFrame, dampedVelocityTarget));
 		
-		rootHorizontalAngleDisplay = tmpFrame.findHorizontalAngle(chestIndex);
-		rootHorizontalAngleDiffDisplay = horizontalAngleDiffSquared(tmpFrame);
+		rootHorizontalAngleDisplay = currentFrame.findHorizontalAngle(chestIndex);
+		rootHorizontalAngleDiffDisplay = horizontalAngleDiffSquared(currentFrame);
 		
 	}
 

@@ -982,7 +982,6 @@ public class ReferenceMotionOptimizer : MonoBehaviour
     public float[] keyFramePoints(int idx)
     {
         float[] rv = new float[nKeyFrames];
-        int K = nKeyFrames;
         float ctime=0;
         for (int k = nKeyFrames, i = 0; i < k; i++)
         {

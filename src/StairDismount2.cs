@@ -54,7 +54,7 @@ public class StairDismount2 : MonoBehaviour {
 		} else if (Input.GetMouseButtonDown(0)) {
 			UnityOde.setCurrentOdeContext(0);
 			Ray r=Camera.main.ScreenPointToRay(Input.mousePosition);	
-			// A click on empty space leaves a pending impact its body.
+			// A click on empty space keeps the earlier impact target.
 			OdeBody clicked=FindClosestBodyToRay(r,out dragDepth,out dragStart);
 			if (clicked!=null) {
 				impactTarget=clicked;
