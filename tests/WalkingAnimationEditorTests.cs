@@ -18,13 +18,15 @@ public class WalkingAnimationEditorTests
         string log = Run.Logged(() =>
         {
             Run.For(0.5f, "click Set >>\n0.1 click Passing pose\n0.2 click Set >>\n0.3 click Simulate");
-            // The samples are simulated by worker threads while the frames go on.
-            Run.Until(() => Optimizer.numDisplayedResults > 0 && Optimizer.resultFitness > 0, 200);
+            // The samples are simulated by worker threads while the frames go on, so a level can take
+            // many cheap frames. highestFitness is the best of the finished levels; resultFitness
+            // starts again from 0 with the next level.
+            Run.Until(() => Optimizer.numDisplayedResults > 0 && Optimizer.highestFitness > 0, 1000);
         });
         Assert.Contains("Simulating with 8 goals", log);
         Assert.DoesNotContain("Exception", log);
         Assert.True(Optimizer.numDisplayedResults > 0, "no result is played");
-        Assert.True(Optimizer.resultFitness > 0, "the result fitness stays " + Optimizer.resultFitness);
+        Assert.True(Optimizer.highestFitness > 0, "the result fitness stays " + Optimizer.highestFitness);
         // The level's best is kept for the next levels.
         Assert.Contains(Optimizer.prevBestSample, v => v != 0);
     }
